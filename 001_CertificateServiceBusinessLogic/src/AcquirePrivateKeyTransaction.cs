@@ -10,7 +10,7 @@ using System.Configuration;
 using System.Data.Objects;
 using CryptoPro.Schedule;
 using CryptoPro.PkiValidator;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Threading;
 
 namespace CertificateService.BusinessLogic

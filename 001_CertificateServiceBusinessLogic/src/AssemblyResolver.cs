@@ -46,12 +46,12 @@ namespace CertificateService.BusinessLogic
             var assemblyName = args.Name;
             if (assemblyName.StartsWith("NortaVio.Configuration,", StringComparison.OrdinalIgnoreCase))
             {
-                return Assembly.GetAssembly(typeof(NortaVio.Configuration.NavigatedSettingsProvider));
+                return Assembly.GetAssembly(typeof(CryptoPro.Configuration.NavigatedSettingsProvider));
             }
 
             if (assemblyName.StartsWith("NortaVio.ComTypes,", StringComparison.OrdinalIgnoreCase))
             {
-                return Assembly.GetAssembly(typeof(NortaVio.ComTypes.AuthorityKeyUsage));
+                return Assembly.GetAssembly(typeof(CryptoPro.ComTypes.AuthorityKeyUsage));
             }
 
             if (assemblyName.StartsWith("CertificateService.KeySrv,", StringComparison.OrdinalIgnoreCase))
@@ -61,17 +61,17 @@ namespace CertificateService.BusinessLogic
 
             if (assemblyName.StartsWith("CertificateService.BusinessEntities,", StringComparison.OrdinalIgnoreCase))
             {
-                return Assembly.GetAssembly(typeof(NortaVio.Configuration.IConfigEntryNavigator));
+                return Assembly.GetAssembly(typeof(CryptoPro.Configuration.IConfigEntryNavigator));
             }
 
             if (assemblyName.StartsWith("CertificateService.BusinessLogic,", StringComparison.OrdinalIgnoreCase))
             {
-                return Assembly.GetAssembly(typeof(NortaVio.Configuration.IPolicyModule));
+                return Assembly.GetAssembly(typeof(CryptoPro.Configuration.IPolicyModule));
             }
 
             if (assemblyName.StartsWith("NortaVio.Diagnostics,", StringComparison.OrdinalIgnoreCase))
             {
-                return Assembly.GetAssembly(typeof(NortaVio.Diagnostics.TraceableAttribute));
+                return Assembly.GetAssembly(typeof(CryptoPro.Diagnostics.TraceableAttribute));
             }
 
             // Returning null lets the runtime go on with normal failure for names that are not

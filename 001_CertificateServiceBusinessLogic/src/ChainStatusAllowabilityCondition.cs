@@ -32,6 +32,11 @@ namespace CertificateService.BusinessLogic
             this.certVersionId = certVersionId;
         }
 
+        public ChainStatusAllowabilityCondition(X509Certificate2 certificate, string authority, int certVersionId)
+            : this((out X509ChainStatus[] status) => GetChainStatus(certificate, out status), authority, certVersionId)
+        {
+        }
+
         
         #endregion
 

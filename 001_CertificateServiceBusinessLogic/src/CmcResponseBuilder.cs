@@ -4,10 +4,10 @@ using CertificateService.BusinessEntities;
 using System.Security.Cryptography.X509Certificates;
 
 using System.Data.Common;
-using NortaVio.Diagnostics;
-using NortaVio.CertEncode;
-using NortaVio.Cmc;
-using NortaVio.Native;
+using CryptoPro.Diagnostics;
+using CryptoPro.CertEncode;
+using CryptoPro.Cmc;
+using CryptoPro.Native;
 
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;

@@ -53,7 +53,7 @@ namespace CertificateService.BusinessLogic
 
         private static void UpdateKeyUsage(KeySrvClient keySrvClient, int regId, AuthorityKeyUsage removingUsages)
         {
-            AuthorityKeyUsage keyUsage = keySrvClient.GetKeyProperty(regId);
+            AuthorityKeyUsage keyUsage = keySrvClient.GetKeyUsage(regId);
 
             if (keyUsage.HasFlag(AuthorityKeyUsage.CertificateSigning) && removingUsages.HasFlag(AuthorityKeyUsage.CertificateSigning))
             {
@@ -70,7 +70,7 @@ namespace CertificateService.BusinessLogic
                 keyUsage ^= AuthorityKeyUsage.CrlSigning;
             }
 
-            keySrvClient.SetKeyProperty(regId, keyUsage);
+            keySrvClient.SetKeyUsage(regId, keyUsage);
         }
     }
 

@@ -4,9 +4,9 @@ using System.Linq;
 using System.Transactions;
 using CertificateService.BusinessEntities;
 using CertificateService.BusinessEntitiesCommon;
-using NortaVio.Native;
-using NortaVio.PkiService.Eventing;
-using Microsoft.Practices.Unity;
+using CryptoPro.Native;
+using CryptoPro.PkiService.Eventing;
+using Unity;
 
 namespace CertificateService.BusinessLogic
 {
@@ -105,7 +105,7 @@ namespace CertificateService.BusinessLogic
         /// <returns>Кол-во удаленных записей.</returns>
         int DeleteExpiredCertificates(DateTimeOffset till)
         {
-            ServiceProvider current = Current;
+            CertScriptContext current = Current;
             CertificateServiceRepository repository = current.Repository;
             Authority ca = current.Authority;
 
@@ -138,7 +138,7 @@ namespace CertificateService.BusinessLogic
         /// <returns>Кол-во удаленных записей.</returns>
         int DeletePendingAndFailedRequests(DateTimeOffset till)
         {
-            ServiceProvider current = Current;
+            CertScriptContext current = Current;
             CertificateServiceRepository repository = current.Repository;
             Authority ca = current.Authority;
 
@@ -187,7 +187,7 @@ namespace CertificateService.BusinessLogic
         /// </returns>
         int DeleteRequest(int compatRequestId)
         {
-            ServiceProvider current = Current;
+            CertScriptContext current = Current;
             CertificateServiceRepository repository = current.Repository;
             Authority ca = current.Authority;
 
@@ -221,7 +221,7 @@ namespace CertificateService.BusinessLogic
         /// </returns>
         int DeleteCrl(int compatCrlId)
         {
-            ServiceProvider current = Current;
+            CertScriptContext current = Current;
             CertificateServiceRepository repository = current.Repository;
             Authority ca = current.Authority;
 
@@ -250,7 +250,7 @@ namespace CertificateService.BusinessLogic
         /// <returns>Кол-во удаленных записей.</returns>
         int DeleteCrls(DateTimeOffset till)
         {
-            ServiceProvider current = Current;
+            CertScriptContext current = Current;
             CertificateServiceRepository repository = current.Repository;
             Authority ca = current.Authority;
 

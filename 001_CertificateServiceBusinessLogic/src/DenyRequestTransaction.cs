@@ -4,9 +4,9 @@ using System.Security.Principal;
 using System.Threading;
 using CertificateService.BusinessEntities;
 using CertificateService.BusinessEntitiesCommon;
-using NortaVio.Native;
-using NortaVio.PkiService.Eventing;
-using Microsoft.Practices.Unity;
+using CryptoPro.Native;
+using CryptoPro.PkiService.Eventing;
+using Unity;
 
 namespace CertificateService.BusinessLogic
 {

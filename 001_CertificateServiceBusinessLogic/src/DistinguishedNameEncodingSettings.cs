@@ -1,4 +1,4 @@
-using NortaVio.Configuration;
+using CryptoPro.Configuration;
 
 namespace CertificateService.BusinessLogic
 {

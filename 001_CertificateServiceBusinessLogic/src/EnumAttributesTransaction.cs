@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CertificateService.BusinessEntities;
-using NortaVio.Native;
-using NortaVio.PkiService.Eventing;
-using Microsoft.Practices.Unity;
+using CryptoPro.Native;
+using CryptoPro.PkiService.Eventing;
+using Unity;
 
 namespace CertificateService.BusinessLogic
 {

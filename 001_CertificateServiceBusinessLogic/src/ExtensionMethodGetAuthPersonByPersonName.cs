@@ -4,8 +4,8 @@ using System.Linq;
 using System.Security.Principal;
 using System.Text;
 using CertificateService.BusinessEntities;
-using NortaVio.Configuration;
-using NortaVio.Native;
+using CryptoPro.Configuration;
+using CryptoPro.Native;
 
 namespace CertificateService.BusinessLogic
 {

@@ -2,7 +2,7 @@ using System;
 using System.Data.Objects;
 using System.Linq;
 using CertificateService.BusinessEntities;
-using NortaVio.Native;
+using CryptoPro.Native;
 
 namespace CertificateService.BusinessLogic
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data.Objects;
 using System.Linq;
 using CertificateService.BusinessEntities;
-using NortaVio.Native;
+using CryptoPro.Native;
 
 namespace CertificateService.BusinessLogic
 {

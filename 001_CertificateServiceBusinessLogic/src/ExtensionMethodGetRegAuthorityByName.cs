@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Text;
 using CertificateService.BusinessEntities;
-using NortaVio.CertEncode;
-using NortaVio.Native;
+using CryptoPro.CertEncode;
+using CryptoPro.Native;
 
 namespace CertificateService.BusinessLogic
 {

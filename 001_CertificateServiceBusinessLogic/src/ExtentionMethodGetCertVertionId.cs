@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 
 using CertificateService.BusinessEntities;
 
-using NortaVio.Native;
+using CryptoPro.Native;
 
 namespace CertificateService.BusinessLogic
 {

@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 
-using NortaVio.Configuration;
-using NortaVio.CertEncode;
-using NortaVio.Native;
+using CryptoPro.Configuration;
+using CryptoPro.CertEncode;
+using CryptoPro.Native;
 
 namespace CertificateService.BusinessLogic {
   using BLE = CertificateService.BusinessEntities;

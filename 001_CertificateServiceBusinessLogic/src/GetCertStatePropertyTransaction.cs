@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 
-using NortaVio.CertEncode;
-using NortaVio.Native;
+using CryptoPro.CertEncode;
+using CryptoPro.Native;
 
 namespace CertificateService.BusinessLogic {
   using BE = CertificateService.BusinessEntities;

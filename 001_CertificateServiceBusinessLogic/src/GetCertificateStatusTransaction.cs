@@ -1,8 +1,8 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 
-using NortaVio.Cmc;
-using NortaVio.CertEncode;
+using CryptoPro.Cmc;
+using CryptoPro.CertEncode;
 
 namespace CertificateService.BusinessLogic {
   using BE = CertificateService.BusinessEntities;

@@ -135,12 +135,12 @@ namespace CertificateService.BusinessLogic
             // above leave nothing installed or published.
             Current.Transaction.Save();
 
-            InstallCaCertificate(rawCertificate, isRootCa);
+            InstallCaCertificate(cert.RawData, isRootCa);
 
             PublishCaCertificate(
                 Current,
                 signingCert.CertVersionId,
-                rawCertificate,
+                cert.RawData,
                 Current.Settings.CACertPublicationURLs);
 
             return signingCert.CertVersionId;
@@ -513,7 +513,15 @@ namespace CertificateService.BusinessLogic
             InstanceCSPSettings     cspSettings, 
             ref SigningCert         sc)
         {
-            X509Certificate2 certificate = new X509Certificate2(rawCertificate);
+            X509Certificate2 certificate;
+            try
+            {
+                certificate = new X509Certificate2(rawCertificate);
+            }
+            catch (CryptographicException)
+            {
+                return false;
+            }
 
             // Searches the machine's default store; a certificate not already installed there with
             // its key is not handled by this path.

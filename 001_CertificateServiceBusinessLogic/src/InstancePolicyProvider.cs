@@ -7,7 +7,7 @@ using CryptoPro.CertEncode;
 using CryptoPro.Configuration;
 using CryptoPro.Native;
 using CryptoPro.Native.CertSrv;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Text;
 
 namespace CertificateService.BusinessLogic

@@ -1,3 +1,5 @@
+using Unity;
+
 namespace CertificateService.BusinessLogic
 {
     using System;

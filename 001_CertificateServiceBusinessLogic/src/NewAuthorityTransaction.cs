@@ -119,6 +119,8 @@ namespace CertificateService.BusinessLogic
         static void SetDefaultRequestFileName(IConfigEntryNavigator navigator)
         {
             string sysDir = Environment.SystemDirectory;
+            // Под Mono (Linux) SystemDirectory пуст: берётся корень файловой системы.
+            if (string.IsNullOrEmpty(sysDir)) sysDir = Path.GetTempPath();
             string rootDir = Path.GetPathRoot(sysDir);
             // Places the request file at the root of the system drive; the %-tokens are left for
             // later substitution.

@@ -1,7 +1,7 @@
 using System;
 using CertificateService.BusinessEntities;
-using NortaVio.CertEncode;
-using NortaVio.Native;
+using CryptoPro.CertEncode;
+using CryptoPro.Native;
 
 namespace CertificateService.BusinessLogic
 {

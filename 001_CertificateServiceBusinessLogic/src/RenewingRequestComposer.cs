@@ -104,7 +104,7 @@ namespace CertificateService.BusinessLogic
         /// </summary>
         public static X509CAVersionExtension CreateCAVersionExtension(int privateKeyVersionId, int certVersionId)
         {
-            var certRevision = new CertRevision(privateKeyVersionId, certVersionId);
+            var certRevision = new CertRevision(certVersionId, privateKeyVersionId);
             return new X509CAVersionExtension(certRevision.ToCAVersion(), false);
         }
 

@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
 using CertificateService.BusinessEntities;
-using NortaVio.CertEncode;
-using NortaVio.Native;
+using CryptoPro.CertEncode;
+using CryptoPro.Native;
 using X500DistinguishedName = System.Security.Cryptography.X509Certificates.X500DistinguishedName;
 
 namespace CertificateService.BusinessLogic
@@ -42,7 +42,7 @@ namespace CertificateService.BusinessLogic
             Authority authority = Current.Authority;
             // An empty or null account stays empty. The canonical form is used both for the check
             // and for storage.
-            String convertAccountName = !String.IsNullOrEmpty(account) ? NortaVio.Configuration.SecurityUtilities.ConvertAccountNameToCanonicForm(account) : String.Empty;
+            String convertAccountName = !String.IsNullOrEmpty(account) ? CryptoPro.Configuration.SecurityUtilities.ConvertAccountNameToCanonicForm(account) : String.Empty;
             AuthPerson authPerson = repository.GetAuthPerson(authority.AuthorityId, authorityName, personName);
             // load lazy loadable object.
             if (!authPerson.NameReference.IsLoaded)

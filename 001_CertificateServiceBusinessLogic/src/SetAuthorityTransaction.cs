@@ -1,7 +1,7 @@
 using System;
 using CertificateService.BusinessEntities;
-using NortaVio.CertEncode;
-using NortaVio.Native;
+using CryptoPro.CertEncode;
+using CryptoPro.Native;
 using X500DistinguishedName = System.Security.Cryptography.X509Certificates.X500DistinguishedName;
 
 namespace CertificateService.BusinessLogic

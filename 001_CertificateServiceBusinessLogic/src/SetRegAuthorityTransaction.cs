@@ -1,6 +1,6 @@
 using System;
-using NortaVio.CertEncode;
-using NortaVio.Native;
+using CryptoPro.CertEncode;
+using CryptoPro.Native;
 
 namespace CertificateService.BusinessLogic
 {
@@ -54,7 +54,7 @@ namespace CertificateService.BusinessLogic
             // canonical account form.
             if (!String.IsNullOrEmpty(personName))
             {
-                regAuthority.AccountName = NortaVio.Configuration.SecurityUtilities.ConvertAccountNameToCanonicForm(personName);
+                regAuthority.AccountName = CryptoPro.Configuration.SecurityUtilities.ConvertAccountNameToCanonicForm(personName);
             }
             var source = new DistinguishedName(new DistinguishedNameDecoder(new X500DistinguishedName(regAuthority.Name.RawName)), DistinguishedNameEncodingSettings.ForceUtf8Unicode);
             // Only attributes present in the new name are merged into the stored name. The flags

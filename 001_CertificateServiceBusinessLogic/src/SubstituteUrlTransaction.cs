@@ -1,7 +1,7 @@
 using System;
 using CertificateService.BusinessEntities;
-using NortaVio.Configuration;
-using NortaVio.Native;
+using CryptoPro.Configuration;
+using CryptoPro.Native;
 
 namespace CertificateService.BusinessLogic
 {

@@ -2,8 +2,8 @@ namespace CertificateService.BusinessLogic
 {
     using System;
     using System.Configuration;
-    using Microsoft.Practices.Unity;
-    using Microsoft.Practices.Unity.Configuration;
+    using global::Unity;
+    using global::Unity.Configuration;
 
     using CryptoPro.Native;
 

@@ -3,7 +3,7 @@ using CertificateService.BusinessLogic;
 using System.CodeDom.Compiler;
 using System.Configuration;
 using System.Diagnostics;
-using NortaVio.Configuration;
+using CryptoPro.Configuration;
 
 namespace CertificateService.BusinessLogic.Properties
 {

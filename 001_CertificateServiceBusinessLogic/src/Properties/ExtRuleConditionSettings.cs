@@ -10,8 +10,8 @@ using System.Diagnostics;
 using System.Configuration;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using NortaVio.CertEncode;
-using NortaVio.Configuration;
+using CryptoPro.CertEncode;
+using CryptoPro.Configuration;
 
 namespace CertificateService.BusinessLogic.Properties
 {

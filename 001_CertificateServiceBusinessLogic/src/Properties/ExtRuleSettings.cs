@@ -4,14 +4,14 @@ using Microsoft.Win32;
 using System.Diagnostics;
 using System.Configuration;
 using System.Security.Cryptography;
-using NortaVio.Configuration;
+using CryptoPro.Configuration;
 
 namespace CertificateService.BusinessLogic.Properties {
     /// <summary>
     /// Settings bound to a configuration navigator. Usable instances come from GetSettings.
     /// </summary>
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "11.0.0.0")]
-    [global::System.Configuration.SettingsProviderAttribute(typeof(NortaVio.Configuration.NavigatedSettingsProvider))]
+    [global::System.Configuration.SettingsProviderAttribute(typeof(CryptoPro.Configuration.NavigatedSettingsProvider))]
     public sealed class ExtRuleSettings : global::System.Configuration.ApplicationSettingsBase {
         private static ExtRuleSettings defaultInstance;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
@@ -121,7 +122,20 @@ namespace CertificateService.Security
         /// <returns><b>True</b> if successfully removed; otherwise, <b>false</b>.</returns>
         public Boolean RemoveAccessRule(PkiServiceAccessRule rule)
         {
-            return base.RemoveAccessRule(rule);
+            try
+            {
+                return base.RemoveAccessRule(rule);
+            }
+            catch (NotImplementedException)
+            {
+                // Mono не реализует частичное удаление прав: оставшиеся права записываются заново.
+                int kept = GetAccessRules(true, false, rule.IdentityReference.GetType()).OfType<PkiServiceAccessRule>()
+                    .Where(r => r.IdentityReference.Equals(rule.IdentityReference) && r.AccessControlType == rule.AccessControlType)
+                    .Aggregate(0, (mask, r) => mask | (int)r.PkiServiceRights) & ~(int)rule.PkiServiceRights;
+                base.RemoveAccessRuleAll(rule);
+                if (kept != 0) base.AddAccessRule(new PkiServiceAccessRule(rule.IdentityReference, (PkiServiceRights)kept, rule.AccessControlType));
+                return true;
+            }
         }
 
         /// <summary>

@@ -1,0 +1,14 @@
+using System;
+
+namespace CertificateService.BusinessEntities
+{
+    public class CAInfo
+    {
+        public CAInfo() { throw new NotImplementedException(); }
+        public int CASignatureCerts { get; set; }
+        public int ExitAlgorithms { get; set; }
+        public bool IsReadyForIssuing { get; set; }
+        public int PolicyAlgorithms { get; set; }
+        public bool SubordinateCA { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the outside library CryptoPro.Configuration (not available here): only the members the sources call.
+namespace CryptoPro.Configuration
+{
+    public enum ProductType
+    {
+        Undefined = 0,
+        CA = 1,
+    }
+}
