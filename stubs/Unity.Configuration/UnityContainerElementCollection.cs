@@ -1,13 +1,31 @@
-// Stand-in for the outside library Unity.Configuration (not available here): only the members the sources call.
-using System;
+// Stand-in for Unity's configuration section (Unity.Configuration, not served here): the configured containers.
 using System.Configuration;
 
 namespace Unity.Configuration
 {
     public class UnityContainerElementCollection : ConfigurationElementCollection
     {
-        public UnityContainerElement Default { get { throw new NotImplementedException(); } }
-        protected override ConfigurationElement CreateNewElement() { throw new NotImplementedException(); }
-        protected override object GetElementKey(ConfigurationElement element) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The container without a name.
+        /// </summary>
+        public UnityContainerElement Default
+        {
+            get { return (UnityContainerElement)this.BaseGet(string.Empty); }
+        }
+
+        internal void Add(UnityContainerElement element)
+        {
+            this.BaseAdd(element);
+        }
+
+        protected override ConfigurationElement CreateNewElement()
+        {
+            return new UnityContainerElement(string.Empty);
+        }
+
+        protected override object GetElementKey(ConfigurationElement element)
+        {
+            return ((UnityContainerElement)element).Name;
+        }
     }
 }
