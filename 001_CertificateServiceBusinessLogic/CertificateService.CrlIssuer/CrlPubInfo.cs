@@ -2,9 +2,11 @@ using System;
 
 namespace CertificateService.CrlIssuer
 {
+    /// <summary>
+    /// When the next CRL is due to be published and the overlap the CRL published then would get.
+    /// </summary>
     public class CrlPubInfo
     {
-        public CrlPubInfo() { throw new NotImplementedException(); }
         public TimeSpan ActingCRLOverlapPeriod { get; set; }
         public DateTimeOffset NextPublish { get; set; }
     }

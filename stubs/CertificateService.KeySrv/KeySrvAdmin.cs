@@ -5,10 +5,13 @@ using System.Globalization;
 using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using CryptoPro.CertEncode;
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509.Store;
 
 namespace CertificateService.KeySrv
 {
@@ -257,8 +260,10 @@ namespace CertificateService.KeySrv
         }
 
         /// <summary>
-        /// Adds the CA's signature to a CMS SignedData (its certificates and CRLs are kept), or
-        /// wraps other content as a CMC response (id-cct-PKIResponse) in a new SignedData.
+        /// Signs a CMS SignedData with the acquired key and the registration's hash, keeping its
+        /// content, certificates and CRLs and adding the CA certificate; other content is signed
+        /// as a CMC response (id-cct-PKIResponse). BouncyCastle encodes it with the key read from
+        /// the container.
         /// </summary>
         public byte[] SignCms(int registrationId, byte[] encodedCms)
         {
@@ -267,32 +272,44 @@ namespace CertificateService.KeySrv
                 throw new ArgumentNullException("encodedCms");
             }
 
-            var cms = new SignedCms();
-            try
+            string contentType = PkiResponseOid;
+            byte[] content = encodedCms;
+            var certificates = new List<Org.BouncyCastle.X509.X509Certificate>();
+            IX509Store crls = null;
+            CmsSignedData signedData = TryReadSignedData(encodedCms);
+            if (signedData != null && signedData.SignedContent != null)
             {
-                cms.Decode(encodedCms);
-            }
-            catch (CryptographicException)
-            {
-                cms = new SignedCms(new ContentInfo(new Oid(PkiResponseOid), encodedCms));
+                contentType = signedData.SignedContentType.Id;
+                var stream = new System.IO.MemoryStream();
+                signedData.SignedContent.Write(stream);
+                content = stream.ToArray();
+                certificates.AddRange(signedData.GetCertificates("Collection").GetMatches(null).Cast<Org.BouncyCastle.X509.X509Certificate>());
+                crls = signedData.GetCrls("Collection");
             }
 
+            var generator = new CmsSignedDataGenerator();
             lock (this.registrations)
             {
                 Registration registration = this.GetAcquired(registrationId);
                 var rsa = registration.Key as RSA;
-                X509Certificate2 signerCertificate = rsa != null
-                    ? registration.Certificate.CopyWithPrivateKey(rsa)
-                    : registration.Certificate.CopyWithPrivateKey((DSA)registration.Key);
-                var signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, signerCertificate)
+                AsymmetricKeyParameter key = rsa != null
+                    ? DotNetUtilities.GetRsaKeyPair(rsa).Private
+                    : DotNetUtilities.GetDsaKeyPair((DSA)registration.Key).Private;
+                Org.BouncyCastle.X509.X509Certificate certificate = DotNetUtilities.FromX509Certificate(registration.Certificate);
+                generator.AddSigner(key, certificate, OidInfoFinder.GetHashOid(registration.HashAlgorithm).Value);
+                if (!certificates.Contains(certificate))
                 {
-                    DigestAlgorithm = OidInfoFinder.GetHashOid(registration.HashAlgorithm),
-                    IncludeOption = X509IncludeOption.EndCertOnly,
-                };
-                cms.ComputeSignature(signer, true);
+                    certificates.Add(certificate);
+                }
             }
 
-            return cms.Encode();
+            generator.AddCertificates(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(certificates)));
+            if (crls != null)
+            {
+                generator.AddCrls(crls);
+            }
+
+            return generator.Generate(contentType, new CmsProcessableByteArray(content), true).GetEncoded();
         }
 
         public void InstallCrlToStore(byte[] rawCrl)
@@ -312,6 +329,18 @@ namespace CertificateService.KeySrv
         public void UpdateSchedule(string taskName, string authorityName, int reason, string serializedSchedule)
         {
             throw new NotImplementedException();
+        }
+
+        private static CmsSignedData TryReadSignedData(byte[] encoded)
+        {
+            try
+            {
+                return new CmsSignedData(encoded);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         private static byte[] Sign(AsymmetricAlgorithm key, string hashOid, byte[] data)

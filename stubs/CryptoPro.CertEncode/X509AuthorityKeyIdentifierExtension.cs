@@ -20,7 +20,7 @@ namespace CryptoPro.CertEncode
             var aki = AuthorityKeyIdentifier.GetInstance(Der.Decode(encodedExtension.RawData));
             this.KeyIdentifier = Der.ToHex(aki.GetKeyIdentifier());
             this.AuthorityCertIssuer = aki.AuthorityCertIssuer == null ? new GeneralNameCollection() : new GeneralNameCollection(aki.AuthorityCertIssuer);
-            this.AuthorityCertSerialNumber = aki.AuthorityCertSerialNumber == null ? null : Der.ToHex(aki.AuthorityCertSerialNumber.ToByteArray());
+            this.AuthorityCertSerialNumber = aki.AuthorityCertSerialNumber == null ? null : Der.ToHex(aki.AuthorityCertSerialNumber.ToByteArrayUnsigned());
         }
 
         /// <summary>keyIdentifier - хэш открытого ключа издателя (как у его SKI), остальное по аргументам.</summary>
@@ -46,7 +46,7 @@ namespace CryptoPro.CertEncode
         }
 
         /// <param name="keyIdentifier">Шестнадцатеричная строка или null.</param>
-        /// <param name="authorityCertSerialNumber">Шестнадцатеричная строка (старший байт первым) или null.</param>
+        /// <param name="authorityCertSerialNumber">Шестнадцатеричная строка (старший байт первым, без знака) или null.</param>
         public X509AuthorityKeyIdentifierExtension(string keyIdentifier, GeneralNameCollection authorityCertIssuer, string authorityCertSerialNumber)
             : base(OidValue, Encode(keyIdentifier, authorityCertIssuer, authorityCertSerialNumber), false)
         {
@@ -84,7 +84,7 @@ namespace CryptoPro.CertEncode
 
             if (!string.IsNullOrEmpty(serialNumber))
             {
-                items.Add(new DerTaggedObject(false, 2, new DerInteger(new BigInteger(Hex.DecodeHexString(serialNumber)))));
+                items.Add(new DerTaggedObject(false, 2, new DerInteger(new BigInteger(1, Hex.DecodeHexString(serialNumber)))));
             }
 
             return new DerSequence(items).GetDerEncoded();

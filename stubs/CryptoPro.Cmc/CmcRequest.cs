@@ -54,7 +54,7 @@ namespace CryptoPro.Cmc
             while (true)
             {
                 signedData = Open(current, folded);
-                byte[] content = (byte[])signedData.SignedContent.GetContent();
+                byte[] content = Content(signedData);
                 if (signedData.SignedContentType.Id == PkiDataOid || folded.Count >= MaxFolding || !LooksLikeSignedData(content))
                 {
                     current = content;
@@ -173,6 +173,15 @@ namespace CryptoPro.Cmc
             }
 
             return true;
+        }
+
+        private static byte[] Content(CmsSignedData signedData)
+        {
+            using (var stream = new System.IO.MemoryStream())
+            {
+                signedData.SignedContent.Write(stream);
+                return stream.ToArray();
+            }
         }
 
         private static bool LooksLikeSignedData(byte[] content)

@@ -1,11 +1,10 @@
-// Stand-in for the outside library CryptoPro.Configuration (not available here): only the members the sources call.
+// Stand-in for the outside library CryptoPro.Configuration (not available here): the extension origin the initial policy leaves on request extensions.
 namespace CryptoPro.Configuration
 {
     public static class CertServerExtensionOrigin
     {
         /// <summary>
-        /// The extension arrived in the request (TemplatePolicy treats only these as request
-        /// values), the origin InitialPolicy calls ExtensionOrigin.Request.
+        /// The origin of an extension that came in the request and no module has touched yet.
         /// </summary>
         public const ExtensionOrigin Init = ExtensionOrigin.Request;
     }

@@ -123,7 +123,7 @@ namespace CertificateService.BusinessLogic.Properties
             }
         }
 
-        [ApplicationScopedSetting, DebuggerNonUserCode, DefaultSettingValue("1")]
+        [ApplicationScopedSetting, DebuggerNonUserCode, DefaultSettingValue("0")]
         public int EnableRequestExtensions
         {
             get
