@@ -470,12 +470,20 @@ namespace Security.Tests
                 s.Inner.Run(Account, name);
             }
 
-            authority.Container = authority.NewContainer();
-            if (importAndLoad)
+            try
             {
-                authority.Certificate = authority.NewCertificate(0);
-                authority.Import(authority.Sst(authority.Certificate));
-                authority.Acquire(0, AuthorityKeyUsage.CertificateSigning);
+                authority.Container = authority.NewContainer();
+                if (importAndLoad)
+                {
+                    authority.Certificate = authority.NewCertificate(0);
+                    authority.Import(authority.Sst(authority.Certificate));
+                    authority.Acquire(0, AuthorityKeyUsage.CertificateSigning);
+                }
+            }
+            catch
+            {
+                authority.Dispose();
+                throw;
             }
 
             return authority;
