@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using CertificateService.BusinessEntities;
 using CryptoPro.CertEncode;
@@ -43,8 +45,8 @@ namespace CertificateService.BusinessLogic
         public byte[] GetSignCertChain(int certVersionId) { throw new NotImplementedException(); }
         /// <summary>
         /// The chain of the signing certificate, the certificate itself first, as far as it builds
-        /// in the machine context (at least the certificate). No CRLs of the chain are kept here,
-        /// so crls stays empty; the CA's own CRLs are the caller's.
+        /// in the machine context (at least the certificate); with includeCrls, the CRLs installed
+        /// in the machine's CA store that the CAs above it signed. The CA's own CRLs are the caller's.
         /// </summary>
         public void GetSignCertChainCertCrlCollections(int certVersionId, bool includeCrls, out X509Certificate2Collection certs, out X509CrlCollection crls)
         {
@@ -63,6 +65,33 @@ namespace CertificateService.BusinessLogic
             foreach (X509ChainElement element in chain.ChainElements)
             {
                 certs.Add(element.Certificate);
+            }
+
+            if (includeCrls)
+            {
+                using (var store = new X509Store(StoreName.CertificateAuthority, StoreLocation.LocalMachine))
+                {
+                    foreach (X509Crl crl in X509StoreUtility.RetrieveCrlsFromStore(store))
+                    {
+                        if (certs.Cast<X509Certificate2>().Skip(1).Any(issuer => IsSignedBy(crl, issuer)))
+                        {
+                            crls.Add(crl);
+                        }
+                    }
+                }
+            }
+        }
+
+        private static bool IsSignedBy(X509Crl crl, X509Certificate2 issuer)
+        {
+            try
+            {
+                crl.Verify(issuer);
+                return true;
+            }
+            catch (CryptographicException)
+            {
+                return false;
             }
         }
 

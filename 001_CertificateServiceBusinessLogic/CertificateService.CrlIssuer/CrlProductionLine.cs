@@ -68,11 +68,13 @@ namespace CertificateService.CrlIssuer
 
             // Times go into the CRL to the second; the row keeps the same values. thisUpdate is put
             // back by the clock skew, so that relying parties with slow clocks accept the CRL.
-            DateTimeOffset now = Truncate(this.mediator.QueryCurrentTime());
+            DateTimeOffset currentTime = this.mediator.QueryCurrentTime();
+            DateTimeOffset now = Truncate(currentTime);
             TimeSpan clockSkew = this.mediator.QueryClockSkew();
             DateTimeOffset thisUpdate = Max(now - clockSkew, caCertificate.NotBefore);
-            DateTimeOffset nextPublish = Truncate(now + this.mediator.QueryCrlValidityPeriod(delta));
-            DateTimeOffset nextUpdate = Truncate(explicitNextUpdate ?? nextPublish + this.mediator.QueryCrlOverlapPeriod(delta));
+            TimeSpan validityPeriod = this.mediator.QueryCrlValidityPeriod(delta);
+            DateTimeOffset nextPublish = Truncate(currentTime + validityPeriod);
+            DateTimeOffset nextUpdate = Truncate(explicitNextUpdate ?? currentTime + validityPeriod + this.mediator.QueryCrlOverlapPeriod(delta));
             nextUpdate = Min(nextUpdate, caCertificate.NotAfter);
             nextPublish = Min(nextPublish, nextUpdate);
             int crlNumber = this.mediator.QueryNextCrlNumber();

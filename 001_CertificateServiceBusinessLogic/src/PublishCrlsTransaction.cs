@@ -1006,7 +1006,7 @@ namespace CertificateService.BusinessLogic
 
         private static void PublishCrlToUrls(ICrlRow crl, ICrlRow baseCrl, StringCollection urls)
         {
-            bool delta = baseCrl != null;
+            bool delta = crl.MinBase != 0;
             foreach (string url in urls)
             {
                 var uri = new Uri(url, UriKind.Absolute);
@@ -1145,7 +1145,7 @@ namespace CertificateService.BusinessLogic
 
             crl.PublishError = crl.PublishError + ("Опубликовано ") + Thread.CurrentPrincipal.Identity.Name;
 
-            bool delta = baseCrl != null;
+            bool delta = crl.MinBase != 0;
 
             PublishCrlToStore(crl, delta);
             StringCollection locations = mediator.QueryPublishedCrlLocationList(delta);

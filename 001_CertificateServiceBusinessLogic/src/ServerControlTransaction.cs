@@ -126,6 +126,7 @@ namespace CertificateService.BusinessLogic
                             Current.Transaction.Save();
                         }
                         authority.RunningSettings = authority.ConfiguredSettings;
+                        Current.Settings.Reload();
                         if (publishBaseCrl || publishDeltaCrl)
                         {
                             try

@@ -312,9 +312,21 @@ namespace CertificateService.KeySrv
             return generator.Generate(contentType, new CmsProcessableByteArray(content), true).GetEncoded();
         }
 
+        /// <summary>
+        /// Installs the CRL in the machine's intermediate CA store, where Windows keeps CRLs and
+        /// chain building looks for them.
+        /// </summary>
         public void InstallCrlToStore(byte[] rawCrl)
         {
-            throw new NotImplementedException();
+            if (rawCrl == null || rawCrl.Length == 0)
+            {
+                throw new ArgumentNullException("rawCrl");
+            }
+
+            using (var store = new X509Store(StoreName.CertificateAuthority, StoreLocation.LocalMachine))
+            {
+                X509StoreUtility.AddCrlToStore(store, new X509Crl(rawCrl));
+            }
         }
 
         /// <summary>
@@ -326,9 +338,15 @@ namespace CertificateService.KeySrv
             return schedule == null ? null : schedule.Serialize();
         }
 
+        /// <summary>
+        /// Gives the CRL publication task its new schedule (reason 1: the base CRL task, 2: the
+        /// delta CRL task); RetrieveSchedule returns it from then on.
+        /// </summary>
         public void UpdateSchedule(string taskName, string authorityName, int reason, string serializedSchedule)
         {
-            throw new NotImplementedException();
+            var schedule = new CryptoPro.Schedule.Schedule();
+            schedule.Deserialize(serializedSchedule);
+            CryptoPro.Schedule.CrlPublicationTaskScheduler.Create().RenewSchedule(taskName, authorityName, schedule, reason == 2);
         }
 
         private static CmsSignedData TryReadSignedData(byte[] encoded)

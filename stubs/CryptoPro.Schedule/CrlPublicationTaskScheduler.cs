@@ -93,6 +93,25 @@ namespace CryptoPro.Schedule
         }
 
         /// <summary>
+        /// Gives the task a new schedule and keeps what it runs; a task that does not exist is
+        /// created with no program.
+        /// </summary>
+        public void RenewSchedule(string taskName, string authorityName, Schedule schedule, bool delta)
+        {
+            CheckTaskName(taskName);
+            string path = this.TaskPath(taskName);
+            if (!File.Exists(path))
+            {
+                this.RenewTask(taskName, authorityName, null, schedule, delta);
+                return;
+            }
+
+            XElement task = XElement.Load(path);
+            task.SetElementValue("Schedule", schedule.Serialize());
+            task.Save(path);
+        }
+
+        /// <summary>
         /// Removes the task; a task that does not exist is left alone.
         /// </summary>
         public void DeleteTask(string taskName)
