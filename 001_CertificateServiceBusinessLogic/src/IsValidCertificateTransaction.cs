@@ -59,8 +59,8 @@ namespace CertificateService.BusinessLogic
             switch (id)
             {
                 case DBDispositionId.Issued:
-                    // An issued, unrevoked certificate is reported as NotValidYet.
-                    return SigningCertDispositionId.NotValidYet;
+                    // An issued, unrevoked certificate is valid.
+                    return SigningCertDispositionId.Valid;
                 case DBDispositionId.Revoked:
                     if (revokedEffectiveWhen == null)
                     {
