@@ -51,13 +51,14 @@ namespace CertificateService.BusinessLogic
         }
 
         /// <summary>
-        /// The exception thrown for a request id that is neither an unsigned number nor a Guid.
+        /// The exception thrown for a request id that is neither an unsigned number nor a Guid,
+        /// and by GetRequestStatusTransaction for an id naming no request of the authority.
         /// </summary>
         public static Exception CreateInvalidRequestIdException(string requestId)
         {
             string message = string.Format(
                 CultureInfo.CurrentCulture,
-                "Неверный идентификатор запроса \"{0}\": ожидается номер запроса или GUID.",
+                "Неверный идентификатор запроса \"{0}\": ожидается номер или GUID запроса этого ЦС.",
                 requestId);
             return new ArgumentException(message, "requestId");
         }

@@ -165,14 +165,24 @@ namespace CertificateService.BusinessLogic
 
         void DeleteRequestAndDependences(Request value)
         {
-            // The public key has to be loaded before both deletes. The key is deleted first, then
-            // the request itself.
+            // The public key has to be loaded before both deletes. The request is deleted first,
+            // then its key.
             if (!value.PubKeyReference.IsLoaded)
                 value.PubKeyReference.Load();
 
             CertificateServiceRepository current = Current.Repository;
-            current.DeleteObject(value.PubKey);
+            PubKey pubKey = value.PubKey;
             current.DeleteObject(value);
+
+            // A request that failed to parse has no key. Requests with the same key share its row
+            // (a repeated key is reused and then denied as not unique), so the key goes only with
+            // the last request that refers to it.
+            if (pubKey == null)
+                return;
+
+            Guid pubKeyId = pubKey.PublicKeyId;
+            if (!current.Requests.Any(r => r.PublicKeyId == pubKeyId))
+                current.DeleteObject(pubKey);
         }
 
         /// <summary>

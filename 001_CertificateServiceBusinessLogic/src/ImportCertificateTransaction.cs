@@ -31,10 +31,18 @@ namespace CertificateService.BusinessLogic
                 importForeign = false;
             }
 
-            var cert = new X509Certificate2();
+            X509Certificate2 cert;
             try
             {
-                cert.Import(certificateBlob);
+                // The constructor reads the same DER or Base64 forms as Import, which Mono refuses
+                // (its X509Certificate2 is immutable). Unlike Import, it makes an empty certificate
+                // of a null or empty blob, so that case is refused here.
+                if (certificateBlob == null || certificateBlob.Length == 0)
+                {
+                    throw new ArgumentNullException("certificateBlob");
+                }
+
+                cert = new X509Certificate2(certificateBlob);
             }
             catch
             {
@@ -166,6 +174,9 @@ namespace CertificateService.BusinessLogic
             var ca = this.Current.Authority;
 
             var subjectKeyId = GetSubjectKeyIdentifier(certificate);
+            // The caller stands as requester too, as for a submitted request with no requester name
+            // (EntityObjectBuilder).
+            string callerName = System.Threading.Thread.CurrentPrincipal.Identity.Name;
             // Submission and resolution times are both set to the time of import, because nothing
             // was requested.
             var request = new Request
@@ -176,8 +187,8 @@ namespace CertificateService.BusinessLogic
                 DispositionMessage = (disposition == DBDispositionId.ExternallySupplied ? "foreign certificate imported" : "certificate imported"),
                 SubmittedWhen = DateTimeOffset.UtcNow,
                 ResolvedWhen = DateTimeOffset.UtcNow,
-                RequesterName = "Identity of the caller invoking the method",
-                CallerName = "Identity of the caller invoking the method",
+                RequesterName = callerName,
+                CallerName = callerName,
                 NotBefore = certificate.NotBefore,
                 NotAfter = certificate.NotAfter,
                 SubjectKeyIdentifier = subjectKeyId,
