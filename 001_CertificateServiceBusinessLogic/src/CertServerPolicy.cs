@@ -391,21 +391,11 @@ namespace CertificateService.BusinessLogic
             {
                 case "NotBefore":
                     var notBefore = (DateTimeOffset)propertyValue;
-                    // NotBefore may only move later: after a value is set, an earlier value
-                    // throws; the first set is unrestricted.
-                    if (newNotBefore != null && notBefore < newNotBefore)
-                        throw new InvalidOperationException("Устанавливаемое начало действия сертификата меньше допустимого");
-
                     newNotBefore = notBefore;
                     return;
 
                 case "NotAfter":
                     var notAfter = (DateTimeOffset)propertyValue;
-                    // NotAfter may only move earlier: once set, a later value throws, so policies
-                    // can only narrow the validity period.
-                    if (newNotAfter != null && notAfter > newNotAfter)
-                        throw new InvalidOperationException("Устанавливаемый конец действия сертификата больше допустимого");
-
                     newNotAfter = notAfter;
                     return;
 

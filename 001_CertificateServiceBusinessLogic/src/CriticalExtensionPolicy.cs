@@ -61,7 +61,7 @@ namespace CertificateService.BusinessLogic
                 // unchanged, so that criticality taken from the request is set on the certificate.
                 if (ex.Critical)
                 {
-                    sp.SetCertificateExtension(ex);
+                    sp.SetEnabledCertificateExtension(ex);
 
                     string logMessage = string.Format(CultureInfo.CurrentCulture,
                         "Расширение \"{0}\" запроса {1} установленно как критическое.",

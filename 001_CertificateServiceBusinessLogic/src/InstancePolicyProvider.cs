@@ -198,7 +198,7 @@ namespace CertificateService.BusinessLogic
         /// <returns>
         /// Политика корневого ЦС.
         /// </returns>
-        private static IEnumerable<IPolicyModule> GetRootIssuingPolicy(IConfigEntryNavigator navigator)
+        internal static IEnumerable<IPolicyModule> GetRootIssuingPolicy(IConfigEntryNavigator navigator)
         {
             // Читаем из секции "CTN_OwnerPolicyName". Исключение в случае отсутствия
             // не требуется: используем эталонную реализацию для этого случая.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using CryptoPro.Configuration;
 
 namespace CertificateService.BusinessLogic
@@ -55,7 +56,10 @@ namespace CertificateService.BusinessLogic
             // Initialize runs on every call, so each call returns a freshly configured module.
             templatePolicy.Initialize(navigator, pki);
 
-            return new IPolicyModule[] { templatePolicy };
+            // Сертификат корневого ЦС дополняется политикой корневого ЦС (раздел CAPolicy).
+            return template.GeneralEnrollmentIsRootCA
+                ? new IPolicyModule[] { templatePolicy }.Concat(InstancePolicyProvider.GetRootIssuingPolicy(navigator))
+                : new IPolicyModule[] { templatePolicy };
         }
     }
 }

@@ -1,0 +1,428 @@
+namespace Security.Tests
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using System.Security.Cryptography;
+    using System.Security.Cryptography.X509Certificates;
+    using CertificateService.BusinessEntities;
+    using CertificateService.BusinessLogic;
+    using CryptoPro.Configuration;
+    using Org.BouncyCastle.Asn1;
+    using Org.BouncyCastle.Asn1.X509;
+    using Xunit;
+
+    /// <summary>
+    /// The configured policy and exit modules (J5): each module is named in the CA's
+    /// ActivePolicyModules (or ActiveExitModules), resolved by that name through the unity section
+    /// of App.config and reads its settings under PolicyModules\&lt;name&gt;; the same request is
+    /// submitted without the module and with it.
+    /// </summary>
+    public class ModulesTests : IClassFixture<ModulesTests.Authority>, IDisposable
+    {
+        /// <summary>
+        /// "Any": subject CN of the requester profile, one year, the template's key usage, the EKU
+        /// as the request brings it.
+        /// </summary>
+        private const string Policy =
+            "<Pki>" +
+            "<Rdns><Rdn Name=\"CN\" Oid=\"2.5.4.3\"/></Rdns>" +
+            "<Templates>" +
+            "<Template Name=\"Any\" Id=\"1.2.643.2.2.46.1.9\">" +
+            "<SubjectName><Rdn Oid=\"CN\"/></SubjectName>" +
+            "<ValidityPeriod Value=\"1\" Units=\"Year\"/>" +
+            "<Extension Oid=\"2.5.29.15\" AddAlways=\"true\"><Default KeyUsage=\"DigitalSignature\"/></Extension>" +
+            "<Extension Oid=\"2.5.29.37\" AllowArbitraryValue=\"true\"/>" +
+            "</Template>" +
+            "</Templates>" +
+            "</Pki>";
+
+        private const string ServerAuth = "1.3.6.1.5.5.7.3.1";
+
+        private const string ClientAuth = "1.3.6.1.5.5.7.3.2";
+
+        private static readonly string[] NoModule = new string[0];
+
+        private readonly Authority authority;
+
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "modules-tests-" + Guid.NewGuid().ToString("N"));
+
+        public ModulesTests(Authority authority)
+        {
+            this.authority = authority;
+        }
+
+        private string CA
+        {
+            get { return this.authority.CA.Name; }
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(this.folder))
+            {
+                Directory.Delete(this.folder, true);
+            }
+        }
+
+        [Fact]
+        public void AkiDisableIssuerAndSNPolicy_LeavesOnlyTheKeyIdentifierInTheAki()
+        {
+            this.Configure(@"PolicyModules\AkiDisableIssuerAndSNPolicy", "DisableAKIDIssuerAndSN", 1);
+
+            AuthorityKeyIdentifier without = AuthorityKeyIdentifier.GetInstance(Value(this.Issue(NoModule), "2.5.29.35"));
+            AuthorityKeyIdentifier with = AuthorityKeyIdentifier.GetInstance(Value(this.Issue(new[] { "AkiDisableIssuerAndSNPolicy" }), "2.5.29.35"));
+
+            Assert.NotNull(without.AuthorityCertSerialNumber);
+            Assert.Null(with.AuthorityCertSerialNumber);
+            Assert.Null(with.AuthorityCertIssuer);
+            Assert.Equal(without.GetKeyIdentifier(), with.GetKeyIdentifier());
+        }
+
+        [Fact]
+        public void CertificateValidityPolicy_CutsTheSecondsAndAddsTheClockSkewToNotAfter()
+        {
+            // The CA allows two years, so the template's year is not cut afterwards; the clock skew is 10 minutes.
+            X509Certificate2 without = this.Issue(NoModule);
+            X509Certificate2 with = this.Issue(new[] { "CertificateValidityPolicy" });
+
+            Assert.Equal(without.NotBefore.ToUniversalTime().AddYears(1).AddMinutes(10), without.NotAfter.ToUniversalTime());
+            Assert.Equal(0, with.NotBefore.Second);
+            Assert.Equal(with.NotBefore.ToUniversalTime().AddYears(1).AddMinutes(20), with.NotAfter.ToUniversalTime());
+        }
+
+        [Fact]
+        public void CriticalExtensionPolicy_PutsTheRequestsCriticalExtensionsInTheCertificate()
+        {
+            this.Configure(@"PolicyModules\CriticalExtensionPolicy", "UseReqExt", 1);
+            string[] request = { "subjectAltName=critical,DNS:www.pki.test" };
+
+            X509Certificate2 without = this.Issue(NoModule, request);
+            X509Certificate2 with = this.Issue(new[] { "CriticalExtensionPolicy" }, request);
+
+            Assert.Null(without.Extensions["2.5.29.17"]);
+            Assert.True(with.Extensions["2.5.29.17"].Critical);
+            Assert.Equal("DNS Name=www.pki.test", with.Extensions["2.5.29.17"].Format(false));
+        }
+
+        [Fact]
+        public void EkuAllowingPolicy_KeepsOnlyTheAllowedEkus()
+        {
+            this.Configure(@"PolicyModules\EkuAllowingPolicy", "AllowedEKUs", new[] { ClientAuth });
+            string[] request = { "extendedKeyUsage=serverAuth,clientAuth" };
+
+            Assert.Equal(new[] { ServerAuth, ClientAuth }, Ekus(this.Issue(NoModule, request)));
+            Assert.Equal(new[] { ClientAuth }, Ekus(this.Issue(new[] { "EkuAllowingPolicy" }, request)));
+        }
+
+        [Fact]
+        public void EkuToPolicyExtensionsPolicy_MovesAnEkuToTheCertificatePolicies()
+        {
+            this.Configure(@"PolicyModules\EkuToPolicyExtensionsPolicy\EKUPolicy\" + ServerAuth, "AddToEku", 0);
+            this.Configure(@"PolicyModules\EkuToPolicyExtensionsPolicy\EKUPolicy\" + ServerAuth, "AddToCertPolicy", 1);
+            string[] request = { "extendedKeyUsage=serverAuth,clientAuth" };
+
+            X509Certificate2 without = this.Issue(NoModule, request);
+            X509Certificate2 with = this.Issue(new[] { "EkuToPolicyExtensionsPolicy" }, request);
+
+            Assert.Null(without.Extensions["2.5.29.32"]);
+            Assert.Equal(new[] { ClientAuth }, Ekus(with));
+            Assert.Equal(ServerAuth, PolicyInformation.GetInstance(Value(with, "2.5.29.32")[0]).PolicyIdentifier.Id);
+        }
+
+        [Fact]
+        public void ExtensionsAllowingPolicy_AddsAndRemovesTheListedRequestExtensions()
+        {
+            this.Configure(@"PolicyModules\ExtensionsAllowingPolicy", "EnableRequestExtensionList", new[] { "2.5.29.17" });
+            this.Configure(@"PolicyModules\ExtensionsAllowingPolicy", "DisableExtensionList", new[] { "2.5.29.37" });
+            string[] request = { "subjectAltName=DNS:www.pki.test", "extendedKeyUsage=serverAuth" };
+
+            X509Certificate2 without = this.Issue(NoModule, request);
+            X509Certificate2 with = this.Issue(new[] { "ExtensionsAllowingPolicy" }, request);
+
+            Assert.NotNull(without.Extensions["2.5.29.37"]);
+            Assert.Null(without.Extensions["2.5.29.17"]);
+            Assert.Null(with.Extensions["2.5.29.37"]);
+            Assert.Equal("DNS Name=www.pki.test", with.Extensions["2.5.29.17"].Format(false));
+        }
+
+        [Fact]
+        public void OcspResponderPolicy_AddsOcspNoCheckToAnOcspSigningCertificate()
+        {
+            this.Configure(@"PolicyModules\OcspResponderPolicy", "AddNoCheck", 1);
+            string[] request = { "extendedKeyUsage=OCSPSigning" };
+
+            Assert.Null(this.Issue(NoModule, request).Extensions["1.3.6.1.5.5.7.48.1.5"]);
+            Assert.Equal(new byte[] { 0x05, 0x00 }, this.Issue(new[] { "OcspResponderPolicy" }, request).Extensions["1.3.6.1.5.5.7.48.1.5"].RawData);
+        }
+
+        [Fact]
+        public void TimestampSigningPolicy_MakesTheTimeStampingEkuCritical()
+        {
+            this.Configure(@"PolicyModules\TimestampSigningPolicy", "CriticalEKUTSA", 1);
+            string[] request = { "extendedKeyUsage=timeStamping" };
+
+            Assert.False(this.Issue(NoModule, request).Extensions["2.5.29.37"].Critical);
+            Assert.True(this.Issue(new[] { "TimestampSigningPolicy" }, request).Extensions["2.5.29.37"].Critical);
+        }
+
+        [Fact]
+        public void UrlsPolicy_AddsTheUrlsOfAMatchingRule()
+        {
+            this.Configure(@"PolicyModules\UrlsPolicy", "ExtRules", new[] { "Web" });
+            this.Configure(@"PolicyModules\UrlsPolicy\ExtRules\Web", "CRLPublicationUrls", new[] { "2:http://web.pki.test/%3.crl" });
+            this.Configure(@"PolicyModules\UrlsPolicy\ExtRules\Web", "CACertPublicationUrls", new[] { "2:http://web.pki.test/%3.crt" });
+
+            X509Certificate2 without = this.Issue(NoModule);
+            X509Certificate2 with = this.Issue(new[] { "UrlsPolicy" });
+
+            Assert.Null(without.Extensions["2.5.29.31"]);
+            string sanitized = new SanitizedName(this.CA).ToString().Replace(" ", "%20");
+            Assert.Equal("http://web.pki.test/" + sanitized + ".crl", CdpUrl(with.Extensions["2.5.29.31"]));
+            Assert.Equal(
+                "http://web.pki.test/" + sanitized + ".crt",
+                ((IAsn1String)AuthorityInformationAccess.GetInstance(Value(with, "1.3.6.1.5.5.7.1.1")).GetAccessDescriptions().Single().AccessLocation.Name).GetString());
+        }
+
+        /// <summary>
+        /// The CA's own certificate: a request for the CA's key composed under the root CA
+        /// template gets the root CA policy (CAPolicy) as well; under the subordinate CA template
+        /// it does not.
+        /// </summary>
+        [Fact]
+        public void RootIssuingPolicy_ComposesTheRootCAsOwnCertificateFromCAPolicy()
+        {
+            this.Configure("CAPolicy", "CRLDistributionPointUrls", new[] { "2:http://root.pki.test/root.crl" });
+            this.Apply();
+
+            X509ExtensionCollection sub = this.ComposeOwnCertificate("SubCA");
+            X509ExtensionCollection root = this.ComposeOwnCertificate("CA");
+
+            Assert.Empty(sub);
+            PublicKey key = this.authority.CA.Certificate.PublicKey;
+            Assert.True(new X509BasicConstraintsExtension(root["2.5.29.19"], true).CertificateAuthority);
+            Assert.Equal(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, new X509KeyUsageExtension(root["2.5.29.15"], true).KeyUsages);
+            Assert.Equal(new X509SubjectKeyIdentifierExtension(key, false).SubjectKeyIdentifier, new X509SubjectKeyIdentifierExtension(root["2.5.29.14"], false).SubjectKeyIdentifier);
+            Assert.Equal("http://root.pki.test/root.crl", CdpUrl(root["2.5.29.31"]));
+            Assert.NotNull(root["2.5.29.16"]);
+        }
+
+        [Fact]
+        public void ExitModules_AreToldOfAnIssuedAndADeniedRequestAndOfACrl()
+        {
+            this.Configure(@"PolicyModules\EkuAllowingPolicy", "AllowedEKUs", new[] { ClientAuth });
+            RecordingExitModule.Notified.Clear();
+
+            CertRequestTransaction issued = this.Submit(new[] { "EkuAllowingPolicy" }, "extendedKeyUsage=clientAuth");
+            CertRequestTransaction denied = this.Submit(new[] { "EkuAllowingPolicy" }, "extendedKeyUsage=serverAuth");
+            using (var s = CertScriptScope<PublishCrlsTransaction>.Create(this.CA))
+            {
+                s.Inner.Run(true, false, false, null, null);
+            }
+
+            Assert.Equal(ReqDispositionId.Issued, issued.RegDisposition);
+            Assert.Equal(ReqDispositionId.Failed, denied.RegDisposition);
+            Assert.Equal(
+                new[]
+                {
+                    Tuple.Create(ExitModuleEvents.CertIssued, (object)issued.RequestId),
+                    Tuple.Create(ExitModuleEvents.CertDenied, (object)denied.RequestId),
+                    Tuple.Create(ExitModuleEvents.CRLIssued, (object)null),
+                },
+                RecordingExitModule.Notified);
+        }
+
+        [Fact]
+        public void GetCAProperty_ListsTheDescriptionsOfThePolicyAndExitModules()
+        {
+            this.Configure(string.Empty, "ActivePolicyModules", new[] { "OcspResponderPolicy" });
+            this.Apply();
+
+            using (var s = CertScriptScope<GetCAPropertyTransaction>.Create(this.CA))
+            {
+                string[] policies = Enumerable.Range(0, 4).Select(i => (string)s.Inner.Run(SimplePropertyId.PolicyModules, i)).ToArray();
+                Assert.Equal(new OcspResponderPolicy().Description, policies[2]);
+                Assert.Equal(new RecordingExitModule().Description, s.Inner.Run(SimplePropertyId.ExitModules, 0));
+            }
+        }
+
+        private static Asn1Sequence Value(X509Certificate2 certificate, string oid)
+        {
+            return Asn1Sequence.GetInstance(Asn1Object.FromByteArray(certificate.Extensions[oid].RawData));
+        }
+
+        private static string CdpUrl(System.Security.Cryptography.X509Certificates.X509Extension cdp)
+        {
+            Asn1Encodable name = GeneralNames.GetInstance(CrlDistPoint.GetInstance(Asn1Object.FromByteArray(cdp.RawData)).GetDistributionPoints().Single().DistributionPointName.Name).GetNames().Single().Name;
+            return ((IAsn1String)name).GetString();
+        }
+
+        private static string[] Ekus(X509Certificate2 certificate)
+        {
+            return ((X509EnhancedKeyUsageExtension)certificate.Extensions["2.5.29.37"]).EnhancedKeyUsages.Cast<Oid>().Select(o => o.Value).ToArray();
+        }
+
+        /// <summary>
+        /// What the CA's administration tool does for the CA's own certificate: a request for
+        /// the CA's key and name under the given template of the default PKI policy, run through
+        /// the policies of the TemplatePolicyProvider.
+        /// </summary>
+        private X509ExtensionCollection ComposeOwnCertificate(string templateName)
+        {
+            PkiCertTemplate template = Pki.DefaultPolicy.FindTemplate(templateName);
+            PublicKey key = this.authority.CA.Certificate.PublicKey;
+            var request = new CertReqServerPolicy();
+            IServerPolicy sp = request;
+            sp.SetCertificateProperty("IssueDateTime", DateTimeOffset.Now);
+            sp.SetCertificateProperty("RawPublicKey", key.EncodedKeyValue.RawData);
+            sp.SetCertificateProperty("PublicKeyAlgorithm", key.Oid.Value);
+            sp.SetCertificateProperty("RawPublicKeyAlgorithmParameters", key.EncodedParameters.RawData);
+            request.SetRequestAttribute("CertificateTemplate", template.TemplateId);
+            request.SetRequestProperty("Request.RawName", this.authority.CA.RawName);
+
+            using (var s = CertScriptScope<GetAuthorityTransaction>.Create(this.CA))
+            {
+                IPolicyProvider provider = new TemplatePolicyProvider(template, s.Inner.Current.Navigator);
+                foreach (IPolicyModule module in provider.GetPolicies())
+                {
+                    Assert.Equal(VerifyRequestDisposition.Issue, module.VerifyRequest(sp, true));
+                }
+            }
+
+            return request.GetExtensions();
+        }
+
+        private X509Certificate2 Issue(string[] modules, params string[] requestExtensions)
+        {
+            CertRequestTransaction tx = this.Submit(modules, requestExtensions);
+            Assert.True(tx.RegDisposition == ReqDispositionId.Issued, tx.DispositionMessage);
+            return new X509Certificate2(tx.EncodedCert);
+        }
+
+        /// <summary>
+        /// Makes the modules the CA's active policy modules and submits a new openssl request
+        /// with the extensions under the template "Any".
+        /// </summary>
+        private CertRequestTransaction Submit(string[] modules, params string[] requestExtensions)
+        {
+            this.Configure(string.Empty, "ActivePolicyModules", modules);
+            this.Apply();
+            return IssuanceTests.Submit(this.CA, this.OpensslRequest(requestExtensions), IssuanceTests.Attributes("Any", "CN=Модули"));
+        }
+
+        private void Configure(string path, string name, object value)
+        {
+            Configure(this.CA, path, name, value);
+        }
+
+        private static void Configure(string ca, string path, string name, object value)
+        {
+            using (var s = CertScriptScope<SetConfigEntryTransaction>.Create(ca))
+            {
+                s.Inner.Run(path, name, value);
+            }
+        }
+
+        private void Apply()
+        {
+            Apply(this.CA);
+        }
+
+        private static void Apply(string ca)
+        {
+            using (var s = CertScriptScope<ServerControlTransaction>.Create(ca))
+            {
+                s.Inner.Run(ServerControlAction.ApplyConfiguredSettings);
+            }
+        }
+
+        private byte[] OpensslRequest(string[] extensions)
+        {
+            Directory.CreateDirectory(this.folder);
+            string addext = string.Concat(extensions.Select(e => " -addext \"" + e + "\""));
+            var start = new ProcessStartInfo("openssl", "req -new -newkey rsa:2048 -nodes -keyout signer.key -subj /CN=x" + addext + " -outform der -out request.der")
+            {
+                WorkingDirectory = this.folder,
+                UseShellExecute = false,
+                RedirectStandardError = true,
+            };
+            using (Process process = Process.Start(start))
+            {
+                string error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, error);
+            }
+
+            return File.ReadAllBytes(Path.Combine(this.folder, "request.der"));
+        }
+
+        /// <summary>
+        /// A root CA with its key loaded for certificates and CRLs, the policy above, two years of
+        /// validity and the tests' exit module active.
+        /// </summary>
+        public sealed class Authority : IDisposable
+        {
+            public Authority()
+            {
+                this.CA = TestRootAuthority.Create();
+                this.CA.Acquire(0, CryptoPro.ComTypes.AuthorityKeyUsage.CrlSigning);
+                using (var s = CertScriptScope<PolicyTransaction>.Create(this.CA.Name))
+                {
+                    s.Inner.Set(Policy);
+                }
+
+                Configure(this.CA.Name, string.Empty, "ValidityPeriod", "Years");
+                Configure(this.CA.Name, string.Empty, "ValidityPeriodUnits", 2);
+                Configure(this.CA.Name, string.Empty, "ActiveExitModules", new[] { "RecordingExitModule" });
+                Apply(this.CA.Name);
+            }
+
+            internal TestRootAuthority CA { get; private set; }
+
+            public void Dispose()
+            {
+                this.CA.Dispose();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The tests' exit module (registered as "RecordingExitModule" in App.config): takes every
+    /// event and keeps each one with the request id it is told about.
+    /// </summary>
+    public class RecordingExitModule : IExitModule
+    {
+        public static readonly List<Tuple<ExitModuleEvents, object>> Notified = new List<Tuple<ExitModuleEvents, object>>();
+
+        public string Description
+        {
+            get { return "Модуль выхода тестов: записывает события"; }
+        }
+
+        public ExitModuleEvents Initialize(IConfigEntryNavigator navigator)
+        {
+            return ExitModuleEvents.CertIssued | ExitModuleEvents.RequestApproved | ExitModuleEvents.CertDenied
+                | ExitModuleEvents.CertRevoked | ExitModuleEvents.CertRetrievePending | ExitModuleEvents.CRLIssued;
+        }
+
+        /// <summary>
+        /// Notifications about no request in particular (revocation, CRL) have no request id.
+        /// </summary>
+        public void Notify(IServerExit server, ExitModuleEvents exitEvent)
+        {
+            object requestId;
+            try
+            {
+                requestId = server.GetRequestProperty("RequestID");
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                requestId = null;
+            }
+
+            Notified.Add(Tuple.Create(exitEvent, requestId));
+        }
+    }
+}
