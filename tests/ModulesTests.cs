@@ -7,11 +7,18 @@ namespace Security.Tests
     using System.Linq;
     using System.Security.Cryptography;
     using System.Security.Cryptography.X509Certificates;
+    using System.Security.Principal;
+    using System.Threading;
     using CertificateService.BusinessEntities;
     using CertificateService.BusinessLogic;
     using CryptoPro.Configuration;
     using Org.BouncyCastle.Asn1;
+    using Org.BouncyCastle.Asn1.Pkcs;
     using Org.BouncyCastle.Asn1.X509;
+    using Org.BouncyCastle.Crypto;
+    using Org.BouncyCastle.Crypto.Operators;
+    using Org.BouncyCastle.Pkcs;
+    using Org.BouncyCastle.Security;
     using Xunit;
 
     /// <summary>
@@ -24,7 +31,7 @@ namespace Security.Tests
     {
         /// <summary>
         /// "Any": subject CN of the requester profile, one year, the template's key usage, the EKU
-        /// as the request brings it.
+        /// as the request brings it. "CA": the root CA's own certificate.
         /// </summary>
         private const string Policy =
             "<Pki>" +
@@ -36,6 +43,7 @@ namespace Security.Tests
             "<Extension Oid=\"2.5.29.15\" AddAlways=\"true\"><Default KeyUsage=\"DigitalSignature\"/></Extension>" +
             "<Extension Oid=\"2.5.29.37\" AllowArbitraryValue=\"true\"/>" +
             "</Template>" +
+            "<Template Name=\"CA\" Id=\"1.2.643.2.2.46.0.0\" RootCA=\"true\"/>" +
             "</Templates>" +
             "</Pki>";
 
@@ -187,26 +195,41 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// The CA's own certificate: a request for the CA's key composed under the root CA
-        /// template gets the root CA policy (CAPolicy) as well; under the subordinate CA template
-        /// it does not.
+        /// The CA's own certificate: the new key of a pending renewal, loaded only for self-signing,
+        /// issues the certificate that the CA requests for it (the renewal request's extensions
+        /// from RenewingRequestComposer); the root CA policy composes it from CAPolicy.
         /// </summary>
         [Fact]
         public void RootIssuingPolicy_ComposesTheRootCAsOwnCertificateFromCAPolicy()
         {
-            this.Configure("CAPolicy", "CRLDistributionPointUrls", new[] { "2:http://root.pki.test/root.crl" });
-            this.Apply();
+            using (TestRootAuthority ca = TestRootAuthority.Create(false))
+            {
+                Configure(ca.Name, "CAPolicy", "CRLDistributionPointUrls", new[] { "2:http://root.pki.test/root.crl" });
+                Apply(ca.Name);
+                X509ExtensionCollection extensions;
+                short version;
+                using (var s = CertScriptScope<RenewingRequestTransaction>.Create(ca.Name))
+                {
+                    AuthPerson person = s.Inner.Current.Repository.GetAuthPerson(s.Inner.Current.Authority.AuthorityId, ca.Name, TestRootAuthority.Account);
+                    SigningCert pending = s.Inner.RegisterRenewingRequest(person.AuthPersonId);
+                    version = pending.CertVersionId;
+                    pending.RawSst = ca.Sst(ca.NewCertificate(0));
+                    pending.HashAlgorithm = s.Inner.Current.Settings.CSP.HashAlgorithm;
+                    extensions = RenewingRequestComposer.GetTemplateExtensions(null, s.Inner.Current.Navigator, ca.RawName, ca.RawName, false, false);
+                }
 
-            X509ExtensionCollection sub = this.ComposeOwnCertificate("SubCA");
-            X509ExtensionCollection root = this.ComposeOwnCertificate("CA");
+                extensions.Add(RenewingRequestComposer.CreateCAVersionExtension(version, version));
+                ca.Acquire(version, CryptoPro.ComTypes.AuthorityKeyUsage.PublicKeyEncipherment);
+                X509Certificate2 own = AsAdministrator(() => new X509Certificate2(IssuanceTests.Submit(ca.Name, OwnRequest(ca, extensions), "CertificateTemplate:CA").EncodedCert));
 
-            Assert.Empty(sub);
-            PublicKey key = this.authority.CA.Certificate.PublicKey;
-            Assert.True(new X509BasicConstraintsExtension(root["2.5.29.19"], true).CertificateAuthority);
-            Assert.Equal(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, new X509KeyUsageExtension(root["2.5.29.15"], true).KeyUsages);
-            Assert.Equal(new X509SubjectKeyIdentifierExtension(key, false).SubjectKeyIdentifier, new X509SubjectKeyIdentifierExtension(root["2.5.29.14"], false).SubjectKeyIdentifier);
-            Assert.Equal("http://root.pki.test/root.crl", CdpUrl(root["2.5.29.31"]));
-            Assert.NotNull(root["2.5.29.16"]);
+                Assert.Equal(ca.RawName, own.IssuerName.RawData);
+                Assert.Equal(ca.RawName, own.SubjectName.RawData);
+                Assert.True(new X509BasicConstraintsExtension(own.Extensions["2.5.29.19"], true).CertificateAuthority);
+                Assert.Equal(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, ((X509KeyUsageExtension)own.Extensions["2.5.29.15"]).KeyUsages);
+                Assert.Equal(new X509SubjectKeyIdentifierExtension(own.PublicKey, false).SubjectKeyIdentifier, ((X509SubjectKeyIdentifierExtension)own.Extensions["2.5.29.14"]).SubjectKeyIdentifier);
+                Assert.Equal("http://root.pki.test/root.crl", CdpUrl(own.Extensions["2.5.29.31"]));
+                Assert.NotNull(own.Extensions["2.5.29.16"]);
+            }
         }
 
         [Fact]
@@ -265,33 +288,39 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// What the CA's administration tool does for the CA's own certificate: a request for
-        /// the CA's key and name under the given template of the default PKI policy, run through
-        /// the policies of the TemplatePolicyProvider.
+        /// The CA's PKCS#10 request for its first key with the given extensions, signed with that key.
         /// </summary>
-        private X509ExtensionCollection ComposeOwnCertificate(string templateName)
+        private static byte[] OwnRequest(TestRootAuthority ca, X509ExtensionCollection extensions)
         {
-            PkiCertTemplate template = Pki.DefaultPolicy.FindTemplate(templateName);
-            PublicKey key = this.authority.CA.Certificate.PublicKey;
-            var request = new CertReqServerPolicy();
-            IServerPolicy sp = request;
-            sp.SetCertificateProperty("IssueDateTime", DateTimeOffset.Now);
-            sp.SetCertificateProperty("RawPublicKey", key.EncodedKeyValue.RawData);
-            sp.SetCertificateProperty("PublicKeyAlgorithm", key.Oid.Value);
-            sp.SetCertificateProperty("RawPublicKeyAlgorithmParameters", key.EncodedParameters.RawData);
-            request.SetRequestAttribute("CertificateTemplate", template.TemplateId);
-            request.SetRequestProperty("Request.RawName", this.authority.CA.RawName);
-
-            using (var s = CertScriptScope<GetAuthorityTransaction>.Create(this.CA))
+            var generator = new X509ExtensionsGenerator();
+            foreach (System.Security.Cryptography.X509Certificates.X509Extension extension in extensions)
             {
-                IPolicyProvider provider = new TemplatePolicyProvider(template, s.Inner.Current.Navigator);
-                foreach (IPolicyModule module in provider.GetPolicies())
-                {
-                    Assert.Equal(VerifyRequestDisposition.Issue, module.VerifyRequest(sp, true));
-                }
+                generator.AddExtension(new DerObjectIdentifier(extension.Oid.Value), extension.Critical, extension.RawData);
             }
 
-            return request.GetExtensions();
+            using (var rsa = new RSACryptoServiceProvider(ca.Container))
+            {
+                AsymmetricCipherKeyPair key = DotNetUtilities.GetRsaKeyPair(rsa);
+                var attributes = new DerSet(new AttributePkcs(PkcsObjectIdentifiers.Pkcs9AtExtensionRequest, new DerSet(generator.Generate())));
+                return new Pkcs10CertificationRequest(new Asn1SignatureFactory("SHA256WITHRSA", key.Private), X509Name.GetInstance(Asn1Object.FromByteArray(ca.RawName)), key.Public, attributes).GetDerEncoded();
+            }
+        }
+
+        /// <summary>
+        /// A root CA issues its own certificate only to a caller with CA access (the Admin role).
+        /// </summary>
+        private static T AsAdministrator<T>(Func<T> action)
+        {
+            IPrincipal saved = Thread.CurrentPrincipal;
+            Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(TestRootAuthority.Account), new[] { "Admin" });
+            try
+            {
+                return action();
+            }
+            finally
+            {
+                Thread.CurrentPrincipal = saved;
+            }
         }
 
         private X509Certificate2 Issue(string[] modules, params string[] requestExtensions)

@@ -67,6 +67,12 @@ namespace CertificateService.BusinessLogic
         }
 
         /// <summary>
+        /// Запрос на собственный сертификат ЦС: ключ ЦС загружен только для самоподписи
+        /// (CRT_DIGITAL_SIGNATURE), и перед финальной политикой выполняется политика корневого ЦС.
+        /// </summary>
+        internal bool IsSelfSigning { get; set; }
+
+        /// <summary>
         /// Контейнер, используемый для создания экземпляров политик.
         /// </summary>
         private static IUnityContainer Container
@@ -149,6 +155,9 @@ namespace CertificateService.BusinessLogic
                 GetMSDefaultPolicyRequestDisposition(this.navigator));
             // Passes null instead of the pki.
             ultPolicy.Initialize(defaultNavigator, null);
+            IEnumerable<IPolicyModule> last = this.IsSelfSigning
+                ? GetRootIssuingPolicy(this.navigator).Concat(new IPolicyModule[] { ultPolicy })
+                : new IPolicyModule[] { ultPolicy };
 
 
             // Политики из раздела "ActivePolicyModules":
@@ -173,7 +182,7 @@ namespace CertificateService.BusinessLogic
                              this.navigator, defaultNavigator, instanceSettings.ActivePolicyModules);
                     // The order is initial, template, active modules, then ultimate last. Union
                     // also removes duplicate module instances.
-                    return new IPolicyModule[] { initPolicy, templPolicy }.Union(modules2).Union(new IPolicyModule[] { ultPolicy });
+                    return new IPolicyModule[] { initPolicy, templPolicy }.Union(modules2).Union(last);
                 }
                 catch (Exception e)
                 {
@@ -184,8 +193,9 @@ namespace CertificateService.BusinessLogic
             }
             else
             {
-                // Without ActivePolicyModules only the three default modules run.
-                return new IPolicyModule[] { initPolicy, templPolicy, ultPolicy };
+                // Without ActivePolicyModules only the three default modules run (and the root CA
+                // policy before the ultimate one for the CA's own certificate).
+                return new IPolicyModule[] { initPolicy, templPolicy }.Concat(last);
             }
         }
 
@@ -198,7 +208,7 @@ namespace CertificateService.BusinessLogic
         /// <returns>
         /// Политика корневого ЦС.
         /// </returns>
-        internal static IEnumerable<IPolicyModule> GetRootIssuingPolicy(IConfigEntryNavigator navigator)
+        private static IEnumerable<IPolicyModule> GetRootIssuingPolicy(IConfigEntryNavigator navigator)
         {
             // Читаем из секции "CTN_OwnerPolicyName". Исключение в случае отсутствия
             // не требуется: используем эталонную реализацию для этого случая.

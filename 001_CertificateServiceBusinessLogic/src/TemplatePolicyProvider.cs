@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using CryptoPro.Configuration;
 
 namespace CertificateService.BusinessLogic
@@ -56,10 +55,7 @@ namespace CertificateService.BusinessLogic
             // Initialize runs on every call, so each call returns a freshly configured module.
             templatePolicy.Initialize(navigator, pki);
 
-            // Сертификат корневого ЦС дополняется политикой корневого ЦС (раздел CAPolicy).
-            return template.GeneralEnrollmentIsRootCA
-                ? new IPolicyModule[] { templatePolicy }.Concat(InstancePolicyProvider.GetRootIssuingPolicy(navigator))
-                : new IPolicyModule[] { templatePolicy };
+            return new IPolicyModule[] { templatePolicy };
         }
     }
 }

@@ -26,6 +26,7 @@ namespace CryptoPro.Configuration
             "<Rdn Name=\"C\" Oid=\"2.5.4.6\"/><Rdn Name=\"E\" Oid=\"1.2.840.113549.1.9.1\"/>" +
             "<Rdn Name=\"OGRN\" Oid=\"1.2.643.100.1\"/><Rdn Name=\"SNILS\" Oid=\"1.2.643.100.3\"/>" +
             "<Rdn Name=\"INNLE\" Oid=\"1.2.643.100.4\"/><Rdn Name=\"INN\" Oid=\"1.2.643.3.131.1.1\"/>" +
+            "<Rdn Name=\"CA\" Oid=\"1.2.643.2.2.46.0.0\"/><Rdn Name=\"SubCA\" Oid=\"1.2.643.2.2.46.0.1\"/><Rdn Name=\"CrossCA\" Oid=\"1.2.643.2.2.46.0.2\"/>" +
             "</Rdns>" +
             "<Strings/>" +
             "<Templates>" +
@@ -42,7 +43,7 @@ namespace CryptoPro.Configuration
             this.Strings = new Collection<PkiStringValue>();
         }
 
-        /// <summary>Политика по умолчанию: шаблоны ЦС (корневого, подчиненного, кросс) и обычные атрибуты имени.</summary>
+        /// <summary>Политика по умолчанию: шаблоны ЦС (корневого, подчиненного, кросс), их пары имя-OID и обычные атрибуты имени.</summary>
         public static Pki DefaultPolicy
         {
             get { return FromXml(DefaultPolicyXml); }

@@ -25,6 +25,8 @@ namespace CryptoPro.Configuration
 
         private XElement source;
 
+        private string name;
+
         public PkiCertTemplate()
         {
             this.Name = string.Empty;
@@ -38,7 +40,22 @@ namespace CryptoPro.Configuration
             this.ExtensionCrlDistributionPoints = new StringCollection();
         }
 
-        public string Name { get; private set; }
+        /// <summary>Имя шаблона; шаблон без своего имени носит имя шаблона с тем же OID в своей политике.</summary>
+        public string Name
+        {
+            get
+            {
+                PkiCertTemplate named = string.IsNullOrEmpty(this.name) && this.Policy != null
+                    ? this.Policy.Templates.FirstOrDefault(t => !string.IsNullOrEmpty(t.name) && t.TemplateId == this.TemplateId)
+                    : null;
+                return named != null ? named.name : this.name;
+            }
+
+            private set
+            {
+                this.name = value;
+            }
+        }
 
         /// <summary>OID шаблона (расширение 1.3.6.1.4.1.311.21.7).</summary>
         public string TemplateId { get; set; }
