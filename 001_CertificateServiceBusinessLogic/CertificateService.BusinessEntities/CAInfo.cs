@@ -4,7 +4,7 @@ namespace CertificateService.BusinessEntities
 {
     public class CAInfo
     {
-        public CAInfo() { throw new NotImplementedException(); }
+        public CAInfo() { }
         public int CASignatureCerts { get; set; }
         public int ExitAlgorithms { get; set; }
         public bool IsReadyForIssuing { get; set; }
