@@ -418,6 +418,29 @@ namespace Security.Tests
             this.authorities.Add(authority);
             return authority;
         }
+
+        [Fact]
+        public void RenewingRequest_RegistersTheNextVersionAndComposesTheTemplateExtensions()
+        {
+            TestRootAuthority ca = this.Track(TestRootAuthority.Create());
+
+            using (var s = CertScriptScope<RenewingRequestTransaction>.Create(ca.Name))
+            {
+                AuthPerson person = s.Inner.Current.Repository.GetAuthPerson(s.Inner.Current.Authority.AuthorityId, ca.Name, TestRootAuthority.Account);
+                SigningCert pending = s.Inner.RegisterRenewingRequest(person.AuthPersonId);
+                var navigator = s.Inner.Current.Navigator;
+                X509ExtensionCollection root = RenewingRequestComposer.GetTemplateExtensions(null, navigator, ca.RawName, ca.RawName, true, false);
+
+                Assert.Equal(new[] { 1, 1 }, new int[] { pending.CertVersionId, pending.PrivateKeyVersionId });
+                Assert.True(pending.RenewingRequest);
+                Assert.Equal(AuthorityKeyUsage.PublicKeyEncipherment, pending.KeyUsage);
+                Assert.Equal(0x10001, RenewingRequestComposer.CreateCAVersionExtension(pending.PrivateKeyVersionId, pending.CertVersionId).CAVersion);
+                Assert.Equal("CA", new X509EnrollCertTypeExtension(root["1.3.6.1.4.1.311.20.2"], false).CertificateTemplateName);
+                Assert.NotNull(root["2.5.29.17"]);
+                Assert.Equal("SubCA", new X509EnrollCertTypeExtension(RenewingRequestComposer.GetTemplateExtensions(RenewingRequestComposer.TemplateSubCA, navigator, ca.RawName, ca.RawName, false, false)["1.3.6.1.4.1.311.20.2"], false).CertificateTemplateName);
+                Assert.Equal("CrossCA", new X509EnrollCertTypeExtension(RenewingRequestComposer.GetTemplateExtensions(null, navigator, ca.RawName, ca.RawName, false, true)["1.3.6.1.4.1.311.20.2"], false).CertificateTemplateName);
+            }
+        }
     }
 
     /// <summary>
@@ -616,6 +639,27 @@ namespace Security.Tests
                 foreach (X509Certificate2 certificate in this.certificates)
                 {
                     root.Remove(certificate);
+                }
+            }
+
+            // The CRLs its CA installed in the machine's CA store (Mono's folder) leave with it;
+            // other tests may be writing or removing theirs there meanwhile.
+            string store = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ".mono", "certs", "CA");
+            foreach (string file in System.IO.Directory.Exists(store) ? System.IO.Directory.GetFiles(store, "*.crl") : new string[0])
+            {
+                try
+                {
+                    var crl = new X509CrlParser().ReadCrl(System.IO.File.ReadAllBytes(file));
+                    if (crl != null && this.RawName.SequenceEqual(crl.IssuerDN.GetDerEncoded()))
+                    {
+                        System.IO.File.Delete(file);
+                    }
+                }
+                catch (System.IO.IOException)
+                {
+                }
+                catch (Org.BouncyCastle.Security.Certificates.CrlException)
+                {
                 }
             }
 
