@@ -77,7 +77,12 @@ namespace Security.Tests
 
             using (var s = CertScriptScope<PolicyTransaction>.Create(ca.Name))
             {
-                Assert.Equal(CryptoPro.Configuration.Pki.FromXml(Policy).ToXml(), s.Inner.Get());
+                // The policy tables are not ordered: templates, names and strings compare as sets.
+                var expected = CryptoPro.Configuration.Pki.FromXml(Policy);
+                var actual = CryptoPro.Configuration.Pki.FromXml(s.Inner.Get());
+                Assert.Equal(expected.Templates.Select(t => t.ToXml()).OrderBy(x => x), actual.Templates.Select(t => t.ToXml()).OrderBy(x => x));
+                Assert.Equal(expected.Rdns.Select(r => r.Name + "=" + r.Oid).OrderBy(x => x), actual.Rdns.Select(r => r.Name + "=" + r.Oid).OrderBy(x => x));
+                Assert.Equal(expected.Strings.Select(r => r.Name + "=" + r.Value).OrderBy(x => x), actual.Strings.Select(r => r.Name + "=" + r.Value).OrderBy(x => x));
             }
         }
 
