@@ -153,6 +153,11 @@ namespace Security.Tests
             Assert.Equal(1, DerInteger.GetInstance(X509ExtensionUtilities.FromExtensionValue(crl.GetExtensionValue(X509Extensions.DeltaCrlIndicator))).Value.IntValue);
             Assert.Equal(new Dictionary<string, int> { { before, 5 } }, Entries(Parse(baseRow.RawCrl)));
             Assert.Equal(new Dictionary<string, int> { { before, 5 }, { after, 3 }, { held, 8 } }, Entries(crl));
+
+            // The delta has its base's scope, so relying parties can combine the two.
+            Asn1OctetString baseIdp = Parse(baseRow.RawCrl).GetExtensionValue(X509Extensions.IssuingDistributionPoint);
+            Assert.NotNull(baseIdp);
+            Assert.Equal(baseIdp, crl.GetExtensionValue(X509Extensions.IssuingDistributionPoint));
         }
 
         [Fact]

@@ -109,18 +109,19 @@ namespace CertificateService.CrlIssuer
                 extensions.AddExtension(new DerObjectIdentifier(NextPublishOid), false, new Time(nextPublish.UtcDateTime));
             }
 
+            // A delta carries the IDP of its base: the two combine only when their scopes are the same (RFC 5280, 5.2.4).
+            GeneralNames idp = ToGeneralNames(this.mediator.QueryIdpEntryList());
+            if (idp != null)
+            {
+                extensions.AddExtension(X509Extensions.IssuingDistributionPoint, true, new IssuingDistributionPoint(new DistributionPointName(idp), false, false, null, false, false));
+            }
+
             if (delta)
             {
                 extensions.AddExtension(X509Extensions.DeltaCrlIndicator, true, new CrlNumber(BigInteger.ValueOf(baseCrlNumber)));
             }
             else
             {
-                GeneralNames idp = ToGeneralNames(this.mediator.QueryIdpEntryList());
-                if (idp != null)
-                {
-                    extensions.AddExtension(X509Extensions.IssuingDistributionPoint, true, new IssuingDistributionPoint(new DistributionPointName(idp), false, false, null, false, false));
-                }
-
                 GeneralNames freshestCrl = this.mediator.IsDeltaEnabled() ? ToGeneralNames(this.mediator.QueryFreshestCrlEntryList()) : null;
                 if (freshestCrl != null)
                 {
