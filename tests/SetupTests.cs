@@ -63,6 +63,15 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void PatchAskingForAReboot_CountsAsApplied()
+        {
+            Install(TargetVersion);
+            File.WriteAllText(PatchFile, "PatchCode=" + PatchX64 + "\nTargetProductCode=" + ProductX64 + "\nScheduleReboot=1\n");
+            Assert.Equal(0, RunSetup());
+            Assert.Equal(ProductX64, File.ReadAllText(PatchRecord).Trim());
+        }
+
+        [Fact]
         public void PatchAlreadyApplied_ExitsZeroWithoutApplying()
         {
             Install(TargetVersion);

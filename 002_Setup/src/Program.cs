@@ -17,7 +17,9 @@ namespace Setup
         {
             NoError       = 0x00000000,
             UnknownProduct = 0x00000645,
-            NoMoreItems    = 0x00000103
+            NoMoreItems    = 0x00000103,
+            SuccessRebootInitiated = 0x00000669,
+            SuccessRebootRequired  = 0x00000BC2
         }
 
         private enum MsiInstallType : int
@@ -91,12 +93,15 @@ namespace Setup
                 }
 
                 var result = ApplyPatch(patch.Path);
+                // The patch is applied also when the installer asks for, or starts, a reboot.
+                if (result == MsiError.SuccessRebootRequired || result == MsiError.SuccessRebootInitiated)
+                    result = MsiError.NoError;
                 if (result == MsiError.NoError)
                     MessageBox.Show("Обновление ValdeTra УЦ 2.0 успешно установлено.", "Обновление ValdeTra УЦ 2.0", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else
                     MessageBox.Show(string.Format("Обновление ValdeTra УЦ 2.0 завершилось неуспешно. Код ошибки: 0x{0:X8}", ((uint)result)), "Обновление ValdeTra УЦ 2.0", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                // The raw installer code is returned as the exit code, so 0 means success and any
-                // other value is the Windows Installer error.
+                // The installer code is returned as the exit code, so 0 means success (a reboot
+                // request included) and any other value is the Windows Installer error.
                 return (int) result;
             }
             // Reached only when neither edition at the target version is installed; this is

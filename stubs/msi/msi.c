@@ -3,7 +3,8 @@
  * State lives in plain files under the folder named by MSI_STUB_DIR (default ~/.msi-stub):
  *   products/<ProductCode>  first line: the product's VersionString
  *   patches/<PatchCode>     first line: the product code the patch was applied to
- * A patch package is a text file of KEY=VALUE lines naming PatchCode and TargetProductCode.
+ * A patch package is a text file of KEY=VALUE lines naming PatchCode and TargetProductCode; a line
+ * ScheduleReboot=1 makes the applied patch ask for a reboot (files in use), as the installer's code 3010.
  * Strings are UTF-8, as Mono marshals them.
  */
 #include <errno.h>
@@ -20,6 +21,7 @@
 #define ERROR_PATCH_PACKAGE_OPEN_FAILED 1635u
 #define ERROR_PATCH_PACKAGE_INVALID 1636u
 #define ERROR_PATCH_TARGET_NOT_FOUND 1642u
+#define ERROR_SUCCESS_REBOOT_REQUIRED 3010u
 
 static void state_path(char *out, size_t size, const char *kind, const char *code)
 {
@@ -86,6 +88,7 @@ unsigned int MsiGetPatchInfo(const char *patch, const char *attribute, char *val
 unsigned int MsiApplyPatch(const char *patchPackage, const char *installPackage, int installType, const char *commandLine)
 {
     char line[1024], patchCode[256] = "", targetCode[256] = "", path[4096], version[256];
+    int reboot = 0;
     FILE *f;
     (void)installPackage;
     (void)installType;
@@ -98,6 +101,8 @@ unsigned int MsiApplyPatch(const char *patchPackage, const char *installPackage,
             snprintf(patchCode, sizeof patchCode, "%.255s", line + 10);
         else if (strncmp(line, "TargetProductCode=", 18) == 0)
             snprintf(targetCode, sizeof targetCode, "%.255s", line + 18);
+        else if (strcmp(line, "ScheduleReboot=1") == 0)
+            reboot = 1;
     }
     fclose(f);
     if (!patchCode[0] || !targetCode[0])
@@ -113,5 +118,5 @@ unsigned int MsiApplyPatch(const char *patchPackage, const char *installPackage,
         return ERROR_PATCH_PACKAGE_OPEN_FAILED;
     fprintf(f, "%s\n", targetCode);
     fclose(f);
-    return ERROR_SUCCESS;
+    return reboot ? ERROR_SUCCESS_REBOOT_REQUIRED : ERROR_SUCCESS;
 }
