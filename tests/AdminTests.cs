@@ -101,8 +101,9 @@ namespace Security.Tests
             SetAttributes(ca.Name, id, "a:1\nb: 2:x \nno colon\n:no name\nc:3");
             SetAttributes(ca.Name, id, "a:one");
 
-            // Pages of two, each after the last name of the one before, in the order of the store.
-            Dictionary<string, string> first = EnumAttributes(ca.Name, id, null, 2);
+            // Pages of two, each after the last name of the one before, in name order; an empty
+            // last name starts at the first page too.
+            Dictionary<string, string> first = EnumAttributes(ca.Name, id, string.Empty, 2);
             Dictionary<string, string> second = EnumAttributes(ca.Name, id, first.Keys.Last(), 2);
             Assert.Equal(2, first.Count);
             Assert.Empty(EnumAttributes(ca.Name, id, second.Keys.Last(), 2));
@@ -150,6 +151,7 @@ namespace Security.Tests
             Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(@"PKI\officer"), new string[0]);
             X509Certificate2 own = Certificate("CN=Own", ca.Certificate, CAKey(ca));
             X509Certificate2 foreign = Certificate("CN=Foreign", null, NewKey());
+            X509Certificate2 sameSerial = Certificate("CN=Other foreign", null, NewKey(), new Org.BouncyCastle.Math.BigInteger(foreign.SerialNumber, 16));
 
             ImportCertificateTransaction imported = Import(ca.Name, false, own.RawData);
 
@@ -161,11 +163,12 @@ namespace Security.Tests
             Assert.Equal(@"PKI\officer", row.CallerName);
             Assert.Contains("already exist", Assert.Throws<ArgumentException>(() => Import(ca.Name, false, own.RawData)).Message);
 
-            // KraFlags 0 (the default) turns a foreign import into one of this CA's, which fails.
+            // KraFlags 0 (the default) turns a foreign import into one of this CA's, which fails;
+            // its bit 1 allows foreign imports, whatever other flags are set.
             Assert.Contains("foreign", Assert.Throws<ArgumentException>(() => Import(ca.Name, true, foreign.RawData)).Message);
             using (var s = CertScriptScope<SetConfigEntryTransaction>.Create(ca.Name))
             {
-                s.Inner.Run(string.Empty, "KraFlags", 1);
+                s.Inner.Run(string.Empty, "KraFlags", 5);
             }
 
             Apply(ca.Name);
@@ -176,6 +179,30 @@ namespace Security.Tests
             Assert.Equal(DBDispositionId.ExternallySupplied, row.DBDisposition);
             Assert.Null(row.SigningCert);
             Assert.Equal(foreign.RawData, row.RawCertificate);
+
+            // Another issuer's certificate with the same serial number is another certificate.
+            Guid foreignId = imported.RequestId;
+            imported = Import(ca.Name, true, sameSerial.RawData);
+            Assert.NotEqual(foreignId, imported.RequestId);
+            Assert.Equal(sameSerial.RawData, Row(ca.Name, imported.RequestId).RawCertificate);
+            Assert.Equal(foreignId, Import(ca.Name, true, foreign.RawData).RequestId);
+        }
+
+        /// <summary>
+        /// The signer check of signed requests refuses a certificate of this CA whose private key
+        /// period has ended with its own exception.
+        /// </summary>
+        [Fact]
+        public void VerifyCertificate_RefusesACertificateWhosePrivateKeyPeriodHasEnded()
+        {
+            TestRootAuthority ca = this.NewAuthority();
+            X509Certificate2 signer = Certificate("CN=Signer", ca.Certificate, CAKey(ca), keyNotAfter: DateTime.UtcNow.AddHours(-1));
+            Import(ca.Name, false, signer.RawData);
+
+            using (var s = CertScriptScope<GetAuthorityTransaction>.Create(ca.Name))
+            {
+                Assert.Throws<CertScriptContext.CertificatePrivateKeyNotTimeValidException>(() => s.Inner.Current.VerifyCertificate(signer));
+            }
         }
 
         [Fact]
@@ -386,13 +413,19 @@ namespace Security.Tests
 
         /// <summary>
         /// A certificate for a new key signed by the issuer's key, or self-signed by the given key
-        /// when there is no issuer.
+        /// when there is no issuer; a random serial unless one is given, and a private key period
+        /// ending at keyNotAfter when that is given.
         /// </summary>
-        private static X509Certificate2 Certificate(string subject, X509Certificate2 issuer, AsymmetricCipherKeyPair signer)
+        private static X509Certificate2 Certificate(string subject, X509Certificate2 issuer, AsymmetricCipherKeyPair signer, Org.BouncyCastle.Math.BigInteger serial = null, DateTime? keyNotAfter = null)
         {
             AsymmetricCipherKeyPair key = issuer == null ? signer : NewKey();
             var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(new Org.BouncyCastle.Math.BigInteger(64, new SecureRandom()).Add(Org.BouncyCastle.Math.BigInteger.One));
+            generator.SetSerialNumber(serial ?? new Org.BouncyCastle.Math.BigInteger(64, new SecureRandom()).Add(Org.BouncyCastle.Math.BigInteger.One));
+            if (keyNotAfter.HasValue)
+            {
+                generator.AddExtension("2.5.29.16", false, new DerSequence(new DerTaggedObject(false, 1, new DerGeneralizedTime(keyNotAfter.Value))));
+            }
+
             generator.SetIssuerDN(issuer == null ? new X509Name(subject) : X509Name.GetInstance(Asn1Object.FromByteArray(issuer.SubjectName.RawData)));
             generator.SetSubjectDN(new X509Name(subject));
             generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));

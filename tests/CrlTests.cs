@@ -176,6 +176,30 @@ namespace Security.Tests
             Assert.Equal(issued.RawCrl, File.ReadAllBytes(this.Target(ca, false)));
         }
 
+        /// <summary>
+        /// Deltas disabled while no key signs CRLs: the last base still names a freshest CRL, so a
+        /// republication propagates the last delta again instead of issuing one.
+        /// </summary>
+        [Fact]
+        public void PublishCrls_RepublishWithDeltasDisabled_PropagatesTheLastDelta()
+        {
+            TestRootAuthority ca = this.NewAuthority();
+            this.EnableDeltas(ca);
+            Crl delta = LastCrl(ca, true);
+            ca.Control(SigningCertControls.DisableCrlSigning);
+            ca.Control(SigningCertControls.DisableCertificateSigning);
+            Configure(ca, "CRLDeltaPeriodUnits", 0);
+            Apply(ca);
+            File.Delete(this.Target(ca, true));
+
+            Publish(ca, true, false, true);
+
+            Crl republished = LastCrl(ca, true);
+            Assert.Equal(delta.RowId, republished.RowId);
+            Assert.Equal(2, republished.PublishAttempts);
+            Assert.Equal(delta.RawCrl, File.ReadAllBytes(this.Target(ca, true)));
+        }
+
         [Fact]
         public void PublishCrlOnKeyLoad_PublishesABaseCrlWhenNoneIsCurrentOnly()
         {
@@ -227,6 +251,11 @@ namespace Security.Tests
             Crl crl = LastCrl(ca, false);
             Assert.Equal(2, crl.Number);
             Assert.Equal(new DateTimeOffset(schedule.StartBoundary), crl.NextPublish);
+
+            // A new base period alone publishes a base CRL too.
+            Configure(ca, "CRLPeriodUnits", 2);
+            Apply(ca);
+            Assert.Equal(3, LastCrl(ca, false).Number);
         }
 
         [Fact]

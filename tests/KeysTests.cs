@@ -264,14 +264,41 @@ namespace Security.Tests
             ca.Control(SigningCertControls.DisableCrlSigning);
             Assert.False(ca.Info(0).CRLSigning);
 
-            // AcquirePrivateKey gives the certificate signing usage back, ReleasePrivateKey the CRL
-            // signing one; neither loads a key.
+            // AcquirePrivateKey gives the certificate signing usage back, ReleasePrivateKey leaves
+            // the usages as they are; neither loads a key.
             ca.Control(SigningCertControls.AcquirePrivateKey);
             Assert.True(ca.Info(0).CertificateSigning);
             ca.Control(SigningCertControls.ReleasePrivateKey);
             info = ca.Info(0);
-            Assert.True(info.CRLSigning);
+            Assert.True(info.CertificateSigning);
+            Assert.False(info.CRLSigning);
             Assert.Equal(AuthorityKeyUsage.None, info.PrivateKeyAcquired);
+        }
+
+        /// <summary>
+        /// A certificate imported with all three issuing usages (as a cross certificate carries
+        /// them) is preferred for issuing and issues ordinary certificates, not only its own.
+        /// </summary>
+        [Fact]
+        public void CertRequest_OnAKeyWithAllThreeIssuingUsages_IssuesAnOrdinaryCertificate()
+        {
+            TestRootAuthority ca = this.Track(TestRootAuthority.Create(false));
+            using (var s = CertScriptScope<ImportAuthorityCertificateTransaction>.Create(ca.Name))
+            {
+                s.Inner.Run(TestRootAuthority.Account, ca.Sst(ca.NewCertificate(0)), AuthorityKeyUsage.CRT_DIGITAL_SIGNATURE | AuthorityKeyUsage.CRT_CERT_SIGN | AuthorityKeyUsage.CRT_CRL_SIGN);
+            }
+
+            ca.Acquire(0, AuthorityKeyUsage.CertificateSigning);
+            IssuanceTests.SetPolicy(ca.Name);
+            var generator = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+            generator.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new SecureRandom(), 1024));
+            Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair key = generator.GenerateKeyPair();
+            byte[] request = new Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest(new Asn1SignatureFactory("SHA256WITHRSA", key.Private), new X509Name("CN=x"), key.Public, null).GetDerEncoded();
+
+            CertRequestTransaction tx = IssuanceTests.Submit(ca.Name, request, IssuanceTests.Attributes("User", "CN=Cross key user"));
+
+            Assert.True(tx.RegDisposition == ReqDispositionId.Issued, tx.DispositionMessage);
+            Assert.Equal("CN=Cross key user, O=Test, C=RU", new X509Certificate2(tx.EncodedCert).Subject);
         }
 
         [Fact]

@@ -195,6 +195,78 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// Requester name conditions of a rule: Equal takes the whole value (a CN that is only a
+        /// part of the condition does not match), and a negated condition holds for a name without
+        /// the field.
+        /// </summary>
+        [Fact]
+        public void UrlsPolicy_RequesterConditions_CompareWholeValuesAndNegationsHoldWithoutTheField()
+        {
+            this.Configure(@"PolicyModules\UrlsPolicy", "ExtRules", new[] { "Equal", "Negated" });
+            this.Configure(@"PolicyModules\UrlsPolicy\ExtRules\Equal", "CRLPublicationUrls", new[] { "2:http://equal.pki.test/%3.crl" });
+            this.Configure(@"PolicyModules\UrlsPolicy\ExtRules\Equal\Conditions\Name", "Subject", new[] { "RDN", "CN" });
+            this.Configure(@"PolicyModules\UrlsPolicy\ExtRules\Equal\Conditions\Name", "Operation", "Equal");
+            this.Configure(@"PolicyModules\UrlsPolicy\ExtRules\Equal\Conditions\Name", "Condition", "xy");
+            this.Configure(@"PolicyModules\UrlsPolicy\ExtRules\Negated", "CRLPublicationUrls", new[] { "2:http://negated.pki.test/%3.crl" });
+            this.Configure(@"PolicyModules\UrlsPolicy\ExtRules\Negated\Conditions\Name", "Subject", new[] { "RDN", "O" });
+            this.Configure(@"PolicyModules\UrlsPolicy\ExtRules\Negated\Conditions\Name", "Operation", "NotEqual");
+            this.Configure(@"PolicyModules\UrlsPolicy\ExtRules\Negated\Conditions\Name", "Condition", "Org");
+
+            // The request's name is CN=x.
+            X509Certificate2 issued = this.Issue(new[] { "UrlsPolicy" });
+
+            Assert.Equal("http://negated.pki.test/" + new SanitizedName(this.CA).ToString().Replace(" ", "%20") + ".crl", CdpUrl(issued.Extensions["2.5.29.31"]));
+        }
+
+        /// <summary>
+        /// With no private key period configured, the period a request narrows keeps its end.
+        /// </summary>
+        [Fact]
+        public void UltimatePolicy_WithNoPrivateKeyPeriod_KeepsTheEndTheRequestGives()
+        {
+            DateTime notAfter = DateTime.UtcNow.Date.AddDays(30);
+            byte[] period = new DerSequence(new DerTaggedObject(false, 1, new DerGeneralizedTime(notAfter))).GetDerEncoded();
+            this.Configure(@"PolicyModules\ExtensionsAllowingPolicy", "EnableRequestExtensionList", new[] { "2.5.29.16" });
+            this.Configure(string.Empty, "PrivateKeyValidityPeriodUnits", 0);
+            try
+            {
+                X509Certificate2 issued = this.Issue(new[] { "ExtensionsAllowingPolicy" }, "2.5.29.16=DER:" + BitConverter.ToString(period).Replace("-", string.Empty));
+
+                var issuedPeriod = new CryptoPro.CertEncode.X509PrivateKeyUsagePeriodExtension(issued.Extensions["2.5.29.16"], false);
+                Assert.Equal(notAfter, issuedPeriod.NotAfter.Value.UtcDateTime);
+            }
+            finally
+            {
+                this.Configure(string.Empty, "PrivateKeyValidityPeriodUnits", 1);
+                this.Apply();
+            }
+        }
+
+        /// <summary>
+        /// A policy module reads the certificate's name, not the request's; setting one attribute
+        /// keeps the others, and the accepted name is what is read afterwards.
+        /// </summary>
+        [Fact]
+        public void CertServerPolicy_SettingOneSubjectAttribute_KeepsTheOthersAndIsReadAfterAccepting()
+        {
+            CertRequestTransaction tx = this.Submit(NoModule);
+            using (var s = CertScriptScope<GetAuthorityTransaction>.Create(this.CA))
+            {
+                Request request = s.Inner.Current.Repository.Requests.Single(r => r.RequestId == tx.RequestId);
+                var policy = new CertServerPolicy(request, new AuthorityProperties(s.Inner.Current, 0));
+                IServerPolicy sp = policy;
+                Assert.Equal("CN=Модули", sp.GetCertificateProperty("DistinguishedName"));
+
+                sp.SetCertificateProperty("OU", "Отдел");
+                policy.AcceptChanges();
+
+                Assert.Equal(new object[] { "Модули", "Отдел" }, new[] { sp.GetCertificateProperty("CN"), sp.GetCertificateProperty("OU") });
+                Assert.Equal(request.CertificateName.DistinguishedName, sp.GetCertificateProperty("DistinguishedName"));
+                Assert.Contains("OU=Отдел", request.CertificateName.DistinguishedName);
+            }
+        }
+
+        /// <summary>
         /// The CA's own certificate: the new key of a pending renewal, loaded only for self-signing,
         /// issues the certificate that the CA requests for it (the renewal request's extensions
         /// from RenewingRequestComposer); the root CA policy composes it from CAPolicy.
@@ -227,6 +299,7 @@ namespace Security.Tests
                 Assert.True(new X509BasicConstraintsExtension(own.Extensions["2.5.29.19"], true).CertificateAuthority);
                 Assert.Equal(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, ((X509KeyUsageExtension)own.Extensions["2.5.29.15"]).KeyUsages);
                 Assert.Equal(new X509SubjectKeyIdentifierExtension(own.PublicKey, false).SubjectKeyIdentifier, ((X509SubjectKeyIdentifierExtension)own.Extensions["2.5.29.14"]).SubjectKeyIdentifier);
+                Assert.Equal(((X509SubjectKeyIdentifierExtension)own.Extensions["2.5.29.14"]).SubjectKeyIdentifier, BitConverter.ToString(AuthorityKeyIdentifier.GetInstance(Value(own, "2.5.29.35")).GetKeyIdentifier()).Replace("-", string.Empty));
                 Assert.Equal("http://root.pki.test/root.crl", CdpUrl(own.Extensions["2.5.29.31"]));
                 Assert.NotNull(own.Extensions["2.5.29.16"]);
             }

@@ -36,7 +36,7 @@ namespace CertificateService.BusinessEntities
         /// <summary>DB_DISP_REVOKED (also a certificate on hold).</summary>
         Revoked = 21,
 
-        /// <summary>Never stored by this library; CertScriptContext.VerifyCertificate accepts it beside Issued.</summary>
+        /// <summary>Never stored by this library.</summary>
         KeyCompromise = 22,
 
         /// <summary>DB_DISP_ERROR: processing failed.</summary>

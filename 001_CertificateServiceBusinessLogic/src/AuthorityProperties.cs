@@ -103,8 +103,8 @@ namespace CertificateService.BusinessLogic
             string name = SplitIndex(propertyName, out index);
             if (index == null) return false;
 
-            return this.staticEnvironments.ContainsKey(name) ||
-                this.dynamicEnvironments.ContainsKey(name);
+            // Fixed values take no index (Get does not resolve "CAType.1").
+            return this.dynamicEnvironments.ContainsKey(name);
         }
 
         public object Get(string propertyName)
@@ -188,8 +188,8 @@ namespace CertificateService.BusinessLogic
             CertificateServiceRepository repository = this.Current.Repository;
             Guid authorityId = this.Current.Authority.AuthorityId;
 
-            // Always uses the version given at construction; the certindex argument is not used.
-            SigningCert signingCert = repository.GetSigningCert(authorityId, this.issuingCertVersionId);
+            // Without an index, certindex is the version given at construction.
+            SigningCert signingCert = repository.GetSigningCert(authorityId, certindex);
             if (!signingCert.AuthPersonReference.IsLoaded)
                 signingCert.AuthPersonReference.Load();
 

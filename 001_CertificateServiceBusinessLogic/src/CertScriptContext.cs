@@ -187,10 +187,8 @@ namespace CertificateService.BusinessLogic
             if (status == DBDispositionId.NotFound)
                 throw new CertificateNotFoundInDatabaseException();
 
-            // KeyCompromise is accepted along with Issued; every other known status throws with
-            // the status attached.
-            if (status != DBDispositionId.Issued
-              && status != DBDispositionId.KeyCompromise)
+            // Only Issued is accepted; every other known status throws with the status attached.
+            if (status != DBDispositionId.Issued)
                 throw new CertificateNotValidInDatabaseException()
                 {
                     CertStatus = status
@@ -209,7 +207,7 @@ namespace CertificateService.BusinessLogic
                   || (pkusageExtension.NotAfter.HasValue
                     && pkusageExtension.NotAfter.Value < now))
                 {
-                    throw new ArgumentException("Закрытый ключ сертификата, которым подписан запрос, недействителен.");
+                    throw new CertificatePrivateKeyNotTimeValidException();
                 }
             }
 

@@ -341,11 +341,11 @@ namespace CertificateService.BusinessLogic
                     return r.GetRequestRawName();
 
                 case "DistinguishedName":
-                    // While the name is still the request's own object, the request name is
+                    // While the name is still the request's certificate name object, that name is
                     // returned; after a change, the new name is used.
-                    return !ReferenceEquals(newCertificateName, r.CertificateName) ? newCertificateName.DistinguishedName : r.GetRequestDistinguishedName();
+                    return !ReferenceEquals(newCertificateName, r.CertificateName) ? newCertificateName.DistinguishedName : r.GetCertificateDistinguishedName();
                 case RawName:
-                    return !ReferenceEquals(newCertificateName, r.CertificateName) ? newCertificateName.RawName : r.GetRequestRawName();
+                    return !ReferenceEquals(newCertificateName, r.CertificateName) ? newCertificateName.RawName : r.GetCertificateRawName();
                 case CertIssueDateTime:
                 {
                     // The issue time is fixed on first read and then stays the same for the life
@@ -424,11 +424,11 @@ namespace CertificateService.BusinessLogic
                             throw CreateInvalidPropertyName("propertyName", propertyName);
                         else
                         {
-                            // Setting one attribute on a fresh name starts from an empty name, not
-                            // from a copy of the request's name.
+                            // Setting one attribute on a fresh name starts from a copy of the
+                            // certificate name, so its other attributes are kept.
                             newCertificateName =
                                 ReferenceEquals(newCertificateName, r.CertificateName) ?
-                                    new Name(DistinguishedNameEncodingSettings.ForceUtf8Unicode) : newCertificateName;
+                                    new Name(DistinguishedNameEncodingSettings.ForceUtf8Unicode) { RawName = r.GetCertificateRawName() } : newCertificateName;
                             newCertificateName[oidName] = (string)propertyValue;
                         }
                     }

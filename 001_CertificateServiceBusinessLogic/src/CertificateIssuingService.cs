@@ -79,13 +79,14 @@ namespace CertificateService.BusinessLogic
 
             System.DateTimeOffset? toBeExpired = null;
 
-            // A signing key whose usage includes CRT_DIGITAL_SIGNATURE is treated as one that may
-            // issue only self-signed certificates. Only for other keys is the issuer's NotAfter
-            // passed on, so issued certificates can be bounded by it.
+            // A signing key whose usage includes CRT_DIGITAL_SIGNATURE but not CRT_CERT_SIGN is
+            // treated as one that may issue only self-signed certificates. Only for other keys is
+            // the issuer's NotAfter passed on, so issued certificates can be bounded by it.
             bool isSelfSingedCert = false;
             if (this.SigningCert != null)
             {
-                if (this.SigningCert.KeyUsage.Has(AuthorityKeyUsage.CRT_DIGITAL_SIGNATURE))
+                if (this.SigningCert.KeyUsage.Has(AuthorityKeyUsage.CRT_DIGITAL_SIGNATURE)
+                    && !this.SigningCert.KeyUsage.Has(AuthorityKeyUsage.CRT_CERT_SIGN))
                 {
                     isSelfSingedCert = true;
                 }

@@ -250,7 +250,7 @@ namespace CertificateService.BusinessLogic
                             sc.KeyUsage |= AuthorityKeyUsage.CertificateSigning;
                             break;
                         case SigningCertControls.ReleasePrivateKey:
-                            sc.KeyUsage |= AuthorityKeyUsage.CrlSigning;
+                            // A release leaves the stored usages as they are.
                             break;                            
                     }
                     break;

@@ -43,6 +43,7 @@ namespace CertificateService.BusinessLogic
                     from a in repository.Attributes
                     where a.Request.Authority.AuthorityId == authorityId
                     where a.Request.CompatRequestId == compatRequestId
+                    orderby a.AttributeName
                     select a;
             }
             else
@@ -54,6 +55,7 @@ namespace CertificateService.BusinessLogic
                         from a in repository.Attributes
                         where a.Request.Authority.AuthorityId == authorityId
                         where a.Request.RequestId == requestGuid
+                        orderby a.AttributeName
                         select a;
                 }
                 else
@@ -65,12 +67,12 @@ namespace CertificateService.BusinessLogic
             var nameValueMap = new Dictionary<string, string>();
             int numEnumeratedValues = 0;
             bool found = false;
-            // Paging restarts from the first attribute on every call. When last is given,
-            // everything up to and including the attribute with that name is skipped. If last
-            // never matches, the result is empty.
+            // Paging restarts from the first attribute, in name order, on every call. When last is
+            // given (not null or empty), everything up to and including the attribute with that
+            // name is skipped. If last never matches, the result is empty.
             foreach (Attrib attribute in attributeEnumData)
             {
-                if (last != null && !found)
+                if (!string.IsNullOrEmpty(last) && !found)
                 {
                     if (attribute.AttributeName == last)
                     {

@@ -63,7 +63,7 @@ namespace CertificateService.BusinessLogic
 
         private static void CheckAccount(AuthPerson ap, string account)
         {
-            if (ap.AccountName.Equals(account, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(ap.AccountName, account, StringComparison.OrdinalIgnoreCase))
             {
                 string errmsg = "Администратор ЦС для указанной учетной записи уже зарегистрирован";
                 throw new ArgumentOutOfRangeException("account",

@@ -127,8 +127,9 @@ namespace CertificateService.BusinessLogic
             var serialNumberParameter = Expression.Parameter(typeof(string), "serialNumber");
             var serialWhereParameter = Expression.Parameter(typeof(Request), "n");
 
-            // Equivalent to repository.Requests.Where(n => n.SerialNumber.Equals(serialNumber,
-            // StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault(). Each Single filter
+            // Equivalent to repository.Requests.Where(n => n.SerialNumber == serialNumber)
+            // .FirstOrDefault(), a comparison the store can translate (its collation ignores the
+            // case of the hex digits). Each Single filter
             // below keeps exactly one overload. It rejects the indexed forms, whose lambda takes
             // an extra int, and the predicate form of FirstOrDefault. If the framework ever gained
             // a second match, Single would throw here.
@@ -159,10 +160,8 @@ namespace CertificateService.BusinessLogic
                                                           typeof (CertificateServiceRepository).GetProperty("Requests")), 
                                             Expression.Quote(
                                             Expression.Lambda<System.Func<Request, bool>>(
-                                                Expression.Call(Expression.Property(serialWhereParameter, typeof(Request).GetProperty("SerialNumber")),
-                                                                                    typeof(string).GetMethod("Equals", new [] { typeof(string), typeof(System.StringComparison) }), serialNumberParameter,
-                                                                                    Expression.Constant(System.StringComparison.InvariantCultureIgnoreCase,
-                                                                                                        typeof (System.StringComparison))),
+                                                Expression.Equal(Expression.Property(serialWhereParameter, typeof(Request).GetProperty("SerialNumber")),
+                                                                                    serialNumberParameter),
                                                     serialWhereParameter
                                                 )
                                             )

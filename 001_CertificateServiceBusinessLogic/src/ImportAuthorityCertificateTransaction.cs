@@ -350,13 +350,13 @@ namespace CertificateService.BusinessLogic
             {
                 builder.AppendFormat(
                     "{0}\\", 
-                    substitute.SubstituteUrl(path).Replace("\\", "_"));
+                    HttpUtility.UrlDecode(substitute.SubstituteUrl(path)).Replace("\\", "_"));
             }
 
+            // Each segment is decoded after substitution and before the backslash replacement, so
+            // escaped characters in the configured pattern become literal file name characters and
+            // an escaped backslash adds no directory level.
             string targetPath = builder.ToString().TrimEnd(new char[] { '\\' });
-            // Decoded after substitution so escaped characters in the configured pattern become
-            // literal file name characters.
-            targetPath = HttpUtility.UrlDecode(targetPath);
 
             int index = targetPath.LastIndexOf('\\');
 

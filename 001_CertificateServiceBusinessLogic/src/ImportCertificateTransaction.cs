@@ -24,9 +24,9 @@ namespace CertificateService.BusinessLogic
             Authority ca = this.Current.Authority;
 
             var settings = this.Current.Settings;
-            // Foreign import stays possible only while KraFlags equals exactly 1; any other value
-            // forces the own-issuer path.
-            if (settings.KraFlags != 1)
+            // Foreign import stays possible only while bit 1 of KraFlags is set; without it the
+            // own-issuer path is forced.
+            if ((settings.KraFlags & 1) == 0)
             {
                 importForeign = false;
             }
@@ -71,8 +71,9 @@ namespace CertificateService.BusinessLogic
                 }
 
                 // Re-importing a foreign certificate already held is not an error; the properties
-                // keep the existing request ids.
-                certExist = FindCertificateIdBySerial(serialNumber);
+                // keep the existing request ids. Another issuer's certificate with the same serial
+                // is a different certificate.
+                certExist = FindCertificateIdBySerial(serialNumber, cert.GetCertHash());
                 if (certExist)
                 {
                     return;
@@ -83,7 +84,7 @@ namespace CertificateService.BusinessLogic
             else
             {
                 // A duplicate of a certificate issued here is rejected instead.
-                certExist = FindCertificateIdBySerial(serialNumber);
+                certExist = FindCertificateIdBySerial(serialNumber, null);
                 if (certExist)
                 {
                     var message = "Certificate already exist in CA.";
@@ -221,16 +222,17 @@ namespace CertificateService.BusinessLogic
         }
 
         /// <summary>
-        /// Matching is by serial number within the current authority, ignoring requests that have
-        /// no certificate.
+        /// Matching is by serial number within the current authority, and by the certificate hash
+        /// when one is given, ignoring requests that have no certificate.
         /// </summary>
-        private bool FindCertificateIdBySerial(string serial)
+        private bool FindCertificateIdBySerial(string serial, byte[] certificateHash)
         {
             Authority ca = this.Current.Authority;
             var query = from request in this.Current.Repository.Requests
                         where request.Authority.AuthorityId == ca.AuthorityId
                         where request.RawCertificate != null
                         where request.SerialNumber == serial
+                        where certificateHash == null || request.CertificateHash == certificateHash
                         select new { id = request.RequestId, cid = request.CompatRequestId };
 
             var ri = query.FirstOrDefault();

@@ -73,13 +73,13 @@ namespace CertificateService.BusinessLogic
 									   select rdn.Oid).OrderBy(x => x).ToArray();
 
 			// Each RDN OID must start with arc 0 or 1 followed by 0-39, or with arc 2 followed by
-			// any number. The dots in the pattern are unescaped, so any character matches there.
+			// any number, the arcs separated by dots.
 			for (int i = 0; i < identifiersRDN.Length; i++)
 			{
 				bool matches = false;
 				try
 				{
-					string pattern = @"\A(?:^(([0-1].(([0-9])|([1-3][0-9])))|(2.[0-9]+))(.[0-9]+)*$)\Z";
+					string pattern = @"\A(?:^(([0-1]\.(([0-9])|([1-3][0-9])))|(2\.[0-9]+))(\.[0-9]+)*$)\Z";
 					var regex = new System.Text.RegularExpressions.Regex(
 								pattern,
 								System.Text.RegularExpressions.RegexOptions.IgnoreCase

@@ -940,8 +940,11 @@ namespace CertificateService.BusinessLogic
             }
             else if (reissueDeltaCrlWhenDeltaDisabled)
             {
-                // несмотря на отключенные разностные CRL, принудительно создаем новый CRL.
-                newDeltaCrl = issuer.CreateDeltaCrl(nextUpdate);
+                // несмотря на отключенные разностные CRL, принудительно создаем новый CRL
+                // (при повторной публикации - берем последний выпущенный).
+                newDeltaCrl = republishExisting
+                    ? mediator.QueryLastCrl(true)
+                    : issuer.CreateDeltaCrl(nextUpdate);
             }
 
             baseCrlOut = newBaseCrl;

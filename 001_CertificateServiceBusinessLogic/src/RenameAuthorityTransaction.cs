@@ -40,9 +40,9 @@ namespace CertificateService.BusinessLogic
             }
 
             // Only the first line of a multi-line common name is replaced; the remaining lines are
-            // kept and rejoined with "\n" rather than Environment.NewLine.
+            // kept. The lines are split and rejoined on "\n", the separator of the name's values.
             string[] lines = authority.BaseName.CommonName.Split(
-                new string[] { Environment.NewLine },
+                new string[] { "\n" },
                 StringSplitOptions.RemoveEmptyEntries);
             lines[0] = newName;
 

@@ -22,8 +22,8 @@ namespace CertificateService.BusinessLogic
  		}
 
 		/// <summary>
-		/// Any exception is swallowed, so one authority with bad settings or scheduler errors does
-		/// not stop restoring tasks for the others.
+		/// Any exception is logged and swallowed, so one authority with bad settings or scheduler
+		/// errors does not stop restoring tasks for the others.
 		/// </summary>
 		private static void TryRestoreTasks(Authority ca, string authority, string certutil2Path)
 		{
@@ -64,8 +64,9 @@ namespace CertificateService.BusinessLogic
                 deltaActualSchedule.Deserialize(caSettings.CrlDeltaPublicationSchedule);
                 scheduler.RenewTask(deltaActualName, simpleName, certutil2Path, deltaActualSchedule, true);
 			}
-			catch
+			catch (System.Exception ex)
 			{
+				Logger.Instance.PulseException("Не удалось восстановить задания публикации CRL", "RestoreCrlPublicationTasksTransaction", authority, ex.Message);
 			}
 		}
     }

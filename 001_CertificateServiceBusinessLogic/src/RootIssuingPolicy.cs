@@ -233,8 +233,8 @@ namespace CertificateService.BusinessLogic
             if (akiEnabled)
             {
                 // The AKI is built from the request key with no issuer name or serial, matching a
-                // self-signed root.
-                X509AuthorityKeyIdentifierExtension akiExtension = new X509AuthorityKeyIdentifierExtension(publicKey, X509SubjectKeyIdentifierHashAlgorithm.CapiSha1, null, null);
+                // self-signed root; its key identifier is hashed as the SKI's, so the two are equal.
+                X509AuthorityKeyIdentifierExtension akiExtension = new X509AuthorityKeyIdentifierExtension(publicKey, X509SubjectKeyIdentifierHashAlgorithm.Sha1, null, null);
                 this.UpdateAndEnableExtension(sp, akiExtension);
             }
         }

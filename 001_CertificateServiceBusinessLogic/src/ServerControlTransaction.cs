@@ -171,9 +171,11 @@ namespace CertificateService.BusinessLogic
         {
             var config = Configured;
             var run = Running;
-            // The base CRL is published when the delta period units or the base schedule change,
-            // or when the scheduler disagrees with the configured schedule.
-            bool publicationPeriodChanged = config.CRLDeltaPeriodUnits != run.CRLDeltaPeriodUnits;
+            // The base CRL is published when the base period, the delta period units or the base
+            // schedule change, or when the scheduler disagrees with the configured schedule.
+            bool publicationPeriodChanged = config.CRLPeriod != run.CRLPeriod ||
+                config.CRLPeriodUnits != run.CRLPeriodUnits ||
+                config.CRLDeltaPeriodUnits != run.CRLDeltaPeriodUnits;
             bool publicationScheduleChanged =
                 config.CrlPublicationTask != run.CrlPublicationTask ||
                 config.CrlPublicationSchedule != run.CrlPublicationSchedule ||

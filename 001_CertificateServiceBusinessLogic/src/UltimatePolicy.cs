@@ -264,8 +264,8 @@ namespace CertificateService.BusinessLogic
                 {
                     // The earlier of the configured end and the clamped end is taken. For example,
                     // a clamped end in 2 years with a 1-year setting gives an end 1 year after the
-                    // key NotBefore.
-                    DateTimeOffset notAfterCorrectedVal = validity.NotAfter < privateKeyNotAfter ? validity.NotAfter : privateKeyNotAfter;
+                    // key NotBefore. With no configured period, the clamped end stands.
+                    DateTimeOffset notAfterCorrectedVal = clientPrivatekeyValidity.UnitCount > 0 && validity.NotAfter < privateKeyNotAfter ? validity.NotAfter : privateKeyNotAfter;
 
                     var newExtension = new X509PrivateKeyUsagePeriodExtension(privateKeyNotBefore, notAfterCorrectedVal, false);
                     sp.SetCertificateExtension(newExtension);

@@ -14,30 +14,35 @@ namespace CertificateService.BusinessLogic
 		/// </summary>
 		private static IUnityContainer container;
 
+        private static readonly object containerLock = new object();
+
         /// <summary>
         /// Контейнер модулей.
         /// </summary>
         public static IUnityContainer Container 
         { 
-            // Lazily built on first access. There is no locking, so concurrent first calls can
-            // each build a container.
+            // Lazily built on first access, under a lock, so concurrent first calls build one
+            // container.
             get
             {
-                if (container == null)
+                lock (containerLock)
                 {
-                    try
+                    if (container == null)
                     {
-                        container = InitializeUnityContainer();
+                        try
+                        {
+                            container = InitializeUnityContainer();
+                        }
+                        catch(Exception ex)
+                        {
+                            string messageInfo = "Не удалось инициализироватьподключаемые модули Unity";
+                            string source = "Unity.InitializeUnityContainer";
+                            Logger.Instance.PulseException(messageInfo, source, string.Empty, ex.Message);
+                            throw;
+                        }
                     }
-                    catch(Exception ex)
-                    {
-                        string messageInfo = "Не удалось инициализироватьподключаемые модули Unity";
-                        string source = "Unity.InitializeUnityContainer";
-                        Logger.Instance.PulseException(messageInfo, source, string.Empty, ex.Message);
-                        throw;
-                    }
+                    return container; 
                 }
-                return container; 
             }
         }
 

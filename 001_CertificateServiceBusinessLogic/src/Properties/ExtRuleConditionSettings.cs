@@ -235,9 +235,9 @@ namespace CertificateService.BusinessLogic.Properties
                     switch (out_operation)
                     {
                         case ExtRuleOperation.Equal:
-                            return ((this.Condition.Contains(nvp.Value) && !string.IsNullOrEmpty(this.Condition)));
+                            return ((this.Condition == nvp.Value && !string.IsNullOrEmpty(this.Condition)));
                         case ExtRuleOperation.NotEqual:
-                            return ((!this.Condition.Contains(nvp.Value) && !string.IsNullOrEmpty(this.Condition)));
+                            return ((this.Condition != nvp.Value && !string.IsNullOrEmpty(this.Condition)));
                         case ExtRuleOperation.Contain:
                             return (!string.IsNullOrEmpty(this.Condition) && nvp.Value.Contains(this.Condition));
                         case ExtRuleOperation.NotContain:
@@ -250,7 +250,10 @@ namespace CertificateService.BusinessLogic.Properties
                 }
             }
 
-            return false;
+            // No configured field in the name: as for an empty name, only a negative operation holds.
+            return out_operation == ExtRuleOperation.NotEqual
+                || out_operation == ExtRuleOperation.NotContain
+                || out_operation == ExtRuleOperation.NotContains;
         }
         
         private static ExtRuleSubject ReadSubject(StringCollection msz)
