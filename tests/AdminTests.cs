@@ -164,7 +164,7 @@ namespace Security.Tests
             Assert.Contains("already exist", Assert.Throws<ArgumentException>(() => Import(ca.Name, false, own.RawData)).Message);
 
             // KraFlags 0 (the default) turns a foreign import into one of this CA's, which fails;
-            // its bit 1 allows foreign imports, whatever other flags are set.
+            // its foreign-import flag (1) allows them, whatever other flags are set.
             Assert.Contains("foreign", Assert.Throws<ArgumentException>(() => Import(ca.Name, true, foreign.RawData)).Message);
             using (var s = CertScriptScope<SetConfigEntryTransaction>.Create(ca.Name))
             {

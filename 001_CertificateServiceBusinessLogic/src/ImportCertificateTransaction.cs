@@ -24,8 +24,8 @@ namespace CertificateService.BusinessLogic
             Authority ca = this.Current.Authority;
 
             var settings = this.Current.Settings;
-            // Foreign import stays possible only while bit 1 of KraFlags is set; without it the
-            // own-issuer path is forced.
+            // Foreign import stays possible only while KraFlags holds the foreign-import flag (1),
+            // whatever other flags it holds; without it the own-issuer path is forced.
             if ((settings.KraFlags & 1) == 0)
             {
                 importForeign = false;
