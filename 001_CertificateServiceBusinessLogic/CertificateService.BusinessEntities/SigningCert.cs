@@ -208,6 +208,19 @@ namespace CertificateService.BusinessEntities
         }
 
         /// <summary>
+        /// True for a key that may sign only its own (self-signed) certificate: its usage has
+        /// CRT_DIGITAL_SIGNATURE but not CRT_CERT_SIGN.
+        /// </summary>
+        public bool IsForSelfSigningOnly
+        {
+            get
+            {
+                return this.KeyUsage.HasFlag(AuthorityKeyUsage.CRT_DIGITAL_SIGNATURE)
+                    && !this.KeyUsage.HasFlag(AuthorityKeyUsage.CRT_CERT_SIGN);
+            }
+        }
+
+        /// <summary>
         /// Loads AuthPerson and its Authority if they are not loaded yet.
         /// </summary>
         public void EnsureAuthPersonAuthorityLoaded()

@@ -87,8 +87,7 @@ namespace CertificateService.BusinessLogic
             {
                 var policyProvider = new InstancePolicyProvider(this.Current.Navigator, this.Current.Repository.GetPki(true));
                 // Ключ, загруженный только для самоподписи, выпускает собственный сертификат ЦС.
-                policyProvider.IsSelfSigning = issuingService.IsReadyForIssuing && issuingService.SigningCert.KeyUsage.HasFlag(CryptoPro.ComTypes.AuthorityKeyUsage.CRT_DIGITAL_SIGNATURE)
-                    && !issuingService.SigningCert.KeyUsage.HasFlag(CryptoPro.ComTypes.AuthorityKeyUsage.CRT_CERT_SIGN);
+                policyProvider.IsSelfSigning = issuingService.IsReadyForIssuing && issuingService.SigningCert.IsForSelfSigningOnly;
                 moduleManager.InitializePolicies(policyProvider);
                 ExitModuleEvents exitEvent = ExecutePolicies(moduleManager, serverPolicy, this.Request, newRequest);
                 // The user count limit is checked after the policies run, so it can overturn their

@@ -85,8 +85,7 @@ namespace CertificateService.BusinessLogic
             bool isSelfSingedCert = false;
             if (this.SigningCert != null)
             {
-                if (this.SigningCert.KeyUsage.Has(AuthorityKeyUsage.CRT_DIGITAL_SIGNATURE)
-                    && !this.SigningCert.KeyUsage.Has(AuthorityKeyUsage.CRT_CERT_SIGN))
+                if (this.SigningCert.IsForSelfSigningOnly)
                 {
                     isSelfSingedCert = true;
                 }
