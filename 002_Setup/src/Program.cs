@@ -82,7 +82,7 @@ namespace Setup
             foreach (var patch in PatchSpecs)
             {
                 // проверяем установлен ли продукт
-                if (!(IsProductInstalled(patch.TargetProductCode, patch.TargetProductVersion)))
+                if (!IsProductInstalled(patch.TargetProductCode, patch.TargetProductVersion))
                     continue;
 
                 //проверяем установлен ли патч
@@ -99,7 +99,7 @@ namespace Setup
                 if (result == MsiError.NoError)
                     MessageBox.Show("Обновление ValdeTra УЦ 2.0 успешно установлено.", "Обновление ValdeTra УЦ 2.0", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else
-                    MessageBox.Show(string.Format("Обновление ValdeTra УЦ 2.0 завершилось неуспешно. Код ошибки: 0x{0:X8}", ((uint)result)), "Обновление ValdeTra УЦ 2.0", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(string.Format("Обновление ValdeTra УЦ 2.0 завершилось неуспешно. Код ошибки: 0x{0:X8}", (uint)result), "Обновление ValdeTra УЦ 2.0", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 // The installer code is returned as the exit code, so 0 means success (a reboot
                 // request included) and any other value is the Windows Installer error.
                 return (int) result;
@@ -138,8 +138,7 @@ namespace Setup
             string patchPath = BuildFullPath(relativePath);
             // A null install package lets Windows Installer find the target products from the
             // patch itself; the null command line adds no properties.
-            MsiError res = MsiApplyPatch(patchPath, null, MsiInstallType.Default, null);
-            return res;
+            return MsiApplyPatch(patchPath, null, MsiInstallType.Default, null);
         }
 
         private static string BuildFullPath(string relativePath)
@@ -148,8 +147,7 @@ namespace Setup
             // launching from elsewhere still finds them.
             Assembly startupAssembly = Assembly.GetEntryAssembly();
             string appFolder = Path.GetDirectoryName(startupAssembly.Location);
-            string fullPath = Path.Combine(appFolder, relativePath);
-            return fullPath;
+            return Path.Combine(appFolder, relativePath);
         }
 
         /// <summary>
