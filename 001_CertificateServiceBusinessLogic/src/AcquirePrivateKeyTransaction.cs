@@ -163,8 +163,8 @@ namespace CertificateService.BusinessLogic
         {
             // The raw certificate bytes serve as the lookup key for the registration, so the same
             // certificate always maps to the same registration.
-            byte[] containerHash = sc.SstCertificate.X509Certificate.RawData;
-            int regId = client.KeyService.FindRegistrationId(containerHash);
+            byte[] rawCertificate = sc.SstCertificate.X509Certificate.RawData;
+            int regId = client.KeyService.FindRegistrationId(rawCertificate);
 
             // A negative id means not registered.
             if (regId >= 0)
@@ -184,7 +184,7 @@ namespace CertificateService.BusinessLogic
 
             // Регистрация существующего ключа, использование ключа.
             regId = client.KeyService.Register(
-                containerHash,
+                rawCertificate,
                 cspParams.KeyContainerName,
                 cspParams.ProviderName,
                 cspParams.ProviderType,
@@ -327,16 +327,16 @@ namespace CertificateService.BusinessLogic
                     X509PrivateKeyUsagePeriodExtension pkuEx =
                         new X509PrivateKeyUsagePeriodExtension(extension, extension.Critical);
 
-                    DateTimeOffset utcNowAlias = DateTimeOffset.UtcNow;
+                    DateTimeOffset utcNow = DateTimeOffset.UtcNow;
 
                     // Закрытый ключ вступит в действие после начала срока действия
-                    if (pkuEx.NotBefore.HasValue && pkuEx.NotBefore > utcNowAlias)
+                    if (pkuEx.NotBefore.HasValue && pkuEx.NotBefore > utcNow)
                     {
                         throw new System.InvalidOperationException("Срок действия закрытого ключа еще наступил");
                     }
 
                     // An open-ended NotAfter, or a current time before it, passes.
-                    if (!pkuEx.NotAfter.HasValue || utcNowAlias < pkuEx.NotAfter)
+                    if (!pkuEx.NotAfter.HasValue || utcNow < pkuEx.NotAfter)
                     {
                         return true;
                     }

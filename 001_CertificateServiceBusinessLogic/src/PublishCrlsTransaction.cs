@@ -305,8 +305,8 @@ namespace CertificateService.BusinessLogic
 
             public Collection<IRevokedCertificateRow> QueryRevokedCertificateList(bool delta)
             {
-                const int dbDispositionIssued = 20;
-                const int dbDispositionRevoked = 21;
+                const int dbDispositionIssued = (int)DBDispositionId.Issued;
+                const int dbDispositionRevoked = (int)DBDispositionId.Revoked;
 
                 DateTimeOffset? oldestUnexpiredBaseCrlThisUpdate = null;
                 if (delta)
@@ -378,13 +378,13 @@ namespace CertificateService.BusinessLogic
                 Authority ca = current.Authority;
                 // Picks the lowest-numbered base CRL (MinBase 0) whose NextUpdate has not passed
                 // the fixed current time. Returns null when none is valid.
-                var terribleQb = from crl in repository.Crls
+                var query = from crl in repository.Crls
                                  where crl.Authority.AuthorityId == ca.AuthorityId &&
                                          crl.SigningCert.SigningCertId == signingCert.SigningCertId &&
                                          crl.NextUpdate >= currentTime && crl.MinBase == 0
                                  orderby crl.Number
                                  select crl;
-                var crlRow = terribleQb.FirstOrDefault();
+                var crlRow = query.FirstOrDefault();
 
                 if (crlRow == null)
                 {
@@ -405,12 +405,12 @@ namespace CertificateService.BusinessLogic
             {
                 CertificateServiceRepository repository = current.Repository;
                 Authority ca = current.Authority;
-                var terribleQb = from crl in repository.Crls
+                var query = from crl in repository.Crls
                                  where crl.Authority.AuthorityId == ca.AuthorityId && crl.SigningCert.SigningCertId == signingCert.SigningCertId &&
                                        (crl.MinBase == 0) == !delta
                                  orderby crl.Number descending
                                  select crl;
-                var crlRow = terribleQb.FirstOrDefault();
+                var crlRow = query.FirstOrDefault();
 
                 if (crlRow == null)
                 {
@@ -434,8 +434,7 @@ namespace CertificateService.BusinessLogic
                 // Example: at 10:00, with the next scheduled run at 16:00, the validity period is
                 // 6 hours.
                 DateTimeOffset nextUpdate = nextUpdateStrategy.GetNextUpdate(referenceTime, delta);
-                TimeSpan validityPeriod = nextUpdate - referenceTime;
-                return validityPeriod;
+                return nextUpdate - referenceTime;
             }
 
             public TimeSpan QueryCrlOverlapPeriod(bool delta)
@@ -509,9 +508,7 @@ namespace CertificateService.BusinessLogic
                 var urlPatternCollection = new UrlPatternCollection(settings.CRLPublicationURLs);
 
                 var patternSubstitute = new UrlPatternSubstitute(serverPolicy, true);
-                StringCollection idpEntryList =
-                    patternSubstitute.Substitute(urlPatternCollection[UrlPrefix.CertIssuedIdpEntry]);
-                return idpEntryList;
+                return patternSubstitute.Substitute(urlPatternCollection[UrlPrefix.CertIssuedIdpEntry]);
             }
 
             public StringCollection QueryFreshestCrlEntryList()
@@ -520,9 +517,7 @@ namespace CertificateService.BusinessLogic
                 var urlPatternCollection = new UrlPatternCollection(settings.CRLPublicationURLs);
 
                 var patternSubstitute = new UrlPatternSubstitute(serverPolicy, true, true);
-                StringCollection freshestCrlEntryList =
-                    patternSubstitute.Substitute(urlPatternCollection[UrlPrefix.FreshestCrlEntry]);
-                return freshestCrlEntryList;
+                return patternSubstitute.Substitute(urlPatternCollection[UrlPrefix.FreshestCrlEntry]);
             }
 
             public int QueryCAVersion()
@@ -540,8 +535,7 @@ namespace CertificateService.BusinessLogic
                     delta
                         ? urlPatternCollection[UrlPrefix.DeltaCrlEntry]
                         : urlPatternCollection[UrlPrefix.CertIssuedCrlEntry];
-                StringCollection result = patternSubstitute.Substitute(urls);
-                return result;
+                return patternSubstitute.Substitute(urls);
             }
 
             public byte[] SignAndEncode(byte[] encodedToBeSigned)
@@ -715,24 +709,24 @@ namespace CertificateService.BusinessLogic
             // Transaction.Current must not be null here.
             if (Transaction.Current.IsolationLevel != IsolationLevel.Snapshot)
             {
-                string exceptionMessage = ("Выпуск CRL должен производится с уровнем изоляции SNAPSHOT");
+                string exceptionMessage = "Выпуск CRL должен производится с уровнем изоляции SNAPSHOT";
                 Logger.Instance.PulseCrlCreationError(this.Current.AuthorityName, exceptionMessage);
                 throw new InvalidOperationException(exceptionMessage);
             }
 
-            for (int a = 0; a < signingCertCount; a++)
+            for (int i = 0; i < signingCertCount; i++)
             {
-                if (!certVersionId.HasValue || certVersionId.Value == a)
+                if (!certVersionId.HasValue || certVersionId.Value == i)
                 {
-                    SigningCert sc = repository.GetSigningCert(caData.AuthorityId, a);
+                    SigningCert sc = repository.GetSigningCert(caData.AuthorityId, i);
                     if (sc != null)
                     {
-                        mediators[a] = new CrlIssuerInstanceMediator(Current, start, firstCrlNumber, true,
+                        mediators[i] = new CrlIssuerInstanceMediator(Current, start, firstCrlNumber, true,
                                                                      nextUpdateStrategy, sc);
-                        IssueCrlBySigningCert(sc, mediators[a], createBaseCrl, createDeltaCrl, republishExisting,
-                                              nextUpdate, out baseCrls[a], out deltaCrls[a]);
-                        string uniqueKi = sc.CertRevision.KeyIndex.ToString(CultureInfo.InvariantCulture);
-                        Logger.Instance.PutLogParam(LogParam.KeyIndex, uniqueKi);
+                        IssueCrlBySigningCert(sc, mediators[i], createBaseCrl, createDeltaCrl, republishExisting,
+                                              nextUpdate, out baseCrls[i], out deltaCrls[i]);
+                        string keyIndex = sc.CertRevision.KeyIndex.ToString(CultureInfo.InvariantCulture);
+                        Logger.Instance.PutLogParam(LogParam.KeyIndex, keyIndex);
                     }
                 }
             }
@@ -744,19 +738,19 @@ namespace CertificateService.BusinessLogic
                 Current.Transaction.Save();
             }
 
-            for (int a = 0; a < signingCertCount; a++)
+            for (int i = 0; i < signingCertCount; i++)
             {
-                if (!certVersionId.HasValue || certVersionId.Value == a)
+                if (!certVersionId.HasValue || certVersionId.Value == i)
                 {
                     // Each base is propagated before its delta, because the delta checks the
                     // base's file-copy error flag.
-                    if (baseCrls[a] != null)
+                    if (baseCrls[i] != null)
                     {
-                        PropagateCrl(mediators[a], baseCrls[a], null);
+                        PropagateCrl(mediators[i], baseCrls[i], null);
                     }
-                    if (deltaCrls[a] != null)
+                    if (deltaCrls[i] != null)
                     {
-                        PropagateCrl(mediators[a], deltaCrls[a], baseCrls[a]);
+                        PropagateCrl(mediators[i], deltaCrls[i], baseCrls[i]);
                     }
                 }
             }
@@ -826,8 +820,8 @@ namespace CertificateService.BusinessLogic
             IssueCrlBySigningCert(sc, mediator, isBasePublished, isDeltaPublished, false, null, out baseCrl, out deltaCrl);
             Current.Transaction.Save();
 
-            var uniqueKi = sc.CertRevision.KeyIndex.ToString(CultureInfo.InvariantCulture);
-            Logger.Instance.PutLogParam(LogParam.KeyIndex, uniqueKi);
+            var keyIndex = sc.CertRevision.KeyIndex.ToString(CultureInfo.InvariantCulture);
+            Logger.Instance.PutLogParam(LogParam.KeyIndex, keyIndex);
 
             if (baseCrl != null)
             {
@@ -894,7 +888,7 @@ namespace CertificateService.BusinessLogic
 
             // Re-check acceptability to account for existing technician's keys.
             bool isPrivateKeyAcquiredForCrlIssuing =
-                sc.IsAcceptableFor(AuthorityKeyUsage.CanIssueCertificates) &&
+                sc.IsAcceptableFor(AuthorityKeyUsage.CrlSigning) &&
                 AuthorityPrivateKeyStatusTransaction.IsPrivateKeyAcquiredForCrlIssuing(sc);
 
             // When the key can't be used, nothing is issued and both outputs are null. Callers
@@ -972,7 +966,7 @@ namespace CertificateService.BusinessLogic
                 // locations.
                 crl.PublishInfo |= CrlPublishIndications.CR_PUB_PUBLISHERROR;
                 UpdatePublishError(crl, Marshal.GetHRForException(ex),
-                                   ("хранилище сертификатов"), delta);
+                                   "хранилище сертификатов", delta);
             }
         }
 
@@ -986,24 +980,24 @@ namespace CertificateService.BusinessLogic
 
             if (String.IsNullOrEmpty(crl.PublishError))
             {
-                crl.PublishError = ("Опубликовано ") + Thread.CurrentPrincipal.Identity.Name;
+                crl.PublishError = "Опубликовано " + Thread.CurrentPrincipal.Identity.Name;
             }
 
             var errorSb = new StringBuilder();
             // Each failure adds one line with the location and the HRESULT as 8 hex digits, for
             // example 0x80004004.
-            errorSb.AppendFormat(("{0}Публикация по адресу: {1} завершилась с ошибкой 0x{2:x8}\n"),
+            errorSb.AppendFormat("{0}Публикация по адресу: {1} завершилась с ошибкой 0x{2:x8}\n",
                         crl.PublishError, location, hr);
             crl.PublishError = errorSb.ToString();
-            string uniqueKi = Logger.Instance.GetLogParam(LogParam.KeyIndex);
+            string keyIndex = Logger.Instance.GetLogParam(LogParam.KeyIndex);
 
             if (!delta)
             {
-                Logger.Instance.PulseBaseCrlPublicationError(uniqueKi, location, crl.PublishError, String.Empty, String.Empty, String.Empty);
+                Logger.Instance.PulseBaseCrlPublicationError(keyIndex, location, crl.PublishError, String.Empty, String.Empty, String.Empty);
             }
             else
             {
-                Logger.Instance.PulseDeltaCrlPublicationError(uniqueKi, location, crl.PublishError, String.Empty, String.Empty, String.Empty);
+                Logger.Instance.PulseDeltaCrlPublicationError(keyIndex, location, crl.PublishError, String.Empty, String.Empty, String.Empty);
             }
         }
 
@@ -1059,9 +1053,9 @@ namespace CertificateService.BusinessLogic
             long filetime = value.ToFileTime();
             byte* bits = (byte*)&filetime;
             var result = new byte[8];
-            for (int a = 0; a < sizeof(long); a++)
+            for (int i = 0; i < sizeof(long); i++)
             {
-                result[a] = *(bits + a);
+                result[i] = *(bits + i);
             }
 
             return result;
@@ -1072,14 +1066,14 @@ namespace CertificateService.BusinessLogic
             Guard.IsNotNullOrEmpty(crlPubTaskName, "crlPubTaskName");
             Guard.IsNotNullOrEmpty(crlDeltaPubTaskName, "crlDeltaPubTaskName");
 
-            using (var clnt = new KeySrvClient())
+            using (var client = new KeySrvClient())
             {
-                string sch = clnt.KeyService.RetrieveSchedule(crlPubTaskName);
-                string deltaSch = clnt.KeyService.RetrieveSchedule(crlDeltaPubTaskName);
+                string sch = client.KeyService.RetrieveSchedule(crlPubTaskName);
+                string deltaSch = client.KeyService.RetrieveSchedule(crlDeltaPubTaskName);
 
                 if (string.IsNullOrEmpty(sch) || string.IsNullOrEmpty(deltaSch))
                 {
-                    var exceptionMessage = ("В планировщике Windows отсутствуют задачи изготовления списков отзывов");
+                    var exceptionMessage = "В планировщике Windows отсутствуют задачи изготовления списков отзывов";
                     throw new InvalidOperationException(exceptionMessage);
                 }
 
@@ -1103,14 +1097,14 @@ namespace CertificateService.BusinessLogic
             var rep = Current.Repository;
             var ca = Current.Authority;
 
-            for (int a = 0; a < signingCertCount; a++)
+            for (int i = 0; i < signingCertCount; i++)
             {
-                if (!certVersionId.HasValue || certVersionId.Value == a)
+                if (!certVersionId.HasValue || certVersionId.Value == i)
                 {
-                    SigningCert sc = rep.GetSigningCert(ca.AuthorityId, a);
+                    SigningCert sc = rep.GetSigningCert(ca.AuthorityId, i);
                     if (sc != null)
                     {
-                        if (sc.IsAcceptableFor(AuthorityKeyUsage.CanIssueCertificates))
+                        if (sc.IsAcceptableFor(AuthorityKeyUsage.CrlSigning))
                         {
                             if (!AuthorityPrivateKeyStatusTransaction.IsPrivateKeyAcquiredForCrlIssuing(sc))
                             {
@@ -1118,14 +1112,14 @@ namespace CertificateService.BusinessLogic
                                 if (!isLoaded)
                                 {
                                     string status
-                                        = String.Format(("Изготовление CRL невозможно, поскольку не загружены все предназначенные для изготовления CRL ключи Администраторов ЦС {0}."), Current.AuthorityName);
+                                        = String.Format("Изготовление CRL невозможно, поскольку не загружены все предназначенные для изготовления CRL ключи Администраторов ЦС {0}.", Current.AuthorityName);
                                     throw new InvalidOperationException(status);
                                 }
                             }
                         }
-                        else if (sc.IsAcceptableFor(AuthorityKeyUsage.CanApproveRequests))
+                        else if (sc.IsAcceptableFor(AuthorityKeyUsage.CertificateSigning))
                         {
-                            string status = String.Format(("Существует ключ ЦС {0}, на котором разрешен выпуск сертификатов, но не разрешен выпуск CRL."), Current.AuthorityName);
+                            string status = String.Format("Существует ключ ЦС {0}, на котором разрешен выпуск сертификатов, но не разрешен выпуск CRL.", Current.AuthorityName);
                             throw new InvalidOperationException(status);
                         }
                     }
@@ -1146,7 +1140,7 @@ namespace CertificateService.BusinessLogic
                 crl.PublishError += "\n";
             }
 
-            crl.PublishError = crl.PublishError + ("Опубликовано ") + Thread.CurrentPrincipal.Identity.Name;
+            crl.PublishError = crl.PublishError + "Опубликовано " + Thread.CurrentPrincipal.Identity.Name;
 
             bool delta = crl.MinBase != 0;
 

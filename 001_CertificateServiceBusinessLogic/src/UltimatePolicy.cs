@@ -61,9 +61,9 @@ namespace CertificateService.BusinessLogic
         /// </summary>
         public override void Initialize(IConfigEntryNavigator navigator, Pki pkiPolicy)
         {
-            var s = DefaultPoliciesSettings.GetSettings(navigator);
-            this.dispositionBehaviourCa = (RegRequestDisposition)s.CARequestDisposition;
-            this.editFlags = s.EditFlags;
+            var settings = DefaultPoliciesSettings.GetSettings(navigator);
+            this.dispositionBehaviourCa = (RegRequestDisposition)settings.CARequestDisposition;
+            this.editFlags = settings.EditFlags;
         }
 
         /// <summary>
@@ -101,21 +101,21 @@ namespace CertificateService.BusinessLogic
         /// Every mapping pair is rejected if either side is anyPolicy, and every issuer domain must
         /// appear among the certificate policies. A pair list with no entries passes.
         /// </summary>
-        private static void CheckCertificatePoliciesExtension(X509PolicyMappingsExtension pm,
-                                                              X509CertificatePoliciesExtension p)
+        private static void CheckCertificatePoliciesExtension(X509PolicyMappingsExtension policyMappings,
+                                                              X509CertificatePoliciesExtension certificatePolicies)
         {
             String messageErr;
-            const String ojidAnyPolicy = "2.5.29.32.0"; //anyPolicy
+            const String anyPolicyOid = "2.5.29.32.0"; //anyPolicy
 
-            foreach (var d in pm.PoliciesMap)
+            foreach (var mapping in policyMappings.PoliciesMap)
             {
-                if (d.Key.Value == ojidAnyPolicy)
+                if (mapping.Key.Value == anyPolicyOid)
                 {
                     messageErr = @"Значение ""Домен поставщика"" в расширении ""Сопоставления политики"" запроса на сертификат определено как ""anyPolicy"".";
                     throw new InvalidOperationException(messageErr);
                 }
 
-                if (d.Value.Value == ojidAnyPolicy)
+                if (mapping.Value.Value == anyPolicyOid)
                 {
                     messageErr = @"Значение ""Домен субъекта"" в расширении ""Сопоставления политики"" запроса на сертификат определено как ""anyPolicy"".";
                     throw new InvalidOperationException(messageErr);
@@ -123,11 +123,11 @@ namespace CertificateService.BusinessLogic
 
                 // проверить расширение сертификата на содержание домена исходя из пар политик из расширения PolicyMapping
                 bool policyFound = false;
-                foreach (var policyInfo in p.PolicyInfos)
+                foreach (var policyInfo in certificatePolicies.PolicyInfos)
                 {
                     // Only the issuer domain (the key) is looked up, so a subject domain missing
                     // from the certificate policies is still accepted.
-                    if (string.Equals(policyInfo.PolicyIdentifier.Value, d.Key.Value, StringComparison.Ordinal))
+                    if (string.Equals(policyInfo.PolicyIdentifier.Value, mapping.Key.Value, StringComparison.Ordinal))
                     {
                         policyFound = true;
                         break;
@@ -325,7 +325,7 @@ namespace CertificateService.BusinessLogic
 
                 // Marks the rewritten extension as set by the request policy rather than the
                 // requester.
-                changedExtension.Origin = ExtensionOrigin.OerRequestPolicy;
+                changedExtension.Origin = ExtensionOrigin.RequestPolicy;
 
                 var requestId = sp.GetRequestProperty("RequestID");
 
@@ -338,10 +338,10 @@ namespace CertificateService.BusinessLogic
 
                 var extensionOid = newKeyUsage.Oid.Value;
 
-                var formattedString1 = Enum.Format(typeof(X509KeyUsageFlags), subordinateCAUsage, "g");
+                var keyUsagesText = Enum.Format(typeof(X509KeyUsageFlags), subordinateCAUsage, "g");
 
                 var messageDetail = string.Format(CultureInfo.CurrentCulture, messageInfo, extensionOid, requestId,
-                                                  formattedString1);
+                                                  keyUsagesText);
 
                 Logger.Instance.PulsePolicyLogMessage(this.Description, messageDetail);
             }
@@ -380,7 +380,7 @@ namespace CertificateService.BusinessLogic
                 return;
 
             // сопоставления политики в запросе
-            var policyMapCollection = new AsnEncodedData("2.5.29.33", policyMapping.RawData);
+            var policyMapCollection = new AsnEncodedData(X509Common.OID_X509V3_CERT_POLICY_MAPPINGS, policyMapping.RawData);
             var policyMap = new X509PolicyMappingsExtension(policyMapCollection, false);
 
             // политика в запросе
@@ -417,30 +417,30 @@ namespace CertificateService.BusinessLogic
         private VerifyRequestDisposition GetRequestDisposition(IServerPolicy sp, bool newRequest, bool isCA, bool isRootCA)
         {
             // Проверка корректности аттрибутов субъекта
-            var _RawName = (byte[])sp.GetCertificateProperty("RawName");
+            var rawName = (byte[])sp.GetCertificateProperty("RawName");
             // Each subject attribute is validated. The first bad one rejects the request, with a
             // reason for the three known failure kinds.
-            if (_RawName != null)
+            if (rawName != null)
             {
-                var _CheckName = !PkiServiceState.ReadDisableQualCertAttrsCheck();
-                var _CheckFormat = !PkiServiceState.ReadDisableRfc5280CertAttrsCheck();
-                var decoder = new CryptoPro.CertEncode.DistinguishedNameDecoder(new X500DistinguishedName(_RawName));
+                var checkName = !PkiServiceState.ReadDisableQualCertAttrsCheck();
+                var checkFormat = !PkiServiceState.ReadDisableRfc5280CertAttrsCheck();
+                var decoder = new CryptoPro.CertEncode.DistinguishedNameDecoder(new X500DistinguishedName(rawName));
                 foreach (var pair in decoder.SelectMany(x => x))
                 {
-                    var _Result = CryptoPro.Configuration.AttrValidation.Validate(pair.Key, pair.Value, _CheckName, _CheckFormat);
-                    if (_Result != AttrValidationResult.OK)
+                    var result = CryptoPro.Configuration.AttrValidation.Validate(pair.Key, pair.Value, checkName, checkFormat);
+                    if (result != AttrValidationResult.OK)
                     {
-                        var _LimitDescription = string.Empty;
-                        if (_Result == AttrValidationResult.BadLength)
-                            _LimitDescription = string.Format("поле '{0}' имеет неверную длину", pair.Key);
-                        else if (_Result == AttrValidationResult.BadNotNumber)
-                            _LimitDescription = string.Format("поле '{0}' должно содержать только цифры", pair.Key);
-                        else if (_Result == AttrValidationResult.BadNotLatinCapital)
-                            _LimitDescription = string.Format("поле '{0}' должно содержать только латинские буквы в верхнем регистре", pair.Key);
+                        var limitDescription = string.Empty;
+                        if (result == AttrValidationResult.BadLength)
+                            limitDescription = string.Format("поле '{0}' имеет неверную длину", pair.Key);
+                        else if (result == AttrValidationResult.BadNotNumber)
+                            limitDescription = string.Format("поле '{0}' должно содержать только цифры", pair.Key);
+                        else if (result == AttrValidationResult.BadNotLatinCapital)
+                            limitDescription = string.Format("поле '{0}' должно содержать только латинские буквы в верхнем регистре", pair.Key);
 
                         var requestId = sp.GetRequestProperty("RequestID");
                         const string messageInfo = "Запрос ({0}) отклонён, поскольку {1}.";
-                        string messageDetail = string.Format(messageInfo, requestId, _LimitDescription);
+                        string messageDetail = string.Format(messageInfo, requestId, limitDescription);
                         Logger.Instance.PulsePolicyLogMessage(Description, messageDetail);
                         return VerifyRequestDisposition.Fail;
                     }
@@ -450,8 +450,8 @@ namespace CertificateService.BusinessLogic
 			// проверка алгоритмов сертификата
 			if (PkiServiceState.ReadCSPPolicy() == CSPPolicy.GOST)
 			{
-				var _AlgOid = (string)sp.GetCertificateProperty("PublicKeyAlgorithm");
-				if (!string.Equals(_AlgOid, "1.2.643.2.2.19", StringComparison.Ordinal) && !string.Equals(_AlgOid, "1.2.643.7.1.1.1.1", StringComparison.Ordinal) && !string.Equals(_AlgOid, "1.2.643.7.1.1.1.2", StringComparison.Ordinal))
+				var algorithmOid = (string)sp.GetCertificateProperty("PublicKeyAlgorithm");
+				if (!string.Equals(algorithmOid, "1.2.643.2.2.19", StringComparison.Ordinal) && !string.Equals(algorithmOid, "1.2.643.7.1.1.1.1", StringComparison.Ordinal) && !string.Equals(algorithmOid, "1.2.643.7.1.1.1.2", StringComparison.Ordinal))
 				{
 					var requestId = sp.GetRequestProperty("RequestID");
 					const string messageInfo = "Запрос ({0}) отклонён, поскольку он содержит недопустимый алгоритм ключа.";
@@ -464,13 +464,13 @@ namespace CertificateService.BusinessLogic
 			// Запрос с алгоритмом ГОСТ 2001 не подписывается ключом ЦС ГОСТ 2012 и наоборот.
 			if (PkiServiceState.ReadDisableGostCspConformityCheck() == false)
 			{
-			    var _Algorithm = (String) sp.GetCertificateProperty("PublicKeyAlgorithm");
+			    var algorithm = (String) sp.GetCertificateProperty("PublicKeyAlgorithm");
                 // Compares the request key algorithm with the signing CA certificate key. Mixing
                 // the 2001 and 2012 families fails; other algorithms pass this check.
                 var signCert = ExtensionGetIssuerCertificate.GetSigningCert(sp);
                 var caAlgorithm = signCert.PublicKey.Oid.Value;
 
-                if (IsGost2001(_Algorithm))
+                if (IsGost2001(algorithm))
                 {
                     if (IsGost2012(caAlgorithm))
                     {
@@ -481,7 +481,7 @@ namespace CertificateService.BusinessLogic
                         return VerifyRequestDisposition.Fail;
                     }
                 }
-                else if (IsGost2012(_Algorithm) && IsGost2001(caAlgorithm))
+                else if (IsGost2012(algorithm) && IsGost2001(caAlgorithm))
                 {
                     var requestId = sp.GetRequestProperty("RequestID");
                     const string messageInfo = "Запрос ({0}) отклонён, поскольку сертификат с алгоритмом открытого ключа ГОСТ Р 34.10-2012 не может быть подписан сертификатом ЦС с алгоритмом открытого ключа ГОСТ Р 34.10-2001.";
@@ -590,9 +590,7 @@ namespace CertificateService.BusinessLogic
 
             var ekuExtension = new X509EnhancedKeyUsageExtension2(enhancedKeyUsage, enhancedKeyUsage.Critical);
 
-            var flag = ekuExtension.EnhancedKeyUsages.Cast<Oid>().Any(o => o.Value == "1.2.643.2.2.34.2");
-
-            return flag;
+            return ekuExtension.EnhancedKeyUsages.Cast<Oid>().Any(o => o.Value == "1.2.643.2.2.34.2");
         }
 
         private void CheckEkuNotEmpty(IServerPolicy sp)

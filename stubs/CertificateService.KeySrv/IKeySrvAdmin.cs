@@ -9,11 +9,11 @@ namespace CertificateService.KeySrv
     public interface IKeySrvAdmin
     {
         void AcquirePrivateKey(int registrationId, string pin);
-        int FindRegistrationId(byte[] containerHash);
-        int FindRegistrationIdByThumbprint(string thumbprint, bool flag, int keyUsageFlags);
+        int FindRegistrationId(byte[] rawCertificate);
+        int FindRegistrationIdByThumbprint(string thumbprint, bool acquiredOnly, int keyUsageFlags);
         void InstallCrlToStore(byte[] rawCrl);
         bool PrivateKeyAcquired(int registrationId);
-        int Register(byte[] containerHash, string keyContainerName, string providerName, int providerType, bool machineKeySet, int hashAlgorithm);
+        int Register(byte[] rawCertificate, string keyContainerName, string providerName, int providerType, bool machineKeySet, int hashAlgorithm);
         void ReleasePrivateKey(int registrationId);
         string RetrieveSchedule(string taskName);
         byte[] SignAndEncode(int registrationId, byte[] encodedTbs);

@@ -53,11 +53,11 @@ namespace CertificateService.KeySrv
             get { return instance; }
         }
 
-        public int Register(byte[] containerHash, string keyContainerName, string providerName, int providerType, bool machineKeySet, int hashAlgorithm)
+        public int Register(byte[] rawCertificate, string keyContainerName, string providerName, int providerType, bool machineKeySet, int hashAlgorithm)
         {
-            if (containerHash == null || containerHash.Length == 0)
+            if (rawCertificate == null || rawCertificate.Length == 0)
             {
-                throw new ArgumentNullException("containerHash");
+                throw new ArgumentNullException("rawCertificate");
             }
 
             if (string.IsNullOrEmpty(keyContainerName))
@@ -65,10 +65,10 @@ namespace CertificateService.KeySrv
                 throw new ArgumentNullException("keyContainerName");
             }
 
-            var certificate = new X509Certificate2(containerHash);
+            var certificate = new X509Certificate2(rawCertificate);
             lock (this.registrations)
             {
-                int registrationId = this.FindRegistrationId(containerHash);
+                int registrationId = this.FindRegistrationId(rawCertificate);
                 if (registrationId >= 0)
                 {
                     return registrationId;
@@ -87,24 +87,24 @@ namespace CertificateService.KeySrv
             }
         }
 
-        public int FindRegistrationId(byte[] containerHash)
+        public int FindRegistrationId(byte[] rawCertificate)
         {
-            if (containerHash == null)
+            if (rawCertificate == null)
             {
-                throw new ArgumentNullException("containerHash");
+                throw new ArgumentNullException("rawCertificate");
             }
 
             lock (this.registrations)
             {
-                return this.registrations.FindIndex(r => r.Certificate.RawData.SequenceEqual(containerHash));
+                return this.registrations.FindIndex(r => r.Certificate.RawData.SequenceEqual(rawCertificate));
             }
         }
 
         /// <summary>
         /// A registration of the certificate whose usage shares a bit with keyUsageFlags; with
-        /// flag set, only one whose key is acquired.
+        /// acquiredOnly set, only one whose key is acquired.
         /// </summary>
-        public int FindRegistrationIdByThumbprint(string thumbprint, bool flag, int keyUsageFlags)
+        public int FindRegistrationIdByThumbprint(string thumbprint, bool acquiredOnly, int keyUsageFlags)
         {
             if (string.IsNullOrEmpty(thumbprint))
             {
@@ -116,7 +116,7 @@ namespace CertificateService.KeySrv
                 return this.registrations.FindIndex(r =>
                     string.Equals(r.Certificate.Thumbprint, thumbprint, StringComparison.OrdinalIgnoreCase)
                     && (r.KeyUsage & keyUsageFlags) != 0
-                    && (!flag || r.Key != null));
+                    && (!acquiredOnly || r.Key != null));
             }
         }
 

@@ -19,14 +19,12 @@ namespace CryptoPro.ComTypes
         Certificate = CertificateSigning,
         CertSign = CertificateSigning,
         CRT_CERT_SIGN = CertificateSigning,
-        CanApproveRequests = CertificateSigning,
 
         /// <summary>The key signs CRLs.</summary>
         CrlSigning = 0x2,
         Crl = CrlSigning,
         RevocationListSign = CrlSigning,
         CRT_CRL_SIGN = CrlSigning,
-        CanIssueCertificates = CrlSigning,
 
         /// <summary>
         /// The key may sign only its own (self-signed) certificate: a new key of a renewal

@@ -19,6 +19,6 @@ namespace CryptoPro.Configuration
         Server = 0x40000,
 
         /// <summary>Rewritten by the request policy (UltimatePolicy, key usage of a CA certificate).</summary>
-        OerRequestPolicy = 0x80000,
+        RequestPolicy = 0x80000,
     }
 }

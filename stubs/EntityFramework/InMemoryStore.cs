@@ -109,13 +109,13 @@ namespace System.Data.Objects
         private sealed class Enlistment : IEnlistmentNotification
         {
             private readonly InMemoryStore store;
-            private readonly string transaction;
+            private readonly string transactionId;
             private readonly Dictionary<Type, Dictionary<object, Dictionary<string, object>>> before;
 
-            public Enlistment(InMemoryStore store, string transaction, Dictionary<Type, Dictionary<object, Dictionary<string, object>>> before)
+            public Enlistment(InMemoryStore store, string transactionId, Dictionary<Type, Dictionary<object, Dictionary<string, object>>> before)
             {
                 this.store = store;
-                this.transaction = transaction;
+                this.transactionId = transactionId;
                 this.before = before;
             }
 
@@ -148,7 +148,7 @@ namespace System.Data.Objects
                 {
                     if (restore)
                         this.store.Restore(this.before);
-                    this.store.enlisted.Remove(this.transaction);
+                    this.store.enlisted.Remove(this.transactionId);
                 }
             }
         }
