@@ -93,9 +93,9 @@ namespace CertificateService.BusinessLogic
             // The log line names the request by its RequestID so the change can be traced.
             object requestId = sp.GetRequestProperty("RequestID");
             const string key = "2.5.29.35";
-            const string format1 = "Удалена информация об издателе или его серийном номере в расширении \"{0}\" запроса {1}";
-            string format = string.Format(System.Globalization.CultureInfo.CurrentCulture, format1, key, requestId);
-            Logger.Instance.PulsePolicyLogMessage(Description, format);
+            const string format = "Удалена информация об издателе или его серийном номере в расширении \"{0}\" запроса {1}";
+            string message = string.Format(System.Globalization.CultureInfo.CurrentCulture, format, key, requestId);
+            Logger.Instance.PulsePolicyLogMessage(Description, message);
 
             return VerifyRequestDisposition.VR_INSTANT_OK;
         }

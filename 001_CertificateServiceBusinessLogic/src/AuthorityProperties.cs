@@ -118,11 +118,11 @@ namespace CertificateService.BusinessLogic
                 return this.staticEnvironments[propertyName];
             else
             {
-                int? indexTmp;
-                name = SplitIndex(propertyName, out indexTmp);
+                int? parsedIndex;
+                name = SplitIndex(propertyName, out parsedIndex);
                 // With no valid index, the certificate and revocation list properties use the
                 // signing certificate version this object was built for, and the others use 0.
-                index = indexTmp == null ? this.GetDefaultIndex(name) : indexTmp.GetValueOrDefault();      
+                index = parsedIndex == null ? this.GetDefaultIndex(name) : parsedIndex.GetValueOrDefault();      
             }
 
             return this.Get(name, index);
@@ -134,15 +134,15 @@ namespace CertificateService.BusinessLogic
         /// </summary>
         private static string SplitIndex(string propertyName, out int? index)
         {
-            int index_ = propertyName.IndexOf('.', 0);
-            if (index_ <= 0)
+            int dotIndex = propertyName.IndexOf('.', 0);
+            if (dotIndex <= 0)
             {
                 index = null;
                 return propertyName;
             }
 
-            string name = propertyName.Substring(0, index_);
-            string idxString = propertyName.Remove(0, index_ + 1);
+            string name = propertyName.Substring(0, dotIndex);
+            string idxString = propertyName.Remove(0, dotIndex + 1);
 
             uint idx;
             if (uint.TryParse(idxString, out idx))
@@ -207,8 +207,7 @@ namespace CertificateService.BusinessLogic
             char[] separators = new char[] { '\n', '\r' };
             // Keeps only the first line: "Ivan\r\nAdmin" gives "Ivan". A name made only of line
             // breaks leaves an empty array, so indexing [0] throws.
-            string substring = displayName.Split(separators, StringSplitOptions.RemoveEmptyEntries)[0];
-            return substring;
+            return displayName.Split(separators, StringSplitOptions.RemoveEmptyEntries)[0];
         }
 
         // Количество сертификатов

@@ -136,11 +136,11 @@ namespace CertificateService.BusinessLogic
             // counted after the collection changed.
             if (duplicatedExts.Count() > 0)
             {
-                foreach (var z in duplicatedExts)
+                foreach (var duplicates in duplicatedExts)
                 {
-                    foreach (var x in z)
+                    foreach (var extension in duplicates)
                     {
-                        extensions.Remove(x);
+                        extensions.Remove(extension);
                     }
                 }
 
@@ -157,11 +157,11 @@ namespace CertificateService.BusinessLogic
 
             if (duplicatedAttribs.Count() > 0)
             {
-                foreach (var z in duplicatedAttribs)
+                foreach (var duplicates in duplicatedAttribs)
                 {
-                    foreach (var x in z)
+                    foreach (var attribute in duplicates)
                     {
-                        attributes.Remove(x);
+                        attributes.Remove(attribute);
                     }
                 }
                 
@@ -578,10 +578,10 @@ namespace CertificateService.BusinessLogic
                 throw new InvalidOperationException(
                     "Сертификат, которым подписан запрос, не найден в базе данных центра сертификации.");
             }
-            catch (CertScriptContext.CertificateNotValidInDatabaseException certificateNotFoundException)
+            catch (CertScriptContext.CertificateNotValidInDatabaseException certificateNotValidException)
             {
                 throw new InvalidOperationException(
-                    string.Format("Сертификат, которым подписан запрос, недействителен. Статус : {0}", certificateNotFoundException.CertStatus));
+                    string.Format("Сертификат, которым подписан запрос, недействителен. Статус : {0}", certificateNotValidException.CertStatus));
             }
             catch (CertScriptContext.CertificatePrivateKeyNotTimeValidException)
             {

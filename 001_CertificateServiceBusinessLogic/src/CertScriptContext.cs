@@ -166,13 +166,10 @@ namespace CertificateService.BusinessLogic
             Guard.IsNotNullOrEmpty(serialNumber, "serialNumber");
 
             Guid authorityId = Authority.AuthorityId;
-            Request request =
-                base.Repository.Requests
+            return base.Repository.Requests
                 .Where(r => r.Authority.AuthorityId == authorityId)
                 .Where(r => r.RawCertificate != null)
                 .Where(r => r.SerialNumber == serialNumber).FirstOrDefault();
-
-            return request;
         }
 
         /// <summary>
@@ -253,7 +250,7 @@ namespace CertificateService.BusinessLogic
                 var tran = CertScript<AcquirePrivateKeyTransaction>.Create(this);
                 // After a successful load the key service is queried again, since the registration
                 // id comes only from FindSigningCert.
-                tran.Run((int)signCert.CertVersionId, null, AuthorityKeyUsage.SignCert, true, true);
+                tran.Run(signCert.CertVersionId, null, AuthorityKeyUsage.SignCert, true, true);
             }
             catch (System.Security.Cryptography.CryptographicException)
             {
@@ -333,7 +330,7 @@ namespace CertificateService.BusinessLogic
             }
             finally
             {
-                ((IDisposable)client).Dispose();
+                client.Dispose();
             }
 
 

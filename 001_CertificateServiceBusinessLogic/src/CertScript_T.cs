@@ -124,9 +124,7 @@ namespace CertificateService.BusinessLogic
         {
             Guard.IsNotNull(current, "current");
 
-            T result = Script<CertScriptContext, CertificateServiceRepository>.Create<T>(current);                                    
-
-            return result;
+            return Script<CertScriptContext, CertificateServiceRepository>.Create<T>(current);
         }
 
         /// <summary>
@@ -141,9 +139,7 @@ namespace CertificateService.BusinessLogic
                 Guard.AreEqual(current.AuthorityName, authority, "authority");
             }
 
-            T result = Script<CertScriptContext, CertificateServiceRepository>.Create<T>(current);
-
-            return result;
+            return Script<CertScriptContext, CertificateServiceRepository>.Create<T>(current);
         }        
     }
 }

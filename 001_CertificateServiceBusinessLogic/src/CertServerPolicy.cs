@@ -58,7 +58,7 @@ namespace CertificateService.BusinessLogic
         /// <summary>
         /// Запрос, используемый вместе с интерфейсом политики
         /// </summary>
-        private Request r;
+        private Request request;
 
         /// <summary>
         /// Атрибуты запроса
@@ -112,9 +112,9 @@ namespace CertificateService.BusinessLogic
             {
                 int extensionSettings = e.ExtensionSettings;
                 // Only the origin bits are kept, e.g. settings 0x10003 give origin 0x10000.
-                int bitClear = extensionSettings & OriginMask;
+                int originBits = extensionSettings & OriginMask;
 
-                return (ExtensionOrigin)bitClear;
+                return (ExtensionOrigin)originBits;
             }
         }
 
@@ -136,7 +136,7 @@ namespace CertificateService.BusinessLogic
             : this(environment)
         {
             // Without a request, only environment properties can be read and every setter throws.
-            r = request;
+            this.request = request;
             InitializeFromRequest();
         }
 
@@ -190,8 +190,8 @@ namespace CertificateService.BusinessLogic
                 // the cache after changes are accepted.
                 if (originalExtensions == null)
                 {
-                    CmcRequest request = new CmcRequest(r.RawRequest);
-                    X509ExtensionCollection extensions = request.SingleInnerRequest.Extensions;
+                    CmcRequest cmcRequest = new CmcRequest(request.RawRequest);
+                    X509ExtensionCollection extensions = cmcRequest.SingleInnerRequest.Extensions;
                     originalExtensions = new Dictionary<string, X509Extension>();
                     foreach (var extension in extensions)
                     {
@@ -215,7 +215,7 @@ namespace CertificateService.BusinessLogic
             if (environment.Exist(propertyName))
                 return environment.Get(propertyName);
 
-            if (r == null)
+            if (request == null)
             {
                 throw CreateInvalidPropertyName("propertyName", propertyName);
             }
@@ -223,33 +223,33 @@ namespace CertificateService.BusinessLogic
             switch (propertyName)
             {
                 case "RequestID":
-                    return r.RequestId;
+                    return request.RequestId;
                 case "RawRequest":
-                    return r.RawRequest;
+                    return request.RawRequest;
                 case "RequestAttributes":
-                    return r.RequestAttributes;
+                    return request.RequestAttributes;
                 case "CmcRequestType":
-                    return r.CmcRequestType;
+                    return request.CmcRequestType;
                 case "SubmittedWhen":
-                    return r.SubmittedWhen;
+                    return request.SubmittedWhen;
                 case "RequesterName":
-                    return r.RequesterName;
+                    return request.RequesterName;
                 case "Request.DistinguishedName":
-                    return r.GetRequestDistinguishedName();
+                    return request.GetRequestDistinguishedName();
                 case "Request.RawName":
-                    return r.GetRequestRawName();
+                    return request.GetRequestRawName();
                 case "DistinguishedName":
-                    return r.GetCertificateDistinguishedName();
+                    return request.GetCertificateDistinguishedName();
                 case RawName:
-                    return r.GetCertificateRawName();
+                    return request.GetCertificateRawName();
                 case "Disposition":
-                    return r.Disposition;
+                    return request.Disposition;
                 case "DispositionMessage":
-                    return r.DispositionMessage;
+                    return request.DispositionMessage;
                 case "ResolvedWhen":
-                    return r.ResolvedWhen;
+                    return request.ResolvedWhen;
                 case "StatusCode":
-                    return r.StatusCode;
+                    return request.StatusCode;
 
                 case "RequestEku":
                     {
@@ -273,10 +273,10 @@ namespace CertificateService.BusinessLogic
                             throw CreateInvalidPropertyName("propertyName", propertyName);
                         else
                         {
-                            if (r.RequestName == null)
+                            if (request.RequestName == null)
                                 return null;
                             
-                            return r.RequestName[oidName];
+                            return request.RequestName[oidName];
                         }
                     }
             }
@@ -306,7 +306,7 @@ namespace CertificateService.BusinessLogic
             if (environment.Exist(propertyName))
                 return environment.Get(propertyName);
 
-            if (r == null)
+            if (request == null)
             {
                 throw CreateInvalidPropertyName("propertyName", propertyName);
             }
@@ -314,38 +314,38 @@ namespace CertificateService.BusinessLogic
             switch (propertyName)
             {
                 case "RawCertificate":
-                    return r.RawCertificate;
+                    return request.RawCertificate;
 
                 case "SerialNumber":
-                    if (r.SerialNumber == null)
+                    if (request.SerialNumber == null)
                     {
                         return null;
                     }
-                    return Translate.ConvertSerialNumber(r.SerialNumber);
+                    return Translate.ConvertSerialNumber(request.SerialNumber);
 
                 case "RequestID":
-                    return r.RequestId;
+                    return request.RequestId;
                 case "NotBefore":
                     return newNotBefore;
                 case "NotAfter":
                     return newNotAfter;
                 case "RawPublicKey":
-                    return r.PubKey.RawPublicKey;
+                    return request.PubKey.RawPublicKey;
                 case "PublicKeyAlgorithm":
-                    return r.PubKey.PublicKeyAlgorithm;
+                    return request.PubKey.PublicKeyAlgorithm;
                 case "RawPublicKeyAlgorithmParameters":
-                    return r.PubKey.RawPublicKeyAlgorithmParameters;
+                    return request.PubKey.RawPublicKeyAlgorithmParameters;
                 case "Request.DistinguishedName":
-                    return r.GetRequestDistinguishedName();
+                    return request.GetRequestDistinguishedName();
                 case "Request.RawName":
-                    return r.GetRequestRawName();
+                    return request.GetRequestRawName();
 
                 case "DistinguishedName":
                     // While the name is still the request's certificate name object, that name is
                     // returned; after a change, the new name is used.
-                    return !ReferenceEquals(newCertificateName, r.CertificateName) ? newCertificateName.DistinguishedName : r.GetCertificateDistinguishedName();
+                    return !ReferenceEquals(newCertificateName, request.CertificateName) ? newCertificateName.DistinguishedName : request.GetCertificateDistinguishedName();
                 case RawName:
-                    return !ReferenceEquals(newCertificateName, r.CertificateName) ? newCertificateName.RawName : r.GetCertificateRawName();
+                    return !ReferenceEquals(newCertificateName, request.CertificateName) ? newCertificateName.RawName : request.GetCertificateRawName();
                 case CertIssueDateTime:
                 {
                     // The issue time is fixed on first read and then stays the same for the life
@@ -384,31 +384,29 @@ namespace CertificateService.BusinessLogic
         /// <param name="propertyValue">Устанавливаемое значение.</param>
         void IServerPolicy.SetCertificateProperty(string propertyName, object propertyValue)
         {
-            if (r == null)
+            if (request == null)
                 throw CreateRequestNotPresent();
 
             switch (propertyName)
             {
                 case "NotBefore":
-                    var notBefore = (DateTimeOffset)propertyValue;
-                    newNotBefore = notBefore;
+                    newNotBefore = (DateTimeOffset)propertyValue;
                     return;
 
                 case "NotAfter":
-                    var notAfter = (DateTimeOffset)propertyValue;
-                    newNotAfter = notAfter;
+                    newNotAfter = (DateTimeOffset)propertyValue;
                     return;
 
                 case "DistinguishedName":
                     // The first change creates a fresh name so the request's own name object is
                     // not altered before AcceptChanges.
-                    newCertificateName = ReferenceEquals(newCertificateName, r.CertificateName) ? new Name(DistinguishedNameEncodingSettings.ForceUtf8Unicode) : newCertificateName;
+                    newCertificateName = ReferenceEquals(newCertificateName, request.CertificateName) ? new Name(DistinguishedNameEncodingSettings.ForceUtf8Unicode) : newCertificateName;
                     // The string is reparsed and only its DER encoding is stored.
                     newCertificateName.RawName = new X500DistinguishedName((string)propertyValue).RawData;
                     return;
 
                 case RawName:
-                    newCertificateName = ReferenceEquals(newCertificateName, r.CertificateName) ? new Name(DistinguishedNameEncodingSettings.ForceUtf8Unicode) : newCertificateName;
+                    newCertificateName = ReferenceEquals(newCertificateName, request.CertificateName) ? new Name(DistinguishedNameEncodingSettings.ForceUtf8Unicode) : newCertificateName;
                     newCertificateName.RawName = new X500DistinguishedName((byte[])propertyValue).RawData;
                     return;
 
@@ -427,8 +425,8 @@ namespace CertificateService.BusinessLogic
                             // Setting one attribute on a fresh name starts from a copy of the
                             // certificate name, so its other attributes are kept.
                             newCertificateName =
-                                ReferenceEquals(newCertificateName, r.CertificateName) ?
-                                    new Name(DistinguishedNameEncodingSettings.ForceUtf8Unicode) { RawName = r.GetCertificateRawName() } : newCertificateName;
+                                ReferenceEquals(newCertificateName, request.CertificateName) ?
+                                    new Name(DistinguishedNameEncodingSettings.ForceUtf8Unicode) { RawName = request.GetCertificateRawName() } : newCertificateName;
                             newCertificateName[oidName] = (string)propertyValue;
                         }
                     }
@@ -457,7 +455,7 @@ namespace CertificateService.BusinessLogic
         /// <param name="value">Устанавливаемое значение.</param>
         void IServerPolicy.SetCertificateExtension(X509Extension value)
         {
-            if (r == null)
+            if (request == null)
                 throw CreateRequestNotPresent();
 
             WrappedExtension extension;
@@ -484,7 +482,7 @@ namespace CertificateService.BusinessLogic
         /// <param name="enable">Необходимо ли признание включенным.</param>
         void IServerPolicy.SetCertificateExtensionState(string oid, bool critical, bool enable)
         {
-            if (r == null)
+            if (request == null)
                 throw CreateRequestNotPresent();
 
             WrappedExtension extensionValue;
@@ -509,11 +507,11 @@ namespace CertificateService.BusinessLogic
         {
             // Dates are rounded to whole seconds before saving, and the rounded values are also
             // kept here so later reads match the request.
-            r.NotBefore = newNotBefore = RoundMilliseconds(newNotBefore);
-            r.NotAfter = newNotAfter = RoundMilliseconds(newNotAfter);
+            request.NotBefore = newNotBefore = RoundMilliseconds(newNotBefore);
+            request.NotAfter = newNotAfter = RoundMilliseconds(newNotAfter);
 
             if (NameChanged)
-                r.CertificateName = newCertificateName;
+                request.CertificateName = newCertificateName;
 
             // Rows loaded from the database are updated in place; extensions added by policies
             // become new rows.
@@ -523,7 +521,7 @@ namespace CertificateService.BusinessLogic
                 if (editable == null)
                 {
                     editable = new Extension();
-                    r.Extensions.Add(editable);
+                    request.Extensions.Add(editable);
                 }
 
                 editable.ExtensionName = extension.Oid.Value;
@@ -543,13 +541,12 @@ namespace CertificateService.BusinessLogic
         {
             if (date == null)
                 return null;
-            const long m = TimeSpan.TicksPerSecond;
+            const long ticksPerSecond = TimeSpan.TicksPerSecond;
             // Half a second or more rounds up: 12:00:00.500 becomes 12:00:01, 12:00:00.499 becomes
             // 12:00:00.
-            DateTimeOffset result = date.Value.Millisecond >= 500
-                ? TruncateDateTime.Truncate(date.Value, m).AddSeconds(1)
-                : TruncateDateTime.Truncate(date.Value, m);
-            return result;
+            return date.Value.Millisecond >= 500
+                ? TruncateDateTime.Truncate(date.Value, ticksPerSecond).AddSeconds(1)
+                : TruncateDateTime.Truncate(date.Value, ticksPerSecond);
         }
 
         /// <summary>
@@ -561,8 +558,8 @@ namespace CertificateService.BusinessLogic
         {
             // Frame 1 is the caller, so the message names the interface method that was used
             // without a request.
-            var doingMethod = new StackFrame(1);
-            return new InvalidOperationException(doingMethod.GetMethod().Name + " можно использовать только " +
+            var callerFrame = new StackFrame(1);
+            return new InvalidOperationException(callerFrame.GetMethod().Name + " можно использовать только " +
                                 "при наличии обрабатываемого запроса, например, в модуле политики");
         }
 
@@ -584,10 +581,10 @@ namespace CertificateService.BusinessLogic
         {
             // The name is set to the request's own object; ReferenceEquals checks against it
             // detect later edits.
-            newCertificateName = r.CertificateName;
+            newCertificateName = request.CertificateName;
 
             attributes.Clear();
-            foreach (Attrib attribte in r.Attributes)
+            foreach (Attrib attribte in request.Attributes)
             {
                 // Duplicate attribute or extension names in the request make Add throw.
                 attributes.Add(attribte.AttributeName, attribte);
@@ -595,7 +592,7 @@ namespace CertificateService.BusinessLogic
 
             extensions.Clear();
 
-            foreach (Extension extension in r.Extensions)
+            foreach (Extension extension in request.Extensions)
             {
                 var newValue = new WrappedExtension(extension);
                 extensions.Add(extension.ExtensionName, newValue);

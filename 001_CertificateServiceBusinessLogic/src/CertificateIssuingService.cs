@@ -132,8 +132,8 @@ namespace CertificateService.BusinessLogic
 
             // The key service signs the TBS bytes and returns the encoded certificate. All later
             // fields are read back from that certificate rather than from the request.
-            var asyncResult = this.SignAndEncode(tbsCertificate);
-            var cert = new X509Certificate2(asyncResult);
+            var encodedCertificate = this.SignAndEncode(tbsCertificate);
+            var cert = new X509Certificate2(encodedCertificate);
             request.RawCertificate = cert.RawData;
             request.CertificateHash = cert.GetCertHash();
             request.SerialNumber = cert.SerialNumber;
@@ -202,8 +202,7 @@ namespace CertificateService.BusinessLogic
         {
             using (var client = new KeySrvClient())
             {
-                var result = client.KeyService.SignCms(this.acquiredKey.Value.RegistrationId, encodedCms);
-                return result;
+                return client.KeyService.SignCms(this.acquiredKey.Value.RegistrationId, encodedCms);
             }
         }
 
@@ -235,8 +234,7 @@ namespace CertificateService.BusinessLogic
         {
             using (var client = new KeySrvClient())
             {
-                var result = client.KeyService.SignAndEncode(this.acquiredKey.Value.RegistrationId, encodedTbs);
-                return result;
+                return client.KeyService.SignAndEncode(this.acquiredKey.Value.RegistrationId, encodedTbs);
             }
         }
 
@@ -254,17 +252,17 @@ namespace CertificateService.BusinessLogic
                 ? this.SigningCert.CertRevision.ToCAVersion()
                 : 0;
 
-            var revision = this.SigningCert != null
+            var certificateIndex = this.SigningCert != null
                 ? this.SigningCert.CertRevision.CertificateIndex
                 : 0;
 
             if (current.Settings.UseDefaultMSFTSignedSerialAlgorithm != 0)
             {
-                return SerialNumberGenerator.CreateDefaultMscaSignedSerial(revision, request.CompatRequestId);
+                return SerialNumberGenerator.CreateDefaultMscaSignedSerial(certificateIndex, request.CompatRequestId);
             }
             else if (current.Settings.UseDefaultMSFTSerialAlgorithm != 0)
             {
-                return SerialNumberGenerator.CreateDefaultMscaSerial(revision, request.CompatRequestId);
+                return SerialNumberGenerator.CreateDefaultMscaSerial(certificateIndex, request.CompatRequestId);
             }
             else
             {

@@ -57,14 +57,14 @@ namespace CertificateService.BusinessLogic
             encoder.Subject = ExtractSubject(request);
 
             // 2. Validity:
-            encoder.NotBefore = (DateTimeOffset)request.NotBefore.Value.UtcDateTime;
+            encoder.NotBefore = request.NotBefore.Value.UtcDateTime;
             // Both validity dates are normalised to UTC offsets before the comparison below.
-            encoder.NotAfter = (DateTimeOffset)request.NotAfter.Value.UtcDateTime;
+            encoder.NotAfter = request.NotAfter.Value.UtcDateTime;
             if (caNotAfter.HasValue && encoder.NotAfter > caNotAfter.Value)
             {
                 // Validity is capped at the CA's own expiry. For example, a request ending in 2030
                 // under a CA that ends in 2028 gets the 2028 date.
-                encoder.NotAfter = (DateTimeOffset)caNotAfter.Value;
+                encoder.NotAfter = caNotAfter.Value;
             }
 
             // 3. Serial number:
@@ -133,8 +133,7 @@ namespace CertificateService.BusinessLogic
             var asndParameters = new AsnEncodedData(pubKeyAlgOid, parameters);
 
             var asndKey = new AsnEncodedData(pubKeyAlgOid, request.PubKey.RawPublicKey);
-            var retval = new PublicKey(pubKeyAlgOid, asndParameters, asndKey);
-            return retval;
+            return new PublicKey(pubKeyAlgOid, asndParameters, asndKey);
         }
 
         /// <summary>
@@ -195,13 +194,12 @@ namespace CertificateService.BusinessLogic
             {
                 // A malformed stored name is logged against the CA, and the original exception is
                 // then rethrown unchanged.
-                var retval = new X500DistinguishedName(request.CertificateName.RawName);
-                return retval;
+                return new X500DistinguishedName(request.CertificateName.RawName);
             }
             catch (Exception e)
             {
-                string сes = Logger.Instance.GetLogParam(LogParam.Authority);
-                Logger.Instance.PulseRegBadSubjectTemplate(сes, e.Message);
+                string authorityName = Logger.Instance.GetLogParam(LogParam.Authority);
+                Logger.Instance.PulseRegBadSubjectTemplate(authorityName, e.Message);
                 throw;
             }
         }

@@ -116,7 +116,7 @@ namespace CertificateService.BusinessLogic
             {
                 // The key usage period always starts at the normalised certificate NotBefore,
                 // whatever the request asked for.
-                DateTimeOffset requestedNotAfterForPupExt = validAge.NotBefore;
+                DateTimeOffset pupNotBefore = validAge.NotBefore;
 
                 X509PrivateKeyUsagePeriodExtension pupExtension = new X509PrivateKeyUsagePeriodExtension(
                     pupExtensionView, pupExtensionView.Critical);
@@ -140,7 +140,7 @@ namespace CertificateService.BusinessLogic
                     }
 
                     // if newValue (new PUP NotAfter) < PUP NotBefore (== new Cert NotBefore), then reject
-                    if (newValue < requestedNotAfterForPupExt)
+                    if (newValue < pupNotBefore)
                     {
                         // reject
                         string PolicyErrorWrongValidityPeriodTemplate =
@@ -157,7 +157,7 @@ namespace CertificateService.BusinessLogic
 
                     // Rebuilt as non-critical regardless of the request's critical flag.
                     pupExtension = new X509PrivateKeyUsagePeriodExtension(
-                        notBefore: requestedNotAfterForPupExt, 
+                        notBefore: pupNotBefore, 
                         notAfter:  newValue,
                         critical:  false);
 

@@ -102,17 +102,14 @@ namespace CertificateService.BusinessLogic
                     X509CrlCollection crls;
                     BuildResponseCertCrlCollections(ctx, request, out certs, out crls);
 
-                    var successResponse = BuildCmcFullSuccess(request, certs, crls);
-                    return successResponse;
+                    return BuildCmcFullSuccess(request, certs, crls);
 
 
                 case ReqDispositionId.CertReqPending:
-                    var pendingResponse = BuildCmcFullPending(request);
-                    return pendingResponse;
+                    return BuildCmcFullPending(request);
 
                 case ReqDispositionId.Failed:
-                    var failedResponse = BuildCmcFullFailed(request);
-                    return failedResponse;
+                    return BuildCmcFullFailed(request);
 
                 // Other dispositions produce no response.
                 default:
@@ -140,24 +137,23 @@ namespace CertificateService.BusinessLogic
             var issCert = new X509Certificate2(request.RawCertificate);
             // The issued certificate's hash is wrapped as an OCTET STRING and sent as an attribute
             // value under the OID below.
-            var cheberReqId = OctetString.Encode(issCert.GetCertHash());
-            var cheberReqOid = new Oid("1.3.6.1.4.1.311.21.17");
-            var cheberReqAsnEncodedData = new AsnEncodedData(cheberReqOid, cheberReqId);
-            var cheberReqAsnEncodedDataCollection = new AsnEncodedDataCollection(cheberReqAsnEncodedData);
-            var cheberReqAttr = new CryptographicAttributeObject(cheberReqOid, cheberReqAsnEncodedDataCollection);
-            var cheberReqAttrCollection = new CryptographicAttributeObjectCollection(cheberReqAttr);
+            var issuedCertHash = OctetString.Encode(issCert.GetCertHash());
+            var issuedCertHashOid = new Oid("1.3.6.1.4.1.311.21.17");
+            var issuedCertHashData = new AsnEncodedData(issuedCertHashOid, issuedCertHash);
+            var issuedCertHashDataCollection = new AsnEncodedDataCollection(issuedCertHashData);
+            var issuedCertHashAttr = new CryptographicAttributeObject(issuedCertHashOid, issuedCertHashDataCollection);
+            var issuedCertHashAttrCollection = new CryptographicAttributeObjectCollection(issuedCertHashAttr);
 
             var cmcFullResponse = new CmcFullResponse();
             cmcFullResponse.AddStatusInfo(successStatus);
-            cmcFullResponse.AddCmcAddAttributesControl(cheberReqAttrCollection);
+            cmcFullResponse.AddCmcAddAttributesControl(issuedCertHashAttrCollection);
             cmcFullResponse.AddCertificateRange(certs);
             cmcFullResponse.AddCrlRange(crls);
 
             // Encode first, then sign. The caller gets the signed CMS bytes, not the bare
             // response.
             var cmcResponseBytes = cmcFullResponse.Encode();
-            var sealedMessage = issuingService.SignCms(cmcResponseBytes);
-            return sealedMessage;
+            return issuingService.SignCms(cmcResponseBytes);
         }
 
         private byte[] BuildCmcFullPending(Request request)
@@ -177,8 +173,7 @@ namespace CertificateService.BusinessLogic
             cmcFullResponse.AddStatusInfo(pendingStatus);
 
             byte[] cmcResponseBytes = cmcFullResponse.Encode();
-            var sealedMessage = issuingService.SignCms(cmcResponseBytes);
-            return sealedMessage;
+            return issuingService.SignCms(cmcResponseBytes);
         }
 
         private byte[] BuildCmcFullFailed(Request request)
@@ -198,8 +193,7 @@ namespace CertificateService.BusinessLogic
             cmcFullResponse.AddStatusInfo(failedStatus);
 
             byte[] cmcResponseBytes = cmcFullResponse.Encode();
-            var sealedMessage = issuingService.SignCms(cmcResponseBytes);
-            return sealedMessage;
+            return issuingService.SignCms(cmcResponseBytes);
         }
     }
 
@@ -223,8 +217,7 @@ namespace CertificateService.BusinessLogic
                     X509CrlCollection crls;
                     BuildResponseCertCrlCollections(ctx, request, out certs, out crls);
 
-                    var successResponse = BuildCmcSimpleResponse(certs, crls);
-                    return successResponse;
+                    return BuildCmcSimpleResponse(certs, crls);
 
                 default:
                     return null;
@@ -238,8 +231,7 @@ namespace CertificateService.BusinessLogic
             cmcSimpleResponse.AddCrlRange(crls);
 
             // Returned as encoded, without going through a signing service.
-            var cmcResponseBytes = cmcSimpleResponse.Encode();
-            return cmcResponseBytes;
+            return cmcSimpleResponse.Encode();
         }
     }
 }

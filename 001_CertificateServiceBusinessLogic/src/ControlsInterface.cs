@@ -215,7 +215,7 @@ namespace CertificateService.BusinessLogic
             var authority = Current.Authority;
             // Stays zero for AcquirePrivateKey and ReleasePrivateKey, so the key-store release
             // removes no usage and unloads only a key with no usage left.
-            AuthorityKeyUsage usage = 0;
+            AuthorityKeyUsage usage = AuthorityKeyUsage.None;
 
             var sc = ExtensionMethodGetSigningCertByCertVersionId.GetSigningCert(repo, authority.AuthorityId, certVersionId);
             switch (action)

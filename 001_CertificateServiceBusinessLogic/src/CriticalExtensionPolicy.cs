@@ -56,12 +56,12 @@ namespace CertificateService.BusinessLogic
             {
                 // The result is used without a null check, so every listed oid must resolve to an
                 // extension.
-                var ex = sp.GetCertificateExtension(oid);
+                var extension = sp.GetCertificateExtension(oid);
                 // Only extensions already marked critical are written back, with their flag
                 // unchanged, so that criticality taken from the request is set on the certificate.
-                if (ex.Critical)
+                if (extension.Critical)
                 {
-                    sp.SetEnabledCertificateExtension(ex);
+                    sp.SetEnabledCertificateExtension(extension);
 
                     string logMessage = string.Format(CultureInfo.CurrentCulture,
                         "Расширение \"{0}\" запроса {1} установленно как критическое.",

@@ -25,14 +25,12 @@ namespace CertificateService.BusinessLogic
             var safeApname = ap.AccountName.Replace(@"\", "_");
 
             // строки формата: (УЦ)(Принципал)(индекс)
-            var result = String.Format(
+            return String.Format(
                 CultureInfo.InvariantCulture,
                 "{0}({1})({2})",
                 safeAname,
                 safeApname,
                 desiredIndex);
-
-            return result;
         }
 
         public static string CreateContainerName(CertScriptContext current, AuthPerson ap)

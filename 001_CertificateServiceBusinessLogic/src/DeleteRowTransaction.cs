@@ -114,7 +114,7 @@ namespace CertificateService.BusinessLogic
             IQueryable<Request> requestDeleteData =
                 from r in repository.Requests
                 where r.Authority.AuthorityId == ca.AuthorityId
-                where r.Disposition == 20 || r.Disposition == 21
+                where r.Disposition == (int)DBDispositionId.Issued || r.Disposition == (int)DBDispositionId.Revoked
                 where r.NotAfter < till
                 select r;
 
@@ -148,7 +148,7 @@ namespace CertificateService.BusinessLogic
             IQueryable<Request> requestDeleteData =
                 from r in repository.Requests.Include("PubKey")
                 where r.Authority.AuthorityId == ca.AuthorityId
-                where r.Disposition == 9 || r.Disposition == 30
+                where r.Disposition == (int)DBDispositionId.Pending || r.Disposition == (int)DBDispositionId.Failed
                 where r.SubmittedWhen < till
                 select r;
 
@@ -170,9 +170,9 @@ namespace CertificateService.BusinessLogic
             if (!value.PubKeyReference.IsLoaded)
                 value.PubKeyReference.Load();
 
-            CertificateServiceRepository current = Current.Repository;
+            CertificateServiceRepository repository = Current.Repository;
             PubKey pubKey = value.PubKey;
-            current.DeleteObject(value);
+            repository.DeleteObject(value);
 
             // A request that failed to parse has no key. Requests with the same key share its row
             // (a repeated key is reused and then denied as not unique), so the key goes only with
@@ -181,8 +181,8 @@ namespace CertificateService.BusinessLogic
                 return;
 
             Guid pubKeyId = pubKey.PublicKeyId;
-            if (!current.Requests.Any(r => r.PublicKeyId == pubKeyId))
-                current.DeleteObject(pubKey);
+            if (!repository.Requests.Any(r => r.PublicKeyId == pubKeyId))
+                repository.DeleteObject(pubKey);
         }
 
         /// <summary>

@@ -98,13 +98,13 @@ namespace CertificateService.BusinessLogic
 
                     string messageTemplate = "В расширение \"{0}\" запроса {1} изменен набор значений на : {2}";
                     object reqid = sp.GetRequestProperty("RequestID");
-                    string oid1 = "2.5.29.37";
+                    string extensionOid = "2.5.29.37";
                     IEnumerable<string> oidList = from x in allowedOids.Cast<Oid>()
                                                   select x.Value;
                     // OIDs are logged one per line.
                     string oidListJoin = string.Join("\n", oidList.ToArray());
                     string formattedMessage = String.Format(
-                        CultureInfo.CurrentCulture, messageTemplate, oid1, reqid, oidListJoin);
+                        CultureInfo.CurrentCulture, messageTemplate, extensionOid, reqid, oidListJoin);
 
                     Logger.Instance.PulsePolicyLogMessage(this.Description, formattedMessage);
                 }

@@ -112,12 +112,12 @@ namespace CertificateService.BusinessLogic
                 {
                     string messageTemplate = "В расширение \"{0}\" запроса {1} изменен набор значений на : {2}";
                     object reqid = sp.GetRequestProperty("RequestID");
-                    string oid1 = "2.5.29.32";
+                    string extensionOid = "2.5.29.32";
                     IEnumerable<string> oidList = from x in policyOids.Cast<Oid>()
                                                   select x.Value;
                     string oidListJoin = string.Join("\n", oidList.ToArray());
                     string formattedMessage = String.Format(
-                        CultureInfo.CurrentCulture, messageTemplate, oid1, reqid, oidListJoin);
+                        CultureInfo.CurrentCulture, messageTemplate, extensionOid, reqid, oidListJoin);
 
                     Logger.Instance.PulsePolicyLogMessage(this.Description, formattedMessage);
                 }
@@ -136,12 +136,12 @@ namespace CertificateService.BusinessLogic
                 {
                     string messageTemplate = "В расширение \"{0}\" запроса {1} изменен набор значений на : {2}";
                     object reqid = sp.GetRequestProperty("RequestID");
-                    string oid1 = "1.3.6.1.4.1.311.21.10";
+                    string extensionOid = "1.3.6.1.4.1.311.21.10";
                     IEnumerable<string> oidList = from x in appPolicyOids.Cast<Oid>()
                                                   select x.Value;
                     string oidListJoin = string.Join("\n", oidList.ToArray());
                     string formattedMessage = String.Format(
-                        CultureInfo.CurrentCulture, messageTemplate, oid1, reqid, oidListJoin);
+                        CultureInfo.CurrentCulture, messageTemplate, extensionOid, reqid, oidListJoin);
 
                     Logger.Instance.PulsePolicyLogMessage(this.Description, formattedMessage);
                 }

@@ -186,7 +186,7 @@ namespace CertificateService.BusinessLogic
                     {
                         ExtensionName = srcExtn.Oid.Value,
                         ExtensionRawValue = srcExtn.RawData,
-                        ExtensionSettings = ((int)ExtensionSettings.Request),
+                        ExtensionSettings = (int)ExtensionSettings.Request,
                         Critical = srcExtn.Critical
                     };
                 }
@@ -292,14 +292,13 @@ namespace CertificateService.BusinessLogic
             if (!string.IsNullOrEmpty(templateName))
             {
                 byte[] data = EncodeCertType(templateName);
-                var ext1 = new Extension
+                return new Extension
                                {
                                    ExtensionName = ext.Oid.Value,
                                    ExtensionRawValue = data,
-                                   ExtensionSettings = ((int)ExtensionSettings.Request),
+                                   ExtensionSettings = (int)ExtensionSettings.Request,
                                    Critical = ext.Critical
                                };
-                return ext1;
             }
             return null;
         }

@@ -74,8 +74,8 @@ namespace CertificateService.BusinessLogic
             var encoded = (byte[])sp.GetRequestProperty("Request.RawName");
             if (encoded == null)
             {
-                var M = "В запросе на сертификат отсутствует обязательный параметр - имя субъекта.";
-                throw new ArgumentException(M);
+                var message = "В запросе на сертификат отсутствует обязательный параметр - имя субъекта.";
+                throw new ArgumentException(message);
             }
             
             return new X500DistinguishedName(encoded);
@@ -178,13 +178,13 @@ namespace CertificateService.BusinessLogic
             Func<string, string> ResolveNameOrOid = (nameOrOid) =>
             {
                 // The first match wins when several entries share a name or OID.
-                var x = pki.Rdns.Where(v => { return v.Name == nameOrOid || v.Oid == nameOrOid; }).FirstOrDefault();
-                if (x == null)
+                var rdn = pki.Rdns.Where(v => { return v.Name == nameOrOid || v.Oid == nameOrOid; }).FirstOrDefault();
+                if (rdn == null)
                 {
                     // при несоответствии заданного отдаем как есть
                     return nameOrOid;
                 }
-                return x.Oid;
+                return rdn.Oid;
             };
             // Empty means no template chosen yet; each later source either fills it or must agree
             // with it.
@@ -219,12 +219,12 @@ namespace CertificateService.BusinessLogic
             if (etx != null)
             {
                 var etxTemplate = new X509EnrollCertTypeExtension(etx, etx.Critical);
-                var v = etxTemplate.CertificateTemplateName;
+                var certTypeName = etxTemplate.CertificateTemplateName;
                 // Names in template15list are ignored here, so their value in the extension
                 // neither sets the template nor causes a conflict.
-                if (!template15list.Contains(v.ToLower()))
+                if (!template15list.Contains(certTypeName.ToLower()))
                 { 
-                    var reqTemplate = ResolveNameOrOid(v);
+                    var reqTemplate = ResolveNameOrOid(certTypeName);
                     // Names are compared case-insensitively with the current culture; a mismatch
                     // with an already chosen template rejects the request.
                     if (!string.IsNullOrEmpty(templateName) &&

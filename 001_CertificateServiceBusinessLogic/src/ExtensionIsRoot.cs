@@ -34,8 +34,8 @@ namespace CertificateService.BusinessLogic
                 }
                 else
                 {
-                    var M = "Расширение \"{0}\" не должно присутствовать в сертификате конечного пользователя.";
-                    throw new System.InvalidOperationException(string.Format(M, "2.5.29.19"));
+                    var messageFormat = "Расширение \"{0}\" не должно присутствовать в сертификате конечного пользователя.";
+                    throw new System.InvalidOperationException(string.Format(messageFormat, "2.5.29.19"));
                 }
             }
             return false;

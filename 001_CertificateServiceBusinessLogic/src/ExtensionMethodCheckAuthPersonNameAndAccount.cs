@@ -20,9 +20,9 @@ namespace CertificateService.BusinessLogic
         {
             // Throws ArgumentOutOfRangeException on the first clash found; the order of persons
             // decides which message is reported.
-            var resp = repository.GetAuthPersonsForAuthority(authorityId);
+            var authPersons = repository.GetAuthPersonsForAuthority(authorityId);
 
-            foreach (var ap in resp)
+            foreach (var ap in authPersons)
             {
                 // The person being edited is skipped, so re-saving an administrator with its own
                 // name or account does not count as a clash.
@@ -51,8 +51,8 @@ namespace CertificateService.BusinessLogic
             }
             // Only the first non-empty line of the stored common name is compared,
             // case-insensitively; for "Ivanov\nDept" the compared name is "Ivanov".
-            string[] rdns = ap.Name.CommonName.Split(new Char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            string cname = rdns.First();
+            string[] lines = ap.Name.CommonName.Split(new Char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string cname = lines.First();
             if (cname.Equals(personName, StringComparison.OrdinalIgnoreCase))
             {
                 string errmsg = "Администратор ЦС с указанным именем уже зарегистрирован";

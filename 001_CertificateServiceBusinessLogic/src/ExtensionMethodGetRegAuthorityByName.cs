@@ -19,7 +19,7 @@ namespace CertificateService.BusinessLogic
         /// common name, compared case-insensitively. When nothing matches it throws
         /// ArgumentOutOfRangeException for "name", whose message names the authority.
         /// </summary>
-        public static RegAuthority GetRegAuthority(this CertificateServiceRepository repository, Guid authorityId, String authority, String name)
+        public static RegAuthority GetRegAuthority(this CertificateServiceRepository repository, Guid authorityId, String authorityName, String name)
         {
             Guard.IsNotNull(repository, "repository");
             Guard.IsNotNullOrEmpty(name, "name");
@@ -36,7 +36,7 @@ namespace CertificateService.BusinessLogic
                 }
             }
             // The helper throws the exception itself, so this throw is never the one that fires.
-            throw CreateRegAuthorityNotFoundException(authority, name);
+            throw CreateRegAuthorityNotFoundException(authorityName, name);
         }
 
         private static ArgumentOutOfRangeException CreateRegAuthorityNotFoundException(String authorityName, String name)

@@ -27,11 +27,11 @@ namespace CertificateService.BusinessLogic
         public static SigningCert GetPendingRenewReq(this CertificateServiceRepository repository,
             Guid authorityId, Guid authPersonId)
         {
-            Guard.IsNotNull((object) repository, "repository");
+            Guard.IsNotNull(repository, "repository");
             // The query filters only by auth person id; the renewal flag and the authority are
             // checked in memory below, so every certificate of that person is fetched.
-            IQueryable<SigningCert> cert = CompiledGetSigningCertsByAuthPersonId.Invoke(repository, authPersonId);
-            foreach (SigningCert signingCert in cert)
+            IQueryable<SigningCert> certs = CompiledGetSigningCertsByAuthPersonId.Invoke(repository, authPersonId);
+            foreach (SigningCert signingCert in certs)
             {
                 // AuthPerson.Authority must be loaded before it is read on the next line; the
                 // compiled query does not bring it along.
@@ -81,7 +81,7 @@ namespace CertificateService.BusinessLogic
             var renewingCertReq = Expression.Parameter(typeof(SigningCert), "n");
             // Property getters are looked up with NonPublic as well as Public, so the tree still
             // builds if these accessors are not public.
-            var authPersonIdByName = Expression.Property(
+            var authPersonIdProperty = Expression.Property(
                                    Expression.Property(renewingCertReq,
                                                        typeof(SigningCert).GetMethod("get_AuthPerson",
                                                                                 System.Reflection.BindingFlags.NonPublic |
@@ -100,14 +100,14 @@ namespace CertificateService.BusinessLogic
 
             // Uses Guid's own equality operator so the comparison has an explicit method that
             // Entity Framework can translate.
-            var equalsAuthId = Expression.Equal(authPersonIdByName, authPersonIdVar,
+            var equalsAuthId = Expression.Equal(authPersonIdProperty, authPersonIdVar,
                 false,
                 typeof(Guid).GetMethod("op_Equality", new Type[] { typeof(Guid), typeof(Guid) }));
           
-            var lambda0 = Expression.Lambda<Func<SigningCert, bool>>(equalsAuthId, renewingCertReq); // Предикат
+            var predicate = Expression.Lambda<Func<SigningCert, bool>>(equalsAuthId, renewingCertReq); // Предикат
             // Quoting keeps the predicate as an expression tree inside the call, which Where on
             // IQueryable requires, instead of a compiled delegate.
-            var quote = Expression.Quote(lambda0);
+            var quote = Expression.Quote(predicate);
 
             Expression[] expressions =
                 {
@@ -122,14 +122,14 @@ namespace CertificateService.BusinessLogic
                     quote
                 };
 
-            var func = Expression.Call(null, where, expressions);
+            var whereCall = Expression.Call(null, where, expressions);
 
             // CompiledQuery.Compile caches the translation, so each call only binds the repository
             // and the id.
             CompiledGetSigningCertsByAuthPersonId =
                 CompiledQuery.Compile(
                     Expression.Lambda<Func<CertificateServiceRepository, Guid, IQueryable<SigningCert>>>(
-                        func, repo, authPersonIdVar));
+                        whereCall, repo, authPersonIdVar));
 
         }
         #endregion

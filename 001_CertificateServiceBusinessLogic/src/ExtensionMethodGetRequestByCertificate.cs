@@ -34,9 +34,7 @@ namespace CertificateService.BusinessLogic
             Guard.IsNotNull(repository, "repository");
 
             // Выполняем скомпилированный запрос
-            DBDispositionId rst = (DBDispositionId)CompiledGetRequestDispositionByCertHash(repository, certificate.GetCertHash());
-
-            return rst;
+            return (DBDispositionId)CompiledGetRequestDispositionByCertHash(repository, certificate.GetCertHash());
         }
 
         public static Request GetRequestBySerialNumber(this CertificateServiceRepository repository, string serialNumber)
@@ -62,7 +60,7 @@ namespace CertificateService.BusinessLogic
             // Equivalent to repository.Requests.Where(n => n.RawCertificate != null &&
             // n.CertificateHash == certHash).Select(n => n.Disposition).FirstOrDefault(). Only the
             // Disposition column is fetched, not the whole row.
-            CompiledGetRequestDispositionByCertHash = (CompiledQuery.Compile(
+            CompiledGetRequestDispositionByCertHash = CompiledQuery.Compile(
                 Expression.Lambda<System.Func<CertificateServiceRepository, byte[], int>>(
                     Expression.Call(
                         typeof (Queryable).GetMethods()
@@ -119,10 +117,10 @@ namespace CertificateService.BusinessLogic
                         )
                     ),
                         repositoryParameter, 
-                        certHashParameter)));
+                        certHashParameter));
 
             // Предварительно компилируем запрос 
-            var repositoryParameter2 = Expression.Parameter(typeof(CertificateServiceRepository), "repository");
+            var serialRepositoryParameter = Expression.Parameter(typeof(CertificateServiceRepository), "repository");
             // This query uses its own parameter objects, separate from those of the first query.
             var serialNumberParameter = Expression.Parameter(typeof(string), "serialNumber");
             var serialWhereParameter = Expression.Parameter(typeof(Request), "n");
@@ -133,7 +131,7 @@ namespace CertificateService.BusinessLogic
             // below keeps exactly one overload. It rejects the indexed forms, whose lambda takes
             // an extra int, and the predicate form of FirstOrDefault. If the framework ever gained
             // a second match, Single would throw here.
-            CompiledGetRequestBySerialNumber = (CompiledQuery.Compile(
+            CompiledGetRequestBySerialNumber = CompiledQuery.Compile(
                 Expression.Lambda<System.Func<CertificateServiceRepository, string, Request >>(
                     Expression.Call(
                         typeof (Queryable).GetMethods()
@@ -156,7 +154,7 @@ namespace CertificateService.BusinessLogic
                                                    typeof(System.Func<,>).MakeGenericType(m.GetGenericArguments()[0], 
                                                    typeof(bool)))})
                                      ).MakeGenericMethod(typeof(Request)),
-                                      Expression.Property(repositoryParameter2, 
+                                      Expression.Property(serialRepositoryParameter, 
                                                           typeof (CertificateServiceRepository).GetProperty("Requests")), 
                                             Expression.Quote(
                                             Expression.Lambda<System.Func<Request, bool>>(
@@ -167,8 +165,8 @@ namespace CertificateService.BusinessLogic
                                             )
                                 )
                         ),
-                        repositoryParameter2, 
-                        serialNumberParameter)));
+                        serialRepositoryParameter, 
+                        serialNumberParameter));
         }
     }
 }

@@ -39,11 +39,9 @@ namespace CertificateService.BusinessLogic
 
             // Filters by authority and version; if several rows share both values, FirstOrDefault
             // picks one without a defined order.
-            var signingcert = CompiledGetSigningCertByCertVersionId(repository, authorityId, certVersionId);
-
             // Null is returned as is when no signing certificate has this version for the
             // authority.
-            return signingcert;
+            return CompiledGetSigningCertByCertVersionId(repository, authorityId, certVersionId);
         }
     }
 }

@@ -84,9 +84,9 @@ namespace CertificateService.BusinessLogic
 					{
 						string messageTemplate = "Включено расширение \"{0}\" запроса {1}.";
 						object reqid = sp.GetRequestProperty("RequestID");
-						string oid1 = ext.Oid.Value;
+						string extensionOid = ext.Oid.Value;
 						string formattedMessage = String.Format(
-							CultureInfo.CurrentCulture, messageTemplate, oid1, reqid);
+							CultureInfo.CurrentCulture, messageTemplate, extensionOid, reqid);
 
 						Logger.Instance.PulsePolicyLogMessage(this.Description, formattedMessage);
 					}
@@ -104,9 +104,9 @@ namespace CertificateService.BusinessLogic
 					{
 						string messageTemplate = "Отключено расширение \"{0}\" запроса {1}.";
 						object reqid = sp.GetRequestProperty("RequestID");
-						string oid1 = ext.Oid.Value;
+						string extensionOid = ext.Oid.Value;
 						string formattedMessage = String.Format(
-							CultureInfo.CurrentCulture, messageTemplate, oid1, reqid);
+							CultureInfo.CurrentCulture, messageTemplate, extensionOid, reqid);
 
 						Logger.Instance.PulsePolicyLogMessage(this.Description, formattedMessage);
 					}

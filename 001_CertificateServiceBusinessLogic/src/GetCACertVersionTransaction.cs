@@ -32,10 +32,9 @@ namespace CertificateService.BusinessLogic
             // Each entry pairs the certificate version with the private key version it was signed
             // under.
             var certRevisions = from cert in certsList
-                                select new CertRevision((int)cert.CertVersionId, (int)cert.PrivateKeyVersionId);
+                                select new CertRevision(cert.CertVersionId, cert.PrivateKeyVersionId);
 
-            var result = new CertRevisionCollection(certRevisions.ToList());
-            return result;
+            return new CertRevisionCollection(certRevisions.ToList());
         }
     }
 }

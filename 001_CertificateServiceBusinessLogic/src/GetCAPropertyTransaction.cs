@@ -74,8 +74,8 @@ namespace CertificateService.BusinessLogic {
       if (propId == BLE.SimplePropertyId.CertServFileVersion) {
         // Reports the version of the assembly holding this class, which can differ from the
         // product version.
-        var thiName = typeof(GetCAPropertyTransaction).Assembly.GetName();
-        var version = thiName.Version;
+        var assemblyName = typeof(GetCAPropertyTransaction).Assembly.GetName();
+        var version = assemblyName.Version;
         response = version.ToString();
         return true;
       }
@@ -139,8 +139,7 @@ namespace CertificateService.BusinessLogic {
         where (crl.SigningCert.SigningCertId == signingCertId) && ((delta && (crl.MinBase != 0)) || (!delta && (crl.MinBase == 0)))
         orderby crl.ThisPublish descending, crl.Number descending
         select crl;
-      var latestCrl = latestCrls.FirstOrDefault();
-      return latestCrl;
+      return latestCrls.FirstOrDefault();
     } // FindLatestCrl
 
     private BLE.CrlPublishIndications FindLatestCrlState(Int32 certVersionId, Boolean delta) {
@@ -183,32 +182,32 @@ namespace CertificateService.BusinessLogic {
     } // GetNumericCrlProperty
 
     private Boolean GetCertServiceConfigProperty(BLE.SimplePropertyId propId, out String response) {
-      var a = Current.Authority;
-      var st = Current.Settings;
+      var authority = Current.Authority;
+      var settings = Current.Settings;
       String s;
       switch (propId) {
         case BLE.SimplePropertyId.Certtype:
-          s = BLE.AuthoritySimpleName.GetSimpleName(a);
+          s = BLE.AuthoritySimpleName.GetSimpleName(authority);
           response = s;
           break;
         case BLE.SimplePropertyId.SanitizedName:
-          s = BLE.AuthoritySimpleName.GetSimpleName(a);
-          var saname = new SanitizedName(s);
-          response = saname.ToString();
+          s = BLE.AuthoritySimpleName.GetSimpleName(authority);
+          var sanitizedName = new SanitizedName(s);
+          response = sanitizedName.ToString();
           break;
         case BLE.SimplePropertyId.SanitizedShortName:
-          s = BLE.AuthoritySimpleName.GetSimpleName(a);
-          var sashname = new SanitizedShortName(s);
-          response = sashname.ToString();
+          s = BLE.AuthoritySimpleName.GetSimpleName(authority);
+          var sanitizedShortName = new SanitizedShortName(s);
+          response = sanitizedShortName.ToString();
           break;
         case BLE.SimplePropertyId.SharedFolder:
           response = String.Empty;
           break;
         case BLE.SimplePropertyId.ParentCA:
-          response = st.ParentCA;
+          response = settings.ParentCA;
           break;
         case BLE.SimplePropertyId.CaServerName:
-          response = st.CAServerName;
+          response = settings.CAServerName;
           break;
         default:
           response = null;
@@ -219,11 +218,11 @@ namespace CertificateService.BusinessLogic {
     } // GetCertServiceConfigProperty
 
     private Boolean GetNumericCertServiceProperty(BLE.SimplePropertyId propId, out Int32 response) {
-      var a = Current.Authority;
+      var authority = Current.Authority;
       switch (propId) {
         case BLE.SimplePropertyId.RestartRequired:
           // 1 when the configured settings differ from those in use, otherwise 0.
-          response = (a.ConfiguredSettings != a.RunningSettings) ? 1 : 0;
+          response = (authority.ConfiguredSettings != authority.RunningSettings) ? 1 : 0;
           break;
         default:
           response = 0;
@@ -239,13 +238,13 @@ namespace CertificateService.BusinessLogic {
         case BLE.SimplePropertyId.ExitModules:
         case BLE.SimplePropertyId.PolicyModules:
           var nav = Current.Navigator;
-          using (var module = new ModuleManager()) {
+          using (var manager = new ModuleManager()) {
             if (propId == BLE.SimplePropertyId.ExitModules) {
-              module.InitializeExits(nav);
+              manager.InitializeExits(nav);
               // With exit modules present, propIndex must be within the list or the indexer
               // throws; with none, a fixed text is returned whatever the index.
-              if (module.ExitDescriptions.Count != 0) {
-                response = module.ExitDescriptions[propIndex];
+              if (manager.ExitDescriptions.Count != 0) {
+                response = manager.ExitDescriptions[propIndex];
               } else {
                 response = "Модули выхода отсутствуют";
               }
@@ -253,12 +252,12 @@ namespace CertificateService.BusinessLogic {
               var pki = Current.Repository.GetPki(true);
               IPolicyProvider prov = new InstancePolicyProvider(nav, pki);
               var modules = prov.GetPolicies();
-              var mdescsx = from x in modules
-                            select x.Description;
-              var mdesc = mdescsx.ToArray();
+              var descriptionQuery = from x in modules
+                                     select x.Description;
+              var descriptions = descriptionQuery.ToArray();
               // No empty-list fallback here: an out-of-range propIndex throws from the array
               // access.
-              response = mdesc[propIndex];
+              response = descriptions[propIndex];
             }
           }
           return true;

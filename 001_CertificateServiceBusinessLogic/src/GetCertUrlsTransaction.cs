@@ -9,8 +9,7 @@ namespace CertificateService.BusinessLogic {
   /// </summary>
   public static class GetCertUrlsTransaction {
     public static IEnumerable<String> Run(BE.UrlsPropId propId, Int32 propIndex) {
-      var urlList = new String[0];
-      return urlList;
+      return new String[0];
     } // Run
   } // GetCertUrlsTransaction
 }

@@ -24,9 +24,7 @@ namespace CertificateService.BusinessLogic
             var navigator = new ConfigEntryNavigator(ca, String.Empty, source);
 
             // Returns the default when the entry is missing instead of throwing.
-            var result = navigator.GetPropertyValueOrDefault(nodePath, entryName);
-
-            return result;
+            return navigator.GetPropertyValueOrDefault(nodePath, entryName);
         }
     }
 }

@@ -46,11 +46,11 @@ namespace CertificateService.BusinessLogic
                 return BE.SigningCertDispositionId.New;
             }
 
-            var kxCert = sc.SstCertificate.X509Certificate;
+            var certificate = sc.SstCertificate.X509Certificate;
             // Local time is compared with NotBefore and NotAfter, which X509Certificate2 also
             // reports as local time.
             var now = DateTime.Now;
-            if (now < kxCert.NotBefore || now > kxCert.NotAfter)
+            if (now < certificate.NotBefore || now > certificate.NotAfter)
             {
                 return BE.SigningCertDispositionId.CertExpired;
             }
@@ -61,7 +61,7 @@ namespace CertificateService.BusinessLogic
             try
             {
                 var navigator = this.Current.Navigator;
-                X509Chain chain = AuthorityValidator.BuildChain(sc.AuthPerson.Authority, navigator, kxCert, fIgnoreRenewCert: true);
+                X509Chain chain = AuthorityValidator.BuildChain(sc.AuthPerson.Authority, navigator, certificate, fIgnoreRenewCert: true);
 
                 // The end certificate itself is validated as well, and an unknown revocation state
                 // for it is ignored.

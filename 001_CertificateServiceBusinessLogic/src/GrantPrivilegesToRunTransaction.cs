@@ -15,8 +15,8 @@ namespace CertificateService.BusinessLogic
             var currentIdentity = WindowsIdentity.GetCurrent();
             if (currentIdentity != null)
             {
-                var ctd = new GenericPrincipal(currentIdentity, new[] { "Admin" });
-                Thread.CurrentPrincipal = ctd;
+                var principal = new GenericPrincipal(currentIdentity, new[] { "Admin" });
+                Thread.CurrentPrincipal = principal;
             }
         }
 
@@ -29,8 +29,8 @@ namespace CertificateService.BusinessLogic
             var currentIdentity = WindowsIdentity.GetCurrent();
             if (currentIdentity != null)
             {
-                var ctd = new GenericPrincipal(currentIdentity, new[] { "CertificateService" });
-                Thread.CurrentPrincipal = ctd;
+                var principal = new GenericPrincipal(currentIdentity, new[] { "CertificateService" });
+                Thread.CurrentPrincipal = principal;
             }
         }
     }

@@ -155,7 +155,7 @@ namespace CertificateService.BusinessLogic
             int                 certVersionId)
         {
             var extension = cert.Extensions[
-                "1.3.6.1.4.1.311.21.1"] as X509Extension;
+                "1.3.6.1.4.1.311.21.1"];
 
             if (extension == null)
             {
@@ -166,7 +166,7 @@ namespace CertificateService.BusinessLogic
 
             var certRevision = new CertRevision(caVersion.CAVersion);
 
-            if ((int)certRevision.CertificateIndex != certVersionId)
+            if (certRevision.CertificateIndex != certVersionId)
             {
                 throw new ArgumentException("Индекс сертификата в расширении \"Версия ЦС\" не совпадает с индексом сертификата ЦС");
             }
@@ -364,8 +364,7 @@ namespace CertificateService.BusinessLogic
             // With no separator the file is placed at the root of the system drive.
             if (index < 0)
             {
-                string windows = Environment.SystemDirectory;
-                directory = System.IO.Path.GetPathRoot(windows);
+                directory = System.IO.Path.GetPathRoot(Environment.SystemDirectory);
             }
             else
             {
@@ -461,20 +460,20 @@ namespace CertificateService.BusinessLogic
 
             // Only applies when this administrator has an outstanding renewal request for the
             // authority.
-            SigningCert ps = Current.Repository.GetPendingRenewReq(
+            SigningCert pending = Current.Repository.GetPendingRenewReq(
                 Current.Authority.AuthorityId, ap.AuthPersonId);
-            if (ps == null)
+            if (pending == null)
             {
                 return false;
             }
 
-            var pss = new SstCertificate(ps.RawSst);
-            byte[] pk1 = pss.X509Certificate.PublicKey.EncodedKeyValue.RawData;
+            var pendingSst = new SstCertificate(pending.RawSst);
+            byte[] requestKey = pendingSst.X509Certificate.PublicKey.EncodedKeyValue.RawData;
             
-            byte[] pk2 = certificate.PublicKey.EncodedKeyValue.RawData;
+            byte[] certificateKey = certificate.PublicKey.EncodedKeyValue.RawData;
             // A certificate whose public key differs from the request's key is rejected outright
             // instead of falling through to other formats.
-            if (!pk2.SequenceEqual(pk1))
+            if (!certificateKey.SequenceEqual(requestKey))
             {
                 const string Error = 
                     "Существует ожидающий обработки запрос на сертификат. " + 
@@ -486,7 +485,7 @@ namespace CertificateService.BusinessLogic
 
             var sst = new SstCertificate(certificate);
 
-            CspParameters parameters = ps.SstCertificate.CspParameters;
+            CspParameters parameters = pending.SstCertificate.CspParameters;
             // A fresh CspParameters copy carries provider, container, key number and flags,
             // binding the issued certificate to the request's private key.
             var p = new CspParameters(
@@ -498,12 +497,12 @@ namespace CertificateService.BusinessLogic
             p.Flags = parameters.Flags;
 
             PkiObjectContainer.SetCertificatePrivateKey(certificate, p);
-            ps.RawSst = sst.Encode();
-            ps.RenewingRequest = false;
+            pending.RawSst = sst.Encode();
+            pending.RenewingRequest = false;
 
             // The pending row itself becomes the installed certificate, keeping the version
             // indexes assigned when the request was registered.
-            sc = ps; 
+            sc = pending; 
             return true;
         }
 
@@ -563,7 +562,7 @@ namespace CertificateService.BusinessLogic
             // one.
             if (query.Count() == 0)
             {
-                return (short)0;
+                return 0;
             }
 
             return (short)(query.First() + 1);
@@ -574,9 +573,9 @@ namespace CertificateService.BusinessLogic
             CertificateServiceRepository repository = this.Current.Repository;
             byte[] raw = certificate.RawData;
             // Rows with empty RawSst are pending requests without a certificate and are skipped.
-            var x = repository.SigningCerts.
+            var signingCerts = repository.SigningCerts.
                         Where(sc => sc.RawSst != null && sc.RawSst.Length > 0);
-            foreach (SigningCert signingCert in x)
+            foreach (SigningCert signingCert in signingCerts)
             {
                 if (signingCert.SstCertificate.X509Certificate.RawData.
                         SequenceEqual(raw))

@@ -147,14 +147,13 @@ namespace CertificateService.BusinessLogic
         private static PubKey CreatePublicKeyEntity(X509Certificate2 certificate)
         {
             byte[] publicKey = certificate.GetPublicKey();
-            var pub = new PubKey
+            return new PubKey
             {
                 PublicKeyLength = X509KeyUtility.GetPublicKeyLength(certificate.PublicKey),
                 PublicKeyAlgorithm = certificate.GetKeyAlgorithm(),
                 RawPublicKeyAlgorithmParameters = certificate.GetKeyAlgorithmParameters(),
                 RawPublicKey = publicKey,
             };
-            return pub;
         }
 
         /// <summary>
@@ -166,8 +165,7 @@ namespace CertificateService.BusinessLogic
             if (skiExt == null)
                 return null;
             // The extension gives the identifier as a hex string; it is stored as bytes.
-            byte[] result = CryptoPro.CertEncode.Hex.DecodeHexString(skiExt.SubjectKeyIdentifier);
-            return result;
+            return CryptoPro.CertEncode.Hex.DecodeHexString(skiExt.SubjectKeyIdentifier);
         }
 
         private Request CreateRequestEntity(PubKey publicKey, X509Certificate2 certificate, DBDispositionId disposition)
@@ -180,7 +178,7 @@ namespace CertificateService.BusinessLogic
             string callerName = System.Threading.Thread.CurrentPrincipal.Identity.Name;
             // Submission and resolution times are both set to the time of import, because nothing
             // was requested.
-            var request = new Request
+            return new Request
             {
                 Authority = ca,
                 StatusCode = 0,
@@ -196,7 +194,6 @@ namespace CertificateService.BusinessLogic
                 CertificateName = new Name(certificate.SubjectName, DistinguishedNameEncodingSettings.ForceUtf8Unicode),
                 PubKey = publicKey,
             };
-            return request;
         }
 
         /// <summary>

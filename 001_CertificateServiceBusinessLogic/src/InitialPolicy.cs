@@ -227,11 +227,11 @@ namespace CertificateService.BusinessLogic
 
                 // The template is never null inside this block, so the message always reads
                 // "updated".
-                string message1 = string.Format(
+                string logMessage = string.Format(
                     CultureInfo.CurrentCulture, template == null ? "Добавлено расширение \"{0}\" в запросе {1}." : "Обновлено расширение \"{0}\" в запросе {1}.", extension.Oid.Value, sp.GetRequestProperty("RequestID"));
-                message1 += string.Format(
+                logMessage += string.Format(
                     CultureInfo.CurrentCulture, ": KeyUsages = {0}.", Enum.Format(typeof(X509KeyUsageFlags), keyUsages, "g"));
-                Logger.Instance.PulsePolicyLogMessage(Description, message1);
+                Logger.Instance.PulsePolicyLogMessage(Description, logMessage);
             }
         }
     }

@@ -177,12 +177,12 @@ namespace CertificateService.BusinessLogic
             {
                 try
                 {
-                    IEnumerable<IPolicyModule> modules2 =
+                    IEnumerable<IPolicyModule> activeModules =
                         this.InitializeActivePolicies(
                              this.navigator, defaultNavigator, instanceSettings.ActivePolicyModules);
                     // The order is initial, template, active modules, then ultimate last. Union
                     // also removes duplicate module instances.
-                    return new IPolicyModule[] { initPolicy, templPolicy }.Union(modules2).Union(last);
+                    return new IPolicyModule[] { initPolicy, templPolicy }.Union(activeModules).Union(last);
                 }
                 catch (Exception e)
                 {
@@ -285,14 +285,14 @@ namespace CertificateService.BusinessLogic
         {
             List<IPolicyModule> modules = new List<IPolicyModule>();
             
-            IPolicyModule goodPolicy;
+            IPolicyModule policy;
             IConfigEntryNavigator nav;
 
             foreach (String policyName in activePolicies)
             {
                 // Each name must be registered in the Unity container, otherwise Resolve throws
                 // and the whole chain fails.
-                goodPolicy = Container.Resolve<IPolicyModule>(policyName);
+                policy = Container.Resolve<IPolicyModule>(policyName);
 
                 nav = null;
 
@@ -312,9 +312,9 @@ namespace CertificateService.BusinessLogic
                     nav = navigator.CreateNavigator(sb.ToString());
                 }
 
-                goodPolicy.Initialize(nav, this.pki);
+                policy.Initialize(nav, this.pki);
                 // Modules keep the configured order.
-                modules.Add(goodPolicy);
+                modules.Add(policy);
             }
 
             return modules;

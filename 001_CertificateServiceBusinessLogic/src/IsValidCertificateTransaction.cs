@@ -50,8 +50,7 @@ namespace CertificateService.BusinessLogic
                 }
             }
 
-            var result = GetDisposition(databaseDisposition, request.RevokedEffectiveWhen);
-            return result;
+            return GetDisposition(databaseDisposition, request.RevokedEffectiveWhen);
         }
 
         private SigningCertDispositionId GetDisposition(DBDispositionId id, DateTimeOffset? revokedEffectiveWhen)

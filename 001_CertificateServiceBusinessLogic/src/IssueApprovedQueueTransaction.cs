@@ -48,12 +48,11 @@ namespace CertificateService.BusinessLogic
 
         static IssueApprovedQueueTransaction()
         {
-            var compiledGetApprovedRequests = System.Data.Objects.CompiledQuery.Compile<CertificateServiceRepository, Guid, IQueryable<Guid>>(
+            CompiledGetApprovedRequests = System.Data.Objects.CompiledQuery.Compile<CertificateServiceRepository, Guid, IQueryable<Guid>>(
                 (repository, authorityId) =>
                   repository.Requests.Where(n => n.AuthorityId == authorityId)
-                    .Where(n => n.Disposition == 10)
+                    .Where(n => n.Disposition == (int)DBDispositionId.Granted)
                     .Select(x => x.RequestId));
-            CompiledGetApprovedRequests = compiledGetApprovedRequests;
         }
     }
 }

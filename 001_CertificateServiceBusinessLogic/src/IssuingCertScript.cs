@@ -46,8 +46,7 @@ namespace CertificateService.BusinessLogic
 
         protected virtual ICertificateIssuingService CreateIssuingService()
         {
-            var request = new CertificateIssuingService(base.Current);
-            return request;
+            return new CertificateIssuingService(base.Current);
         }
 
         /// <summary>

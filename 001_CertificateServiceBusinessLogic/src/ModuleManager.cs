@@ -240,24 +240,24 @@ namespace CertificateService.BusinessLogic
                 // The module is resolved from the container by its registry id. If resolution
                 // fails, the exception leaves the remaining modules unloaded.
                 mwe.Module = Unity.Container.Resolve<IExitModule>(id);
-                IConfigEntryNavigator cer = null;
+                IConfigEntryNavigator moduleNavigator = null;
                 // Ids such as "CryptoPro.Default.X" read their settings from the default policy
                 // branch. All other ids read from ExitModules\id.
                 if (id.StartsWith(DefaultModule + ".", StringComparison.OrdinalIgnoreCase))
                 {
-                    cer = defaultNavigator;
+                    moduleNavigator = defaultNavigator;
                 }
                 else
                 {
                     var sb = new StringBuilder(ExitFolder);
                     sb.Append('\\');
                     sb.Append(id);
-                    cer = navigator.CreateNavigator(sb.ToString());
+                    moduleNavigator = navigator.CreateNavigator(sb.ToString());
                 }
 
                 // The events a module returns from Initialize are the only ones it will ever be
                 // notified of.
-                mwe.Events = mwe.Module.Initialize(cer);
+                mwe.Events = mwe.Module.Initialize(moduleNavigator);
                 this.exitEventsTotal |= mwe.Events;
                 this.exitModules.Add(mwe);
             }

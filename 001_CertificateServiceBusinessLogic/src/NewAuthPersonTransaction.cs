@@ -29,11 +29,11 @@ namespace CertificateService.BusinessLogic
             repository.CheckNameAndAccount(authority.AuthorityId, Guid.Empty, personName, normalizedAccount);
 
             // A new administrator starts with container 0 and status 0.
-            var item = new AuthPerson {Name = name, AccountName = normalizedAccount, ContainerId = 0, PersonStatus = (byte)0};
+            var authPerson = new AuthPerson {Name = name, AccountName = normalizedAccount, ContainerId = 0, PersonStatus = 0};
             repository.AddToNames(name);
-            repository.AddToAuthPersons(item);
+            repository.AddToAuthPersons(authPerson);
 
-            authority.AuthPersons.Add(item);
+            authority.AuthPersons.Add(authPerson);
         }
 
         static void CheckAccount(AuthPerson ap, string account)

@@ -89,19 +89,19 @@ namespace CertificateService.BusinessLogic
         }
 
         // Убедиться, что наименование экземпляра не существует
-        static void ConfirmAuthorityNotExists(CertificateServiceRepository repository, IEnumerable<string> name)
+        static void ConfirmAuthorityNotExists(CertificateServiceRepository repository, IEnumerable<string> authorityNames)
         {
             byte[] nameHash;
 
             ObjectSet<AuthorityName> names;
-            foreach (var v in name)
+            foreach (var name in authorityNames)
             {
                 // Names are compared by hash, so the stored hash form must match
                 // AuthorityName.HashName.
                 names = repository.AuthorityNames;
-                nameHash = AuthorityName.HashName(v);
+                nameHash = AuthorityName.HashName(name);
                 if (names.Any(n => n.NameHash == nameHash))
-                    ThrowAuthorityAlreadyExists(v);
+                    ThrowAuthorityAlreadyExists(name);
             }
         }
 
@@ -156,10 +156,10 @@ namespace CertificateService.BusinessLogic
         }
 
         // Регистрируем наименования экземпляра
-        void AddAuthorityNames(IEnumerable<string> name)
+        void AddAuthorityNames(IEnumerable<string> names)
         {
             Authority authority = Current.Authority;
-            foreach (string n in name)
+            foreach (string n in names)
             {
                 var authorityName = new AuthorityName();
                 authorityName.SetName(n);
@@ -191,22 +191,22 @@ namespace CertificateService.BusinessLogic
                 if (type == AuthorityType.Subordinate && !string.IsNullOrEmpty(parentCaConfig))
                 {
                     string[] parentCAConfigElements = parentCaConfig.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-                    string computer = null;
-                    string parent = null;
+                    string parentName = null;
+                    string parentMachine = null;
                     if (parentCAConfigElements.Length > 1)
                     {
-                        parent = parentCAConfigElements[0];
-                        computer = parentCAConfigElements[1];
+                        parentMachine = parentCAConfigElements[0];
+                        parentName = parentCAConfigElements[1];
                     }
                     else
                     {
-                        parent = "localhost";
-                        computer = parentCaConfig;
+                        parentMachine = "localhost";
+                        parentName = parentCaConfig;
                     }
 
 
-                    navigator.SetPropertyValue(string.Empty, "ParentCAMachine", parent);
-                    navigator.SetPropertyValue(string.Empty, "ParentCAName", computer);
+                    navigator.SetPropertyValue(string.Empty, "ParentCAMachine", parentMachine);
+                    navigator.SetPropertyValue(string.Empty, "ParentCAName", parentName);
                 }
                 else if (type == AuthorityType.Root && validity != null && validity.UnitCount > 0)
                 {
@@ -266,7 +266,7 @@ namespace CertificateService.BusinessLogic
                 
                 navigator.SetPropertyValue("CSP", "HashAlgorithm", hashAlgId);
 
-                navigator.SetPropertyValue("CSP", "ProviderType", (int)cspParameters.ProviderType);
+                navigator.SetPropertyValue("CSP", "ProviderType", cspParameters.ProviderType);
 
                 navigator.SetPropertyValue("CSP", "Provider", cspParameters.ProviderName);
 

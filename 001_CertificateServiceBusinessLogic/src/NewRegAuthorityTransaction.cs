@@ -39,31 +39,30 @@ namespace CertificateService.BusinessLogic
             {
                 // +CDP
                 // Файл списка отозванных сертификатов
-                const int CdpFlags1 = 6;
+                const int CdpFlags = 6;
                 const string FileNameFormat = @"%17%9.crl";
 
                 // Each entry has the form "flags:folder+file template", for example "6:" + folder
                 // + "%17%9.crl".
-                string uri = CdpFlags1 + ":" + cdpFolder + FileNameFormat;
+                string uri = CdpFlags + ":" + cdpFolder + FileNameFormat;
                 AppendToMultiStringProperty(Current.Settings.CRLPublicationURLs, "CRLPublicationURLs", uri);
             }
 
             if (!string.IsNullOrEmpty(aiaFolder))
             {
-                const int AiaFlags1 = 2;
+                const int AiaFlags = 2;
                 const string FileNameFormat = "%17.crt";
 
-                string flags0 = AiaFlags1.ToString(CultureInfo.InvariantCulture);
-                string uri2 = flags0 + ":" + aiaFolder + FileNameFormat;
-                AppendToMultiStringProperty(Current.Settings.CACertPublicationURLs, "CACertPublicationURLs", uri2);
+                string flags = AiaFlags.ToString(CultureInfo.InvariantCulture);
+                string uri = flags + ":" + aiaFolder + FileNameFormat;
+                AppendToMultiStringProperty(Current.Settings.CACertPublicationURLs, "CACertPublicationURLs", uri);
             }
         }
 
-        void AppendToMultiStringProperty(System.Collections.Specialized.StringCollection oldValue, string propertyName, string value)
+        void AppendToMultiStringProperty(System.Collections.Specialized.StringCollection values, string propertyName, string value)
         {
             // Обновляем значение в базе данных
             var navigator = new ConfigEntryNavigator(Current.Authority, string.Empty, ConfigEntrySource.Configured);
-            var values = oldValue;
             // Copies the existing values and appends the new one at the end; a null collection
             // yields an array holding only the new value.
             int length = (values != null) ? values.Count + 1 : 1;

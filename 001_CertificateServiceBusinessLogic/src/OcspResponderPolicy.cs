@@ -81,9 +81,9 @@ namespace CertificateService.BusinessLogic
                     ExtensionSetEnabledCertificateExtension.SetEnabledCertificateExtension(sp, nocheckExtension);
                     string messageTemplate = "Добавлено расширение \"{0}\" в запрос {1}.";
                     object reqid = sp.GetRequestProperty("RequestID");
-                    string oid1 = (string)nocheckExtension.Oid.Value;
+                    string extensionOid = nocheckExtension.Oid.Value;
                     string formattedMessage = String.Format(
-                        CultureInfo.CurrentCulture, messageTemplate, oid1, reqid);
+                        CultureInfo.CurrentCulture, messageTemplate, extensionOid, reqid);
 
                     Logger.Instance.PulsePolicyLogMessage(this.Description, formattedMessage);
                     // One match is enough; further EKUs would only add the same extension again.
@@ -108,8 +108,7 @@ namespace CertificateService.BusinessLogic
                 return null;
             }
 
-            X509EnhancedKeyUsageExtension eku = new X509EnhancedKeyUsageExtension(ext, ext.Critical);
-            return eku;
+            return new X509EnhancedKeyUsageExtension(ext, ext.Critical);
         }
     }
 }

@@ -134,13 +134,13 @@ namespace CertificateService.BusinessLogic
 				}
 			}
 
-			PkiOidValue[] name = (from rdn in newPolicy.Rdns
+			PkiOidValue[] emptyNameRDN = (from rdn in newPolicy.Rdns
 								  where rdn.Name == string.Empty
 								  select rdn).ToArray();
 
-			if (name.Count() > 0)
+			if (emptyNameRDN.Count() > 0)
 			{
-				var exceptionMsg = string.Format("Не допускается пустое значение имени:{0}", name[0].Oid);
+				var exceptionMsg = string.Format("Не допускается пустое значение имени:{0}", emptyNameRDN[0].Oid);
 				throw new InvalidOperationException(exceptionMsg);
 			}
 

@@ -79,15 +79,15 @@ namespace CertificateService.BusinessLogic
             try
             {
                 var navigator = new ConfigEntryNavigator(ca);
-                var account = InstanceSettings.GetSettings(navigator);
+                var settings = InstanceSettings.GetSettings(navigator);
                 var scheduler = CrlPublicationTaskScheduler.Create();
 
                 // The full-list task is removed before the delta task; if the first removal
                 // throws, the delta task is left in place.
-                string task = account.CrlPublicationTask;
+                string task = settings.CrlPublicationTask;
                 RemoveTask(scheduler, task, query, skip, before, after);
 
-                task = account.CrlDeltaPublicationTask;
+                task = settings.CrlDeltaPublicationTask;
                 RemoveTask(scheduler, task, query, skip, before, after);
             }
             catch (Exception ex)

@@ -27,7 +27,7 @@ namespace CertificateService.BusinessLogic
 
             signingCert.AuthPerson =
                 Current.Repository.AuthPersons.Single(ap => ap.AuthPersonId == authPersonId);
-            signingCert.KeyUsage = (AuthorityKeyUsage)4;
+            signingCert.KeyUsage = AuthorityKeyUsage.PublicKeyEncipherment;
             signingCert.RawSst = new byte[0];
             signingCert.CertVersionId = GetNextCertVersionId();
             // A renewal pairs a new certificate with a new key, so both version indexes take the

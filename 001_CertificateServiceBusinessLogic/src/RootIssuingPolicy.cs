@@ -370,13 +370,13 @@ namespace CertificateService.BusinessLogic
             if (null == extensions)
                 return;
 
-            X509Extension X509Extension;
+            X509Extension extension;
             X509ExtensionEnumerator x509ExtensionEnumerator = extensions.GetEnumerator();
 
             while (x509ExtensionEnumerator.MoveNext())
             {
-                X509Extension = x509ExtensionEnumerator.Current;
-                this.UpdateAndEnableExtension(sp, X509Extension);
+                extension = x509ExtensionEnumerator.Current;
+                this.UpdateAndEnableExtension(sp, extension);
             }
         }
     }

@@ -238,13 +238,13 @@ namespace CertificateService.BusinessLogic
                 string xml = run.CrlPublicationSchedule;
                 // Reason 1 goes with the base CRL schedule and reason 2 with the delta CRL
                 // schedule.
-                const int reason = 1;
-                client.KeyService.UpdateSchedule(name, authorityName, reason, xml);
+                const int baseCrlReason = 1;
+                client.KeyService.UpdateSchedule(name, authorityName, baseCrlReason, xml);
 
                 name = run.CrlDeltaPublicationTask;
                 xml = run.CrlDeltaPublicationSchedule;
-                const int reason2 = 2;
-                client.KeyService.UpdateSchedule(name, authorityName, reason2, xml);
+                const int deltaCrlReason = 2;
+                client.KeyService.UpdateSchedule(name, authorityName, deltaCrlReason, xml);
             }
         }
 

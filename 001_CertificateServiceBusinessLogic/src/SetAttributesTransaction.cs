@@ -16,14 +16,14 @@ namespace CertificateService.BusinessLogic
         {
             Guid requestGuid;
             Dictionary<string, string> attribs = new Dictionary<string, string>();
-            foreach (var str in attributesNameValue.Split(new[] { '\n' }))
+            foreach (var line in attributesNameValue.Split(new[] { '\n' }))
             {
-                int colPos = str.IndexOf(':');
+                int colPos = line.IndexOf(':');
                 if (colPos > 0)
                 {
                     // Only the first colon splits the line, so a value may contain more colons. A
                     // name repeated across lines makes Add throw.
-                    attribs.Add(str.Substring(0, colPos).Trim(), str.Remove(0, colPos + 1).Trim());
+                    attribs.Add(line.Substring(0, colPos).Trim(), line.Remove(0, colPos + 1).Trim());
                 }
             }
 

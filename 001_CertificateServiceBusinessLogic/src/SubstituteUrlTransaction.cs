@@ -35,8 +35,7 @@ namespace CertificateService.BusinessLogic
             var authorityProperties = new AuthorityProperties(Current, certVersionNumber);
             var policy = new CertServerPolicy(authorityProperties);
             // The true flag is passed unchanged to UrlPatternSubstitute.
-            var urlPatternSubstitute = new UrlPatternSubstitute(policy, true);
-            return urlPatternSubstitute;
+            return new UrlPatternSubstitute(policy, true);
         }
     }
 }

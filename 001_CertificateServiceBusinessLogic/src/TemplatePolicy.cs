@@ -178,13 +178,13 @@ namespace CertificateService.BusinessLogic
 
         private static DateTimeOffset? GetStartDateByRequest(IServerPolicy sp, PkiCertTemplate template)
         {
-            var dateRequiredInTemplate = false;
+            var dateOptionalInTemplate = false;
             var dateRoleInTemplate = RoleList.None;
             if (template.ValidityStartDate != null)
             {
-                // The Optional value goes into a variable named "required", but the check below
-                // uses it negated, so a missing date fails only when Optional is false.
-                dateRequiredInTemplate = template.ValidityStartDate.Optional;
+                // The check below uses the Optional value negated, so a missing date fails only
+                // when Optional is false.
+                dateOptionalInTemplate = template.ValidityStartDate.Optional;
                 dateRoleInTemplate = template.ValidityStartDate.Role;
             }
 
@@ -205,7 +205,7 @@ namespace CertificateService.BusinessLogic
                 ThrowCertificateStartDateConflictException();
             }
 
-            if (startDateFromRequest == null && dateRoleInTemplate != RoleList.None && !dateRequiredInTemplate)
+            if (startDateFromRequest == null && dateRoleInTemplate != RoleList.None && !dateOptionalInTemplate)
             {
                 ThrowCertificateStartDateMissing();
             }
@@ -221,11 +221,11 @@ namespace CertificateService.BusinessLogic
 
         private static DateTimeOffset? GetExpirationDateByRequest(IServerPolicy sp, PkiCertTemplate template)
         {
-            var dateRequiredInTemplate = false;
+            var dateOptionalInTemplate = false;
             var dateRoleInTemplate = RoleList.None;
             if (template.ValidityExpirationDate != null)
             {
-                dateRequiredInTemplate = template.ValidityExpirationDate.Optional;
+                dateOptionalInTemplate = template.ValidityExpirationDate.Optional;
                 dateRoleInTemplate = template.ValidityExpirationDate.Role;
             }
 
@@ -248,7 +248,7 @@ namespace CertificateService.BusinessLogic
 
             // The same mirrored Optional rule as for the start date: the date may be left out only
             // when the template marks it Optional.
-            if (expirationDateFromRequest == null && dateRoleInTemplate != RoleList.None && !dateRequiredInTemplate)
+            if (expirationDateFromRequest == null && dateRoleInTemplate != RoleList.None && !dateOptionalInTemplate)
             {
                 ThrowCertificateExpirationDateMissing();
             }
@@ -364,8 +364,7 @@ namespace CertificateService.BusinessLogic
             // UpdateAuthorityInformationAccessExtension.
             var substitution = new UrlPatternSubstitute(sp, true);
             var templateUrls = new UrlPatternCollection(template.ExtensionAuthorityInfoAccess);
-            var aia = substitution.ToAiaExtension(templateUrls);
-            return aia;
+            return substitution.ToAiaExtension(templateUrls);
         }
 
         /// <summary>
@@ -378,8 +377,7 @@ namespace CertificateService.BusinessLogic
         {
             var substitute = new UrlPatternSubstitute(sp, true);
             var templateUrls = new UrlPatternCollection(template.ExtensionCrlDistributionPoints);
-            var cdp = substitute.ToCdpExtension(templateUrls);
-            return cdp;
+            return substitute.ToCdpExtension(templateUrls);
         }
 
         private void ProccesExtension(
@@ -399,7 +397,7 @@ namespace CertificateService.BusinessLogic
                 X509Extension requestExtension = null;
                 // Only extensions with origin Init came from the request itself; those already
                 // added by the server or by policy are not treated as request values.
-                var existing = sp.GetCertificateExtension(oid) as StatedX509Extension;
+                var existing = sp.GetCertificateExtension(oid);
 
                 if (existing != null && existing.Origin == CertServerExtensionOrigin.Init)
                 {
@@ -806,8 +804,7 @@ namespace CertificateService.BusinessLogic
         private X509Extension GetBasicConstraints(IServerPolicy sp, PkiCertTemplate template)
         {
             var basicConstraintsOid = "2.5.29.19";
-            var requestExtension = sp.GetCertificateExtension(basicConstraintsOid)
-                as X509Extension;
+            var requestExtension = sp.GetCertificateExtension(basicConstraintsOid);
             var originalExtension = requestExtension == null
                                         ? null
                                         : new X509BasicConstraintsExtension(requestExtension,
@@ -975,15 +972,13 @@ namespace CertificateService.BusinessLogic
                 if (eku != null && eku.Enabled)
                 {
                     var requestEKUsageExt =
-                        new X509EnhancedKeyUsageExtension((AsnEncodedData)eku, ((X509Extension)eku).Critical);
+                        new X509EnhancedKeyUsageExtension(eku, eku.Critical);
 
                     var applicationPolicyOid = new Oid("1.3.6.1.4.1.311.21.10");
-                    var applicationPolicy = new CryptoPro.CertEncode.X509CertificatePoliciesExtension(
+                    return new CryptoPro.CertEncode.X509CertificatePoliciesExtension(
                         applicationPolicyOid,
                         requestEKUsageExt.EnhancedKeyUsages,
-                        ((X509Extension)eku).Critical);
-
-                    return applicationPolicy;
+                        eku.Critical);
                 }
             }
 
@@ -1021,14 +1016,14 @@ namespace CertificateService.BusinessLogic
 
         private void EnableAllRequestExtensions(IServerPolicy sp, Boolean enabled)
         {
-            foreach (string ext in sp.Extensions)
+            foreach (string oid in sp.Extensions)
             {
-                var eo = sp.GetCertificateExtension(ext);
+                var extension = sp.GetCertificateExtension(oid);
                 // Only extensions that came from the request are toggled; those added by the
                 // server keep their state.
-                if (eo.Enabled != enabled && eo.Origin == CertServerExtensionOrigin.Init)
+                if (extension.Enabled != enabled && extension.Origin == CertServerExtensionOrigin.Init)
                 {
-                    sp.SetCertificateExtensionState(ext, eo.Critical, enabled);
+                    sp.SetCertificateExtensionState(oid, extension.Critical, enabled);
                 }
             }
         }
@@ -1100,8 +1095,7 @@ namespace CertificateService.BusinessLogic
         {
             if (template.GeneralEnrollmentIsRootCA)
             {
-                var existingExtension = sp.GetCertificateExtension("2.5.29.35")
-                    as StatedX509Extension;
+                var existingExtension = sp.GetCertificateExtension("2.5.29.35");
                 if (existingExtension != null && existingExtension.Enabled)
                 {
                     sp.SetCertificateExtensionState(
@@ -1114,8 +1108,7 @@ namespace CertificateService.BusinessLogic
 
         private void UpdateCertDistPointExtension(IServerPolicy sp, PkiCertTemplate template)
         {
-            var existingExtension = sp.GetCertificateExtension("2.5.29.31")
-                    as StatedX509Extension;
+            var existingExtension = sp.GetCertificateExtension("2.5.29.31");
             if (template.GeneralEnrollmentIsRootCA)
             {
                 if (existingExtension != null && existingExtension.Enabled)
@@ -1146,8 +1139,7 @@ namespace CertificateService.BusinessLogic
 
         private void UpdateAuthorityInformationAccessExtension(IServerPolicy sp, PkiCertTemplate template)
         {
-            var existingExtension = sp.GetCertificateExtension("1.3.6.1.5.5.7.1.1")
-                    as StatedX509Extension;
+            var existingExtension = sp.GetCertificateExtension("1.3.6.1.5.5.7.1.1");
             if (template.GeneralEnrollmentIsRootCA)
             {
                 if (existingExtension != null && existingExtension.Enabled)

@@ -55,8 +55,8 @@ namespace CertificateService.BusinessLogic
                 return VerifyRequestDisposition.Issue;
             }
 
-            UrlPatternCollection testCrlPublutationURLs      = new UrlPatternCollection();
-            UrlPatternCollection testCertPublicationURLs = new UrlPatternCollection();
+            UrlPatternCollection crlPublicationURLs      = new UrlPatternCollection();
+            UrlPatternCollection certPublicationURLs = new UrlPatternCollection();
             
             // Request data is read once and shared by all rule conditions.
             X509EnhancedKeyUsageExtension eku     = GetEkuExtension(sp);
@@ -102,16 +102,16 @@ namespace CertificateService.BusinessLogic
                     // URLs from every matching rule are accumulated in rule order.
                     if (isMatch)
                     {
-                        testCrlPublutationURLs.AddRange(extRuleSettings.CRLPublicationUrls);
-                        testCertPublicationURLs.AddRange(extRuleSettings.CACertPublicationUrls);
+                        crlPublicationURLs.AddRange(extRuleSettings.CRLPublicationUrls);
+                        certPublicationURLs.AddRange(extRuleSettings.CACertPublicationUrls);
                     }
                 }
             }
 
             // Called even with no collected URLs; the converters decide whether an extension
             // results.
-            UpdateCdpExtension(sp, testCrlPublutationURLs);
-            UpdateAiaExtension(sp, testCertPublicationURLs);
+            UpdateCdpExtension(sp, crlPublicationURLs);
+            UpdateAiaExtension(sp, certPublicationURLs);
             return VerifyRequestDisposition.Issue;
         }
 
@@ -126,8 +126,7 @@ namespace CertificateService.BusinessLogic
                 return null;
             }
 
-            X509EnhancedKeyUsageExtension eku = new X509EnhancedKeyUsageExtension(ext, ext.Critical);
-            return eku;
+            return new X509EnhancedKeyUsageExtension(ext, ext.Critical);
         }
 
         private void UpdateAiaExtension(IServerPolicy serverPolicy, UrlPatternCollection certPublicationURLs)
@@ -171,27 +170,27 @@ namespace CertificateService.BusinessLogic
         {
             string messageTemplate = "Добавлено расширение \"{0}\" в запрос {1}.: DistributionPointList = {2}";
             object reqid = serverPolicy.GetRequestProperty("RequestID");
-            string oid1 = (string)cdp.Oid.Value;
-            string DistributionPointList;
+            string extensionOid = cdp.Oid.Value;
+            string distributionPointList;
             {
                 DistributionPointCollection points = cdp.DistributionPoints;
-                StringCollection oidList = new StringCollection();
+                StringCollection nameList = new StringCollection();
                 foreach (DistributionPoint point in points)
                 {
                     // Only full-name forms of each distribution point are listed in the log.
                     GeneralNameCollection names = point.DistributionPointName.FullName;
                     foreach (GeneralName name in names)
                     {
-                        oidList.Add(name.ToString());
+                        nameList.Add(name.ToString());
                     }
                 }
-                string[] items = oidList.Cast<string>().ToArray();
-                DistributionPointList = string.Join("\n", items);
+                string[] items = nameList.Cast<string>().ToArray();
+                distributionPointList = string.Join("\n", items);
 
             }
             string formattedMessage = String.Format(
                 CultureInfo.CurrentCulture,
-                messageTemplate, oid1, reqid, DistributionPointList);
+                messageTemplate, extensionOid, reqid, distributionPointList);
 
             Logger.Instance.PulsePolicyLogMessage(this.Description, formattedMessage);
         }
@@ -201,23 +200,23 @@ namespace CertificateService.BusinessLogic
         {
             string messageTemplate = "Добавлено расширение \"{0}\" в запрос {1}.: AccessDescriptions = {2}";
             object reqid = serverPolicy.GetRequestProperty("RequestID");
-            string oid1 = (string)aia.Oid.Value;
-            string AccessDescriptionList;
+            string extensionOid = aia.Oid.Value;
+            string accessDescriptionList;
             {
                 Collection<AccessDescription> descriptions = aia.AccessDescriptions;
-                StringCollection oidList = new StringCollection();
+                StringCollection nameList = new StringCollection();
                 foreach (AccessDescription description in descriptions)
                 {
                     // Each access location is logged one per line.
                     GeneralName name = description.AccessLocation;
-                    oidList.Add(name.ToString());
+                    nameList.Add(name.ToString());
                 }
-                string[] items = oidList.Cast<string>().ToArray();
-                AccessDescriptionList = string.Join("\n", items);
+                string[] items = nameList.Cast<string>().ToArray();
+                accessDescriptionList = string.Join("\n", items);
             }
             string formattedMessage = String.Format(
                 CultureInfo.CurrentCulture,
-                messageTemplate, oid1, reqid, AccessDescriptionList);
+                messageTemplate, extensionOid, reqid, accessDescriptionList);
 
             Logger.Instance.PulsePolicyLogMessage(this.Description, formattedMessage);
             

@@ -15,7 +15,7 @@ namespace CertificateService.BusinessLogic.Properties
         static EKUPolicySettings()
         {
             defaultInstance = (EKUPolicySettings) Synchronized(new EKUPolicySettings());
-            defaultInstance = (EKUPolicySettings) null;
+            defaultInstance = null;
         }
 
         private EKUPolicySettings(IConfigEntryNavigator navigator)

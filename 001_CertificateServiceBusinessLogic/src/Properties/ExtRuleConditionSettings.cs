@@ -25,7 +25,7 @@ namespace CertificateService.BusinessLogic.Properties
         {
             fieldOids = InitFieldOids();
             defaultInstance = (ExtRuleConditionSettings) Synchronized(new ExtRuleConditionSettings());
-            defaultInstance = (ExtRuleConditionSettings) null;
+            defaultInstance = null;
         }
 
         private ExtRuleConditionSettings(IConfigEntryNavigator navigator)
@@ -45,8 +45,8 @@ namespace CertificateService.BusinessLogic.Properties
 
         public bool HaveToAnalyse(ExtRuleSubject subject)
         {
-            ExtRuleSubject subjectsT = ReadSubject(this.Subject);
-            return ((subjectsT & subject) == subject);
+            ExtRuleSubject subjects = ReadSubject(this.Subject);
+            return ((subjects & subject) == subject);
         }
 
         public bool AnalyseEku(OidCollection keyUsages)
@@ -56,66 +56,66 @@ namespace CertificateService.BusinessLogic.Properties
                 return true;
             }
 
-            ExtRuleOperation out_operation = (ExtRuleOperation) Enum.Parse(typeof(ExtRuleOperation), this.Operation, true);
+            ExtRuleOperation operation = (ExtRuleOperation) Enum.Parse(typeof(ExtRuleOperation), this.Operation, true);
             if ((keyUsages == null) || (keyUsages.Count == 0))
             {
-                return (string.IsNullOrEmpty(this.Condition) && (out_operation == ExtRuleOperation.Equal));
+                return (string.IsNullOrEmpty(this.Condition) && (operation == ExtRuleOperation.Equal));
             }
 
-            if (out_operation <= ExtRuleOperation.NotContain)
+            if (operation <= ExtRuleOperation.NotContain)
             {
-                bool fond = false;
+                bool found = false;
                 string[] conditionStrings = this.Condition.Split(new char[] { ',' });
                 foreach (string condition in conditionStrings)
                 {
-                    fond = false;
+                    found = false;
                     OidEnumerator enumerator = keyUsages.GetEnumerator();
                     while (enumerator.MoveNext())
                     {
                         Oid oid = enumerator.Current;
                         if (condition.Trim().Equals(oid.Value))
                         {
-                            fond = true;
+                            found = true;
                             break;
                         }
                     }
 
-                    if (!fond)
+                    if (!found)
                     {
                         break;
                     }
                 }
 
-                switch (out_operation)
+                switch (operation)
                 {
                     case ExtRuleOperation.Equal:
-                        return (fond && (conditionStrings.Length == keyUsages.Count));
+                        return (found && (conditionStrings.Length == keyUsages.Count));
 
                     case ExtRuleOperation.NotEqual:
-                        return ((!fond) || (conditionStrings.Length != keyUsages.Count));
+                        return ((!found) || (conditionStrings.Length != keyUsages.Count));
 
                     case ExtRuleOperation.Contain:
-                        return fond;
+                        return found;
 
                     case ExtRuleOperation.NotContain:
-                        return !fond;
+                        return !found;
                 }
                 return false;
             }
 
-            bool fond1 = false;
+            bool anyFound = false;
             OidEnumerator usageEnumerator = keyUsages.GetEnumerator();
             while (usageEnumerator.MoveNext())
             {
                 Oid oid = usageEnumerator.Current;
                 if (Condition.Contains(oid.Value))
                 {
-                    fond1 = true;
+                    anyFound = true;
                     break;
                 }
             }
 
-            return (out_operation == ExtRuleOperation.Contains) ? fond1 : !fond1;
+            return (operation == ExtRuleOperation.Contains) ? anyFound : !anyFound;
         }
 
         public bool AnalyseExtensions(StringCollection extensions)
@@ -125,63 +125,63 @@ namespace CertificateService.BusinessLogic.Properties
                 return true;
             }
 
-            ExtRuleOperation out_operation = (ExtRuleOperation)Enum.Parse(typeof(ExtRuleOperation), this.Operation, true);
+            ExtRuleOperation operation = (ExtRuleOperation)Enum.Parse(typeof(ExtRuleOperation), this.Operation, true);
             if ((extensions == null) || (extensions.Count == 0))
             {
-                return (string.IsNullOrEmpty(this.Condition) && (out_operation == ExtRuleOperation.Equal));
+                return (string.IsNullOrEmpty(this.Condition) && (operation == ExtRuleOperation.Equal));
             }
 
-            if (out_operation <= ExtRuleOperation.NotContain)
+            if (operation <= ExtRuleOperation.NotContain)
             {
-                bool fond = false;
+                bool found = false;
                 string[] conditionStrings = this.Condition.Split(new char[] { ',' });
                 foreach (string extension in extensions)
                 {
-                    fond = false;
+                    found = false;
                     foreach (string condition in conditionStrings)
                     {
                         if (condition.Trim().Equals(extension))
                         {
-                            fond = true;
+                            found = true;
                             break;
                         }
                     }
 
-                    if (!fond)
+                    if (!found)
                     {
                         break;
                     }
                 }
 
-                switch (out_operation)
+                switch (operation)
                 {
                     case ExtRuleOperation.Equal:
-                        return (fond && (conditionStrings.Length == extensions.Count));
+                        return (found && (conditionStrings.Length == extensions.Count));
 
                     case ExtRuleOperation.NotEqual:
-                        return ((!fond) || (conditionStrings.Length != extensions.Count));
+                        return ((!found) || (conditionStrings.Length != extensions.Count));
 
                     case ExtRuleOperation.Contain:
-                        return fond;
+                        return found;
 
                     case ExtRuleOperation.NotContain:
-                        return !fond;
+                        return !found;
                 }
 
                 return false;
             }
 
-            bool fond1 = false;
+            bool anyFound = false;
             foreach (string extension in extensions)
             {
                 if (Condition.Contains(extension))
                 {
-                    fond1 = true;
+                    anyFound = true;
                     break;
                 }
             }
 
-            return (out_operation == ExtRuleOperation.Contains) ? fond1 : !fond1;
+            return (operation == ExtRuleOperation.Contains) ? anyFound : !anyFound;
         }
         
         public bool AnalyseRequester(X500DistinguishedName distinguishedName)
@@ -191,16 +191,16 @@ namespace CertificateService.BusinessLogic.Properties
                 return true;
             }
 
-            ExtRuleOperation out_operation = (ExtRuleOperation)Enum.Parse(typeof(ExtRuleOperation), this.Operation, true);
+            ExtRuleOperation operation = (ExtRuleOperation)Enum.Parse(typeof(ExtRuleOperation), this.Operation, true);
             if ((distinguishedName == null) || string.IsNullOrEmpty(this.Condition))
             {
-                return (out_operation == ExtRuleOperation.Equal);
+                return (operation == ExtRuleOperation.Equal);
             }
 
             var dn = new DistinguishedName(new DistinguishedNameDecoder(distinguishedName), DistinguishedNameEncodingSettings.ForceUtf8Unicode);
             if (dn.Count() == 0)
             {
-                switch (out_operation)
+                switch (operation)
                 {
                     case ExtRuleOperation.NotEqual:
                     case ExtRuleOperation.NotContain:
@@ -232,12 +232,12 @@ namespace CertificateService.BusinessLogic.Properties
                 var nvp = rdn.First();
                 if (fieldSubjectOids.Contains(new Oid(nvp.Key).Value))
                 {
-                    switch (out_operation)
+                    switch (operation)
                     {
                         case ExtRuleOperation.Equal:
-                            return ((this.Condition == nvp.Value && !string.IsNullOrEmpty(this.Condition)));
+                            return (this.Condition == nvp.Value && !string.IsNullOrEmpty(this.Condition));
                         case ExtRuleOperation.NotEqual:
-                            return ((this.Condition != nvp.Value && !string.IsNullOrEmpty(this.Condition)));
+                            return (this.Condition != nvp.Value && !string.IsNullOrEmpty(this.Condition));
                         case ExtRuleOperation.Contain:
                             return (!string.IsNullOrEmpty(this.Condition) && nvp.Value.Contains(this.Condition));
                         case ExtRuleOperation.NotContain:
@@ -251,9 +251,9 @@ namespace CertificateService.BusinessLogic.Properties
             }
 
             // No configured field in the name: as for an empty name, only a negative operation holds.
-            return out_operation == ExtRuleOperation.NotEqual
-                || out_operation == ExtRuleOperation.NotContain
-                || out_operation == ExtRuleOperation.NotContains;
+            return operation == ExtRuleOperation.NotEqual
+                || operation == ExtRuleOperation.NotContain
+                || operation == ExtRuleOperation.NotContains;
         }
         
         private static ExtRuleSubject ReadSubject(StringCollection msz)

@@ -55,8 +55,7 @@ namespace CertificateService.BusinessLogic.Properties {
             if (navigator.GetPropertyValueOrDefault(nameProperty, string.Empty) == null)
                 return null;
             navigator = navigator.CreateNavigator(nameProperty);
-            var extRuleConditionSettings = ExtRuleConditionSettings.GetSettings(navigator);
-            return extRuleConditionSettings;
+            return ExtRuleConditionSettings.GetSettings(navigator);
         }
 
         public static ExtRuleSettings Default

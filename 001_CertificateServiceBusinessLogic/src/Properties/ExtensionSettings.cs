@@ -19,7 +19,7 @@ namespace CertificateService.BusinessLogic.Properties
         static ExtensionSettings()
         {
             defaultInstance = (ExtensionSettings) Synchronized(new ExtensionSettings());
-            defaultInstance = (ExtensionSettings) null;
+            defaultInstance = null;
         }
 
         private ExtensionSettings(ISettingsNavigator navigator)
