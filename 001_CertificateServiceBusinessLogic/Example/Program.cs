@@ -41,7 +41,7 @@ namespace Example
             var baseName = new X500DistinguishedName("CN=\"" + ca + "\"");
             using (var s = CertScriptScope<NewAuthorityTransaction>.Create(ca, true))
             {
-                s.Inner.Run(new Name(baseName, false), null, AuthorityType.Root, null, new CspParameters(24), 0);
+                s.Inner.Run(new Name(baseName, false), null, AuthorityType.Root, null, new CspParameters(CryptProvider.PROV_RSA_AES), 0);
             }
 
             using (var s = CertScriptScope<NewAuthPersonTransaction>.Create(ca))
@@ -62,7 +62,7 @@ namespace Example
             }
 
             // The administrator's tool: a key in a CSP container, the self-signed CA certificate, import and load.
-            var container = new CspParameters(24, Provider, "example-" + Guid.NewGuid().ToString("N")) { Flags = CspProviderFlags.UseMachineKeyStore };
+            var container = new CspParameters(CryptProvider.PROV_RSA_AES, Provider, "example-" + Guid.NewGuid().ToString("N")) { Flags = CspProviderFlags.UseMachineKeyStore };
             X509Certificate2 caCertificate = MakeCACertificate(container, baseName);
             PkiObjectContainer.SetCertificatePrivateKey(caCertificate, container);
             using (var s = CertScriptScope<ImportAuthorityCertificateTransaction>.Create(ca))
@@ -158,7 +158,7 @@ namespace Example
             generator.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
             generator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.KeyCertSign | KeyUsage.CrlSign | KeyUsage.DigitalSignature));
             generator.AddExtension(X509Extensions.SubjectKeyIdentifier, false, new SubjectKeyIdentifierStructure(keyPair.Public));
-            generator.AddExtension("1.3.6.1.4.1.311.21.1", false, new DerInteger(0));
+            generator.AddExtension(X509CAVersionExtension.CAVersionOid, false, new DerInteger(0));
             return new X509Certificate2(generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keyPair.Private)).GetEncoded());
         }
     }

@@ -13,8 +13,6 @@ namespace PkiService.Eventing
     /// </summary>
     public class CertSrvEventProvider : IDisposable
     {
-        private const int LevelTerse = 1;
-
         private static readonly TraceSource Source = new TraceSource("PkiService.Eventing", SourceLevels.All);
 
         private readonly int level;
@@ -30,7 +28,7 @@ namespace PkiService.Eventing
         /// No audit, errors only (the default LogLevel).
         /// </summary>
         public CertSrvEventProvider()
-            : this((PkiSrvAuditFilter)0, (PkiSrvLogLevel)LevelTerse)
+            : this(PkiSrvAuditFilter.None, PkiSrvLogLevel.Terse)
         {
         }
 
@@ -166,9 +164,9 @@ namespace PkiService.Eventing
             this.Warning(152, "Кросс-сертификат {0}: конфликт расширения {1} ({2}): {3}", cert, extensionOid, reason, message);
         }
 
-        public void PulseException(string message, string source, string arg3, string details)
+        public void PulseException(string message, string source, string authority, string details)
         {
-            this.Error(160, "{0} ({1}, {2}): {3}", message, source, arg3, details);
+            this.Error(160, "{0} ({1}, {2}): {3}", message, source, authority, details);
         }
 
         public void PulseExitException(string module, string source, string message, string details)
@@ -228,17 +226,17 @@ namespace PkiService.Eventing
 
         private void Error(int eventId, string format, params object[] args)
         {
-            this.Write(TraceEventType.Error, LevelTerse, eventId, format, args);
+            this.Write(TraceEventType.Error, (int)PkiSrvLogLevel.Terse, eventId, format, args);
         }
 
         private void Warning(int eventId, string format, params object[] args)
         {
-            this.Write(TraceEventType.Warning, 3, eventId, format, args);
+            this.Write(TraceEventType.Warning, (int)PkiSrvLogLevel.Warning, eventId, format, args);
         }
 
         private void Information(int eventId, string format, params object[] args)
         {
-            this.Write(TraceEventType.Information, 4, eventId, format, args);
+            this.Write(TraceEventType.Information, (int)PkiSrvLogLevel.Verbose, eventId, format, args);
         }
 
         private void Write(TraceEventType type, int minimumLevel, int eventId, string format, object[] args)
