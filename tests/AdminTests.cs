@@ -23,7 +23,7 @@ namespace Security.Tests
     using X509Name = Org.BouncyCastle.Asn1.X509.X509Name;
 
     /// <summary>
-    /// Request administration (J5) and database maintenance (J10) on requests submitted first
+    /// Request administration and database maintenance on requests submitted first
     /// through CertRequestTransaction to a root CA whose key is loaded, under the PKI policy of
     /// IssuanceTests: status, deny, attributes, extensions, certificate import, row deletion.
     /// </summary>

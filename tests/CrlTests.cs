@@ -30,9 +30,10 @@ namespace Security.Tests
     using X509Crl = CryptoPro.CertEncode.X509Crl;
 
     /// <summary>
-    /// CRLs (J7, J11 Apply): issued, published to the file targets and the CA store, and
-    /// installed, each job run through CertScriptScope&lt;T&gt;.Create on a root CA whose key signs
-    /// certificates and CRLs; the CRLs are checked with openssl against the CA certificate.
+    /// CRLs: issued (also by ServerControl's Apply), published to the file targets and the CA
+    /// store, and installed, each transaction run through CertScriptScope&lt;T&gt;.Create on a root
+    /// CA whose key signs certificates and CRLs; the CRLs are checked with openssl against the CA
+    /// certificate.
     /// </summary>
     public class CrlTests : IDisposable
     {

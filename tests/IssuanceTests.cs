@@ -17,7 +17,7 @@ namespace Security.Tests
     using Xunit;
 
     /// <summary>
-    /// Submitting requests (J5): PKCS#10 requests made with openssl go through
+    /// Submitting requests: PKCS#10 requests made with openssl go through
     /// CertRequestTransaction (the policy chain, issuing, the CMC response) on a root CA whose
     /// key is loaded, under the PKI policy below; and the PKI policy itself (PolicyTransaction).
     /// </summary>

@@ -22,7 +22,7 @@ namespace Security.Tests
     using BcExtensions = Org.BouncyCastle.Asn1.X509.X509Extensions;
 
     /// <summary>
-    /// CA signing keys and certificates (J4), each job run through CertScriptScope&lt;T&gt;.Create
+    /// CA signing keys and certificates, each transaction run through CertScriptScope&lt;T&gt;.Create
     /// on a root CA brought up by TestRootAuthority.
     /// </summary>
     public class KeysTests : IDisposable
@@ -544,7 +544,7 @@ namespace Security.Tests
         /// </summary>
         public CspParameters NewContainer()
         {
-            var container = new CspParameters(24, Provider, "keys-tests-" + Guid.NewGuid().ToString("N"))
+            var container = new CspParameters(CryptProvider.PROV_RSA_AES, Provider, "keys-tests-" + Guid.NewGuid().ToString("N"))
             {
                 Flags = CspProviderFlags.UseMachineKeyStore,
             };

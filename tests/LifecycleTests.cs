@@ -15,8 +15,8 @@ namespace Security.Tests
     using Xunit;
 
     /// <summary>
-    /// The life of a CA instance (J1, J8 configuration entries, J9, J11 Reset), each job run as the
-    /// service host runs it: through CertScriptScope&lt;T&gt;.Create.
+    /// The life of a CA instance (its configuration entries, security and ServerControl's Reset),
+    /// each transaction run as the service host runs it: through CertScriptScope&lt;T&gt;.Create.
     /// </summary>
     public class LifecycleTests
     {

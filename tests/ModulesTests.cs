@@ -22,7 +22,7 @@ namespace Security.Tests
     using Xunit;
 
     /// <summary>
-    /// The configured policy and exit modules (J5): each module is named in the CA's
+    /// The configured policy and exit modules: each module is named in the CA's
     /// ActivePolicyModules (or ActiveExitModules), resolved by that name through the unity section
     /// of App.config and reads its settings under PolicyModules\&lt;name&gt;; the same request is
     /// submitted without the module and with it.

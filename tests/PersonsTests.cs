@@ -13,8 +13,8 @@ namespace Security.Tests
     using Xunit;
 
     /// <summary>
-    /// CA administrators (J2), registration authorities (J3) and the licence gate (J12, §3), each
-    /// job run through CertScriptScope&lt;T&gt;.Create on a CA made by NewAuthorityTransaction.
+    /// CA administrators, registration authorities and the licence gate, each
+    /// transaction run through CertScriptScope&lt;T&gt;.Create on a CA made by NewAuthorityTransaction.
     /// </summary>
     public class PersonsTests
     {

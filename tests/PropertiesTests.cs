@@ -18,7 +18,7 @@ namespace Security.Tests
     using Xunit;
 
     /// <summary>
-    /// CA properties and information (J8): GetCAPropertyTransaction for each group of
+    /// CA properties and information: GetCAPropertyTransaction for each group of
     /// SimplePropertyId it serves, GetCertStatePropertyTransaction, GetCAInfoTransaction,
     /// SubstituteUrlTransaction and GetCertUrlsTransaction, each run through
     /// CertScriptScope&lt;T&gt;.Create on a root CA brought up by TestRootAuthority.

@@ -18,7 +18,7 @@ namespace Security.Tests
     using Xunit;
 
     /// <summary>
-    /// Revocation, hold and certificate status (J6) on certificates the root CA of the fixture
+    /// Revocation, hold and certificate status on certificates the root CA of the fixture
     /// issued: RevokeCertificateTransaction, IsValidCertificateTransaction and
     /// GetCertificateStatusTransaction, each run through CertScriptScope&lt;T&gt;.Create.
     /// </summary>
@@ -145,7 +145,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Jobs_TheStateOrArgumentsDoNotAllow_AreRefused()
+        public void RevokeHoldUnhold_TheStateOrArgumentsDoNotAllow_AreRefused()
         {
             string serial = this.Issue();
 
@@ -164,26 +164,26 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Jobs_OnAnUnknownSerialOrACertificateOfAnotherCA_AreRefused()
+        public void RevocationAndStatus_OnAnUnknownSerialOrACertificateOfAnotherCA_AreRefused()
         {
             string foreign = this.Issue();
             string other = this.authorities.Other.Name;
 
-            foreach (var job in new[] { Tuple.Create(this.CA, UnknownSerial), Tuple.Create(other, foreign) })
+            foreach (var target in new[] { Tuple.Create(this.CA, UnknownSerial), Tuple.Create(other, foreign) })
             {
-                var e = Assert.Throws<InvalidArgumentException>(() => Revoke(job.Item1, tx => tx.RevokeCertificate(job.Item2, RevocationReason.ACMRC_KeyCompromise, null)));
-                Assert.Equal("Сертификат с серийным номером " + job.Item2 + " не найден.", e.Message);
-                Assert.Throws<InvalidArgumentException>(() => Revoke(job.Item1, tx => tx.HoldCertificate(job.Item2, null, null, null)));
-                Assert.Throws<InvalidArgumentException>(() => Revoke(job.Item1, tx => tx.UnholdCertificate(job.Item2)));
-                using (var s = CertScriptScope<IsValidCertificateTransaction>.Create(job.Item1))
+                var e = Assert.Throws<InvalidArgumentException>(() => Revoke(target.Item1, tx => tx.RevokeCertificate(target.Item2, RevocationReason.ACMRC_KeyCompromise, null)));
+                Assert.Equal("Сертификат с серийным номером " + target.Item2 + " не найден.", e.Message);
+                Assert.Throws<InvalidArgumentException>(() => Revoke(target.Item1, tx => tx.HoldCertificate(target.Item2, null, null, null)));
+                Assert.Throws<InvalidArgumentException>(() => Revoke(target.Item1, tx => tx.UnholdCertificate(target.Item2)));
+                using (var s = CertScriptScope<IsValidCertificateTransaction>.Create(target.Item1))
                 {
-                    Assert.Equal(SigningCertDispositionId.NotFound, s.Inner.Run(job.Item2));
+                    Assert.Equal(SigningCertDispositionId.NotFound, s.Inner.Run(target.Item2));
                 }
 
-                using (CertScriptScope<GetCertificateStatusTransaction>.Create(job.Item1))
+                using (CertScriptScope<GetCertificateStatusTransaction>.Create(target.Item1))
                 {
-                    var tx = IssuingCertScript<GetCertificateStatusTransaction>.Create(job.Item1, false, true);
-                    Assert.Throws<ArgumentException>(() => tx.Run(job.Item2));
+                    var tx = IssuingCertScript<GetCertificateStatusTransaction>.Create(target.Item1, false, true);
+                    Assert.Throws<ArgumentException>(() => tx.Run(target.Item2));
                     Assert.Null(tx.FullResponse);
                 }
             }
@@ -191,11 +191,11 @@ namespace Security.Tests
             Assert.Equal(SigningCertDispositionId.Valid, this.Validity(foreign).Item1);
         }
 
-        private static void Revoke(string ca, Action<RevokeCertificateTransaction> job)
+        private static void Revoke(string ca, Action<RevokeCertificateTransaction> action)
         {
             using (var s = CertScriptScope<RevokeCertificateTransaction>.Create(ca))
             {
-                job(s.Inner);
+                action(s.Inner);
             }
         }
 
@@ -210,9 +210,9 @@ namespace Security.Tests
             Thread.Sleep(100);
         }
 
-        private void Revoke(Action<RevokeCertificateTransaction> job)
+        private void Revoke(Action<RevokeCertificateTransaction> action)
         {
-            Revoke(this.CA, job);
+            Revoke(this.CA, action);
         }
 
         /// <summary>
