@@ -18,9 +18,6 @@ namespace CertificateService.CrlIssuer
     /// </summary>
     public class CrlProductionLine
     {
-        /// <summary>szOID_CERTSRV_CA_VERSION.</summary>
-        private const string CAVersionOid = "1.3.6.1.4.1.311.21.1";
-
         /// <summary>szOID_CRL_NEXT_PUBLISH.</summary>
         private const string NextPublishOid = "1.3.6.1.4.1.311.21.4";
 
@@ -102,7 +99,7 @@ namespace CertificateService.CrlIssuer
                 extensions.AddExtension(X509Extensions.AuthorityKeyIdentifier, false, new AuthorityKeyIdentifier(Org.BouncyCastle.Utilities.Encoders.Hex.Decode(keyIdentifier)));
             }
 
-            extensions.AddExtension(new DerObjectIdentifier(CAVersionOid), false, new DerInteger(this.mediator.QueryCAVersion()));
+            extensions.AddExtension(new DerObjectIdentifier(CryptoPro.CertEncode.X509CAVersionExtension.CAVersionOid), false, new DerInteger(this.mediator.QueryCAVersion()));
             extensions.AddExtension(X509Extensions.CrlNumber, false, new CrlNumber(BigInteger.ValueOf(crlNumber)));
             if (!this.mediator.IsNextPublishDisabled())
             {

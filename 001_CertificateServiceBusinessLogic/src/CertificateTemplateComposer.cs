@@ -153,10 +153,9 @@ namespace CertificateService.BusinessLogic
             }
 
             // Wrap signing certificate to the X509Certificate2:
-            X509Certificate2 signingCertificate = null;
             // A request with no signing certificate record fails here with a null reference, so
             // non-root issuance requires one.
-            signingCertificate = request.SigningCert.SstCertificate.X509Certificate;
+            X509Certificate2 signingCertificate = request.SigningCert.SstCertificate.X509Certificate;
 
             return signingCertificate.SubjectName;
         }

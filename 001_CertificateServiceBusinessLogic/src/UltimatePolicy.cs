@@ -227,15 +227,13 @@ namespace CertificateService.BusinessLogic
             if (isRootCA)
                 return;
 
-            VariableTimeSpan clientPrivatekeyValidity = this.clientPrivateKeyValidity;
-
             var privateKeyUsagePeriod = sp.GetCertificateExtension(X509Common.OID_X509V3_CERT_PRIVATEKEY_USAGE_PERIOD);
             
             // двойная защита
             // 1) чтобы не добавлять расширение везде (сейчас это плагин ключевого помечегателя, его надо активировать при вызове сервера УЦ)
             // 2) если расширение есть, то его надо обработать в любом случае
 
-            if (clientPrivatekeyValidity.UnitCount > 0 || privateKeyUsagePeriod != null && privateKeyUsagePeriod.Enabled)
+            if (this.clientPrivateKeyValidity.UnitCount > 0 || privateKeyUsagePeriod != null && privateKeyUsagePeriod.Enabled)
             {
                 var notBefore = "NotBefore";
                 var notBeforeVal = (DateTimeOffset)sp.GetCertificateProperty(notBefore);
@@ -257,15 +255,15 @@ namespace CertificateService.BusinessLogic
                     ? (DateTimeOffset)extension.NotAfter
                     : notAfterVal;
 
-                var validity = new ValidAge(privateKeyNotBefore, clientPrivatekeyValidity);
+                var validity = new ValidAge(privateKeyNotBefore, this.clientPrivateKeyValidity);
                 // Rewrites the extension when the configured period ends before the clamped
                 // NotAfter, or when the clamp narrowed the certificate window.
-                if ((clientPrivatekeyValidity.UnitCount > 0 && validity.NotAfter < privateKeyNotAfter) || (privateKeyNotBefore > notBeforeVal || privateKeyNotAfter < notAfterVal))
+                if ((this.clientPrivateKeyValidity.UnitCount > 0 && validity.NotAfter < privateKeyNotAfter) || (privateKeyNotBefore > notBeforeVal || privateKeyNotAfter < notAfterVal))
                 {
                     // The earlier of the configured end and the clamped end is taken. For example,
                     // a clamped end in 2 years with a 1-year setting gives an end 1 year after the
                     // key NotBefore. With no configured period, the clamped end stands.
-                    DateTimeOffset notAfterCorrectedVal = clientPrivatekeyValidity.UnitCount > 0 && validity.NotAfter < privateKeyNotAfter ? validity.NotAfter : privateKeyNotAfter;
+                    DateTimeOffset notAfterCorrectedVal = this.clientPrivateKeyValidity.UnitCount > 0 && validity.NotAfter < privateKeyNotAfter ? validity.NotAfter : privateKeyNotAfter;
 
                     var newExtension = new X509PrivateKeyUsagePeriodExtension(privateKeyNotBefore, notAfterCorrectedVal, false);
                     sp.SetCertificateExtension(newExtension);
