@@ -10,6 +10,7 @@ namespace Security.Tests
     using CertificateService.BusinessEntities;
     using CertificateService.BusinessLogic;
     using CertificateService.Security;
+    using CryptoPro.CertEncode;
     using CryptoPro.Configuration;
     using CryptoPro.Schedule;
     using Xunit;
@@ -20,9 +21,6 @@ namespace Security.Tests
     /// </summary>
     public class LifecycleTests
     {
-        private const int CALG_SHA1 = 0x8004;
-        private const int CALG_SHA_256 = 0x800c;
-
         [Fact]
         public void NewAuthority_RegistersTheNameItsSanitizedFormsAndTheDefaults()
         {
@@ -40,7 +38,7 @@ namespace Security.Tests
 
             Assert.Equal(24, GetConfigEntry(name, "CSP", "ProviderType"));
             Assert.Equal("Microsoft Enhanced RSA and AES Cryptographic Provider", GetConfigEntry(name, "CSP", "Provider"));
-            Assert.Equal(CALG_SHA_256, GetConfigEntry(name, "CSP", "HashAlgorithm"));
+            Assert.Equal(OidInfoFinder.CALG_SHA_256, GetConfigEntry(name, "CSP", "HashAlgorithm"));
             Assert.Equal(2048, GetConfigEntry(name, "CSP", "RenewalKeyLength"));
             Assert.Equal(1, GetConfigEntry(name, @"PolicyModules\CertificateAuthority_MicrosoftDefault.Policy", "RequestDisposition"));
             Assert.Equal("Weeks", GetConfigEntry(name, string.Empty, "CRLPeriod"));
@@ -73,13 +71,13 @@ namespace Security.Tests
         public void NewAuthority_ChoosesTheHashTheProviderSignsWithAndRefusesOneItCannot()
         {
             string name = UniqueName("Sha1 CA");
-            CreateAuthority(name, 1, 0);
+            CreateAuthority(name, CryptProvider.PROV_RSA_FULL, 0);
 
             Assert.Equal(1, GetConfigEntry(name, "CSP", "ProviderType"));
             Assert.Equal("Microsoft Strong Cryptographic Provider", GetConfigEntry(name, "CSP", "Provider"));
-            Assert.Equal(CALG_SHA1, GetConfigEntry(name, "CSP", "HashAlgorithm"));
+            Assert.Equal(OidInfoFinder.CALG_SHA1, GetConfigEntry(name, "CSP", "HashAlgorithm"));
 
-            Assert.Throws<InvalidOperationException>(() => CreateAuthority(UniqueName("Bad hash CA"), 1, CALG_SHA_256));
+            Assert.Throws<InvalidOperationException>(() => CreateAuthority(UniqueName("Bad hash CA"), CryptProvider.PROV_RSA_FULL, OidInfoFinder.CALG_SHA_256));
         }
 
         [Fact]
@@ -330,7 +328,7 @@ namespace Security.Tests
         /// <summary>
         /// Creates a root CA named "CN=name, O=Test"; returns its encoded base name.
         /// </summary>
-        internal static byte[] CreateAuthority(string name, int providerType = 24, int hashAlgorithm = 0)
+        internal static byte[] CreateAuthority(string name, int providerType = CryptProvider.PROV_RSA_AES, int hashAlgorithm = 0)
         {
             var baseName = new X500DistinguishedName("CN=\"" + name + "\", O=Test");
             using (var s = CertScriptScope<NewAuthorityTransaction>.Create(name, true))

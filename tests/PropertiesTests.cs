@@ -8,6 +8,7 @@ namespace Security.Tests
     using System.Security.Cryptography.X509Certificates;
     using CertificateService.BusinessEntities;
     using CertificateService.BusinessLogic;
+    using CryptoPro.CertEncode;
     using CryptoPro.ComTypes;
     using CryptoPro.Configuration;
     using Org.BouncyCastle.Asn1;
@@ -74,7 +75,7 @@ namespace Security.Tests
             string name = LifecycleTests.UniqueName("Props Sub CA");
             using (var s = CertScriptScope<NewAuthorityTransaction>.Create(name, true))
             {
-                s.Inner.Run(new Name(new X500DistinguishedName("CN=\"" + name + "\", O=Test"), false), @"parent.pki.test\Parent CA", AuthorityType.Subordinate, null, new CspParameters(24), 0);
+                s.Inner.Run(new Name(new X500DistinguishedName("CN=\"" + name + "\", O=Test"), false), @"parent.pki.test\Parent CA", AuthorityType.Subordinate, null, new CspParameters(CryptProvider.PROV_RSA_AES), 0);
             }
 
             Assert.Equal(name, Property(name, SimplePropertyId.Certtype, 0));
