@@ -599,7 +599,7 @@ namespace Security.Tests
                 generator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.KeyCertSign | KeyUsage.CrlSign | KeyUsage.DigitalSignature));
                 generator.AddExtension(X509Extensions.SubjectKeyIdentifier, false, new SubjectKeyIdentifierStructure(publicKey));
                 generator.AddExtension(X509Extensions.AuthorityKeyIdentifier, false, new AuthorityKeyIdentifierStructure(this.key.Public));
-                generator.AddExtension("1.3.6.1.4.1.311.21.1", false, new DerInteger(caVersion));
+                generator.AddExtension(X509CAVersionExtension.CAVersionOid, false, new DerInteger(caVersion));
                 return new X509Certificate2(generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", this.key.Private)).GetEncoded());
             }
         }

@@ -588,7 +588,7 @@ namespace Security.Tests
             generator.AddExtension(BcExtensions.BasicConstraints, true, new BasicConstraints(isCA));
             generator.AddExtension(BcExtensions.KeyUsage, true, new KeyUsage(KeyUsage.KeyCertSign | KeyUsage.CrlSign | KeyUsage.DigitalSignature));
             generator.AddExtension(BcExtensions.SubjectKeyIdentifier, false, new SubjectKeyIdentifierStructure(keyPair.Public));
-            generator.AddExtension("1.3.6.1.4.1.311.21.1", false, new DerInteger(caVersion));
+            generator.AddExtension(X509CAVersionExtension.CAVersionOid, false, new DerInteger(caVersion));
             if (keyNotAfter.HasValue)
             {
                 generator.AddExtension(BcExtensions.PrivateKeyUsagePeriod, false, new DerSequence(
